@@ -1,0 +1,10 @@
+namespace MisaDex.Gameplay.Screens.ModelDetail;
+
+/// <summary>
+/// Orbit is zero, the input mode of an unset value.
+/// </summary>
+public enum VdeInputMode
+{
+    Orbit,
+    Twist,
+}

@@ -81,8 +81,8 @@ public sealed class RuntimeContentUpdater : System.IDisposable
             out var descriptorUpdatedWithoutDownload))
         {
             LastDisposition = descriptorUpdatedWithoutDownload
-                ? RuntimeRefreshDisposition.CurrentDescriptorUpdated
-                : RuntimeRefreshDisposition.CurrentAlreadyInstalled;
+                ? RuntimeRefreshDisposition.ServerRollbackIgnored
+                : RuntimeRefreshDisposition.CurrentReused;
             return current;
         }
 

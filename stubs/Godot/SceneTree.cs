@@ -1,0 +1,172 @@
+// Stand-in for the Godot engine (GodotSharp 4.4.1): the scene tree, its frame clock, timers and
+// tweens. The host (tests, the start program) creates a SceneTree and advances it with Step.
+namespace Godot;
+
+public partial class MainLoop : GodotObject
+{
+}
+
+public partial class SceneTree : MainLoop
+{
+    private readonly List<Tween> _tweens = [];
+    private readonly List<SceneTreeTimer> _timers = [];
+    private readonly List<Node> _deleteQueue = [];
+
+    /// <summary>The tree that the stand-in engine runs now (the engine has one main loop).</summary>
+    internal static SceneTree? Current { get; private set; }
+
+    public Window Root { get; }
+    public bool Paused { get; set; }
+    /// <summary>Set by Quit; the host ends its loop when it is set (stand-in host use).</summary>
+    public int? ExitCode { get; private set; }
+
+    public event Action? ProcessFrame;
+
+    /// <summary>Creates the tree and its root window (stand-in host use).</summary>
+    public SceneTree()
+    {
+        Current = this;
+        Root = new Window { Name = "root" };
+        Root.EnterAsRoot(this);
+    }
+
+    public void Quit(int exitCode = 0) => ExitCode = exitCode;
+
+    public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
+    {
+        var timer = new SceneTreeTimer { TimeLeft = timeSec, ProcessAlways = processAlways };
+        _timers.Add(timer);
+        return timer;
+    }
+
+    public Tween CreateTween()
+    {
+        var tween = new Tween(null);
+        AddTween(tween);
+        return tween;
+    }
+
+    public Collections.Array<Node> GetNodesInGroup(StringName group) =>
+        new(Root.SelfAndDescendants().Where(node => node.IsInGroup(group)));
+
+    internal void AddTween(Tween tween) => _tweens.Add(tween);
+    internal void QueueDelete(Node node) => _deleteQueue.Add(node);
+    internal void NodeExited(Node node)
+    {
+        if (Root.GetViewport() is { } viewport && viewport.FocusOwner == node) viewport.FocusOwner = null;
+    }
+
+    /// <summary>
+    /// Advances the engine by one frame of <paramref name="delta"/> seconds: the clock, _Process on
+    /// every node that processes, timers, tweens, then the deferred deletions (stand-in host use).
+    /// </summary>
+    public void Step(double delta)
+    {
+        Time.Advance(delta);
+        ProcessFrame?.Invoke();
+        foreach (var node in Root.SelfAndDescendants().ToArray())
+        {
+            if (!GodotObject.IsInstanceValid(node) || !node.IsInsideTree() || !node.CanProcess()) continue;
+            node.InternalProcess(delta);
+            if (node.IsProcessing()) node._Process(delta);
+            node._PhysicsProcess(delta);
+        }
+        foreach (var timer in _timers.ToArray())
+        {
+            if (Paused && !timer.ProcessAlways) continue;
+            timer.TimeLeft -= delta;
+            if (timer.TimeLeft > 0) continue;
+            timer.TimeLeft = 0;
+            _timers.Remove(timer);
+            timer.EmitTimeout();
+        }
+        foreach (var tween in _tweens.ToArray())
+        {
+            if (!tween.Step(delta)) _tweens.Remove(tween);
+        }
+        FlushDeletions();
+    }
+
+    /// <summary>Steps frames of <paramref name="frameSeconds"/> until <paramref name="seconds"/> have passed (stand-in host use).</summary>
+    public void Advance(double seconds, double frameSeconds = 1.0 / 60.0)
+    {
+        for (var elapsed = 0.0; elapsed < seconds - 1e-9; elapsed += frameSeconds) Step(Math.Min(frameSeconds, seconds - elapsed));
+    }
+
+    private void FlushDeletions()
+    {
+        while (_deleteQueue.Count > 0)
+        {
+            var node = _deleteQueue[0];
+            _deleteQueue.RemoveAt(0);
+            node.Free();
+        }
+    }
+
+    /// <summary>Delivers an input event as the window's input would (stand-in host use).</summary>
+    public void PushInput(InputEvent @event) => Root.PushInput(@event);
+}
+
+public partial class SceneTreeTimer : RefCounted
+{
+    public double TimeLeft { get; set; }
+    internal bool ProcessAlways;
+    public event Action? Timeout;
+    internal void EmitTimeout() => Timeout?.Invoke();
+
+    public new class SignalName : GodotObject.SignalName
+    {
+        public static readonly StringName Timeout = "Timeout";
+    }
+}
+
+public partial class Timer : Node
+{
+    public enum TimerProcessCallback { Physics, Idle }
+    private double _timeLeft;
+    private bool _running;
+    public double WaitTime { get; set; } = 1.0;
+    public bool OneShot { get; set; }
+    public bool Autostart { get; set; }
+    public bool Paused { get; set; }
+    public double TimeLeft => _running ? _timeLeft : 0;
+    public event Action? Timeout;
+
+    public void Start(double timeSec = -1)
+    {
+        if (timeSec > 0) WaitTime = timeSec;
+        _timeLeft = WaitTime;
+        _running = true;
+    }
+    public void Stop() => _running = false;
+    public bool IsStopped() => !_running;
+
+    public override void _Notification(int what)
+    {
+        if (what == (int)NotificationReady && Autostart) Start();
+    }
+
+    internal override void InternalProcess(double delta)
+    {
+        if (!_running || Paused) return;
+        _timeLeft -= delta;
+        if (_timeLeft > 0) return;
+        if (OneShot) _running = false;
+        else _timeLeft += WaitTime;
+        Timeout?.Invoke();
+    }
+
+    public new class SignalName : Node.SignalName
+    {
+        public static readonly StringName Timeout = "Timeout";
+    }
+}
+
+public static class Time
+{
+    private static double _seconds;
+    internal static void Advance(double delta) => _seconds += delta;
+    public static ulong GetTicksMsec() => (ulong)(_seconds * 1000.0);
+    public static ulong GetTicksUsec() => (ulong)(_seconds * 1_000_000.0);
+    public static double GetUnixTimeFromSystem() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+}

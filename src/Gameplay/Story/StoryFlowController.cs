@@ -1,5 +1,6 @@
 using System;
 using Godot;
+using Timer = Godot.Timer;
 
 namespace MisaDex.Gameplay.Story;
 

@@ -30,7 +30,7 @@ public static class StoryPropCard
             $"prop-shot:{propAssetKey}",
             $"{source.Code} / P{index + 1:D2}",
             $"{source.Title} — PROP {index + 1:D2}",
-            StorySignalKind.PropShot,
+            StorySignalKind.Model,
             modelAssetKey: propAssetKey,
             sourceStoryId: source.Id);
     }

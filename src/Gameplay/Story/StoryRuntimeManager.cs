@@ -200,12 +200,12 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
         }
         // Restore telemetry is emitted only after any startup save has succeeded, so it reflects
         // committed progress.
-        foreach (StorySignalDefinition story in SavedReceivedStories) Telemetry.Record("story_restored", recordId: story.Id, detail: story.IsPropCard ? "prop" : "signal");
-        foreach (string rewardId in _rewards.UnlockedRewardIds) Telemetry.Record("reward_restored", recordId: rewardId);
-        foreach (StorySignalDefinition favorite in GetFavoriteStories()) Telemetry.Record("favorite_restored", recordId: favorite.Id);
-        foreach (KeyValuePair<string, StoryReasonSlot> placement in Reasoning.Placements) Telemetry.Record("placement_restored", "Reason", placement.Key, reference: SlotId(placement.Value));
-        foreach (StoryReasonConnection connection in Reasoning.Connections) Telemetry.Record("connection_restored", "Reason", connection.FirstStoryId, reference: connection.SecondStoryId);
-        if (_pendingStory is not null) Telemetry.Record("signal_pending_restored", recordId: _pendingStory.Id);
+        foreach (StorySignalDefinition story in SavedReceivedStories) Telemetry.Record("story_restored", id: story.Id, result: story.IsPropCard ? "prop" : "signal");
+        foreach (string rewardId in _rewards.UnlockedRewardIds) Telemetry.Record("reward_restored", id: rewardId);
+        foreach (StorySignalDefinition favorite in GetFavoriteStories()) Telemetry.Record("favorite_restored", id: favorite.Id);
+        foreach (KeyValuePair<string, StoryReasonSlot> placement in Reasoning.Placements) Telemetry.Record("placement_restored", "Reason", placement.Key, target: SlotId(placement.Value));
+        foreach (StoryReasonConnection connection in Reasoning.Connections) Telemetry.Record("connection_restored", "Reason", connection.FirstStoryId, target: connection.SecondStoryId);
+        if (_pendingStory is not null) Telemetry.Record("signal_pending_restored", id: _pendingStory.Id);
         RecordWaitState();
     }
 
@@ -270,7 +270,7 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
             // Persisted before telemetry and the event, so listeners only ever see a saved
             // arrival.
             SaveNow();
-            Telemetry.Record("signal_arrived", recordId: _pendingStory.Id, detail: "timer");
+            Telemetry.Record("signal_arrived", id: _pendingStory.Id, result: "timer");
             RecordWaitState();
             StoryAvailable?.Invoke(_pendingStory);
         }
@@ -280,16 +280,16 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
     public StorySignalDefinition? AcceptPendingStory()
     {
         EnsureConfigured();
-        Telemetry.Record("receive_attempt", recordId: _pendingStory?.Id);
-        if (_pendingStory is null) { Telemetry.Record("receive_result", recordId: null, detail: "no_pending_signal"); return null; }
+        Telemetry.Record("receive_attempt", id: _pendingStory?.Id);
+        if (_pendingStory is null) { Telemetry.Record("receive_result", id: null, result: "no_pending_signal"); return null; }
         return AcceptStory(_pendingStory);
     }
 
     public StorySignalDefinition? AcceptReasoningReward(string storyId)
     {
         EnsureConfigured();
-        Telemetry.Record("receive_attempt", recordId: storyId);
-        if (!_rewards.CanReceive(storyId, _receivedStoryIdSet)) { Telemetry.Record("receive_result", recordId: storyId, detail: "no_pending_signal"); return null; }
+        Telemetry.Record("receive_attempt", id: storyId);
+        if (!_rewards.CanReceive(storyId, _receivedStoryIdSet)) { Telemetry.Record("receive_result", id: storyId, result: "no_pending_signal"); return null; }
         return AcceptStory(_signalsById[storyId]);
     }
 
@@ -315,12 +315,12 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
             _snapshot.ReceivedStoryIds.Remove(received.Id);
             _snapshot.PendingStoryId = previousPending?.Id; _pendingStory = previousPending;
             _snapshot.RemainingEffectiveSeconds = previousDelay;
-            Telemetry.Record("receive_result", recordId: received.Id, detail: "save_failed");
+            Telemetry.Record("receive_result", id: received.Id, result: "save_failed");
             throw;
         }
         // Session state and events change only after the save succeeds.
         _sessionState.AddReceivedSignal(received);
-        Telemetry.Record("receive_result", recordId: received.Id, detail: "success");
+        Telemetry.Record("receive_result", id: received.Id, result: "success");
         StoryReceived?.Invoke(received);
         RecordWaitState();
         // StoryAvailable fires only for a story newly offered by this acceptance.
@@ -335,29 +335,29 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
         EnsureConfigured();
         ArgumentNullException.ThrowIfNull(story);
         if (story.IsPropCard) throw new ArgumentException("Prop cards must be collected through CaptureProp.", nameof(story));
-        bool added = _sessionState.AddReceivedSignal(story);
         // Ids missing from the catalogue reach the session only and are never saved. Catalogued
-        // ids are saved once, on first registration.
+        // ids are saved once, on first registration; session state changes only after the save.
         if (_signalsById.ContainsKey(story.Id) && _receivedStoryIdSet.Add(story.Id))
         {
             _receivedStoryIds.Add(story.Id);
             _snapshot.ReceivedStoryIds = new(_receivedStoryIds);
-            SaveNow();
+            try { SaveNow(); }
+            catch { _receivedStoryIds.Remove(story.Id); _receivedStoryIdSet.Remove(story.Id); _snapshot.ReceivedStoryIds.Remove(story.Id); throw; }
         }
-        return added;
+        return _sessionState.AddReceivedSignal(story);
     }
 
     public StorySignalDefinition CaptureProp(string sourceStoryId, string propAssetKey, out bool added)
     {
         EnsureConfigured();
-        Telemetry.Record("shot_attempt", recordId: sourceStoryId, reference: propAssetKey);
+        Telemetry.Record("shot_attempt", id: sourceStoryId, target: propAssetKey);
         if (sourceStoryId is null || !_receivedStoryIdSet.Contains(sourceStoryId) || !_signalsById.TryGetValue(sourceStoryId, out var source))
             throw new InvalidOperationException("Receive the source story before collecting its props.");
         StorySignalDefinition propCard = StoryPropCard.Create(source, propAssetKey);
         added = false;
         // A repeat capture of the same source and asset yields an id already received. The stored
         // card is returned and nothing is saved.
-        if (_receivedStoryIdSet.Contains(propCard.Id)) { Telemetry.Record("shot_result", recordId: propCard.Id, detail: "already_collected", reference: sourceStoryId); return _signalsById[propCard.Id]; }
+        if (_receivedStoryIdSet.Contains(propCard.Id)) { Telemetry.Record("shot_result", id: propCard.Id, result: "already_collected", target: sourceStoryId); return _signalsById[propCard.Id]; }
         _signalsById.Add(propCard.Id, propCard);
         _receivedStoryIds.Add(propCard.Id);
         _receivedStoryIdSet.Add(propCard.Id);
@@ -370,12 +370,12 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
             // SaveNow rebuilt PropShots including the new card before the store failed, so it is
             // removed from the snapshot too.
             _snapshot.PropShots.RemoveAll(item => item.PropAssetKey == propAssetKey);
-            Telemetry.Record("shot_result", recordId: propCard.Id, detail: "save_failed");
+            Telemetry.Record("shot_result", id: propCard.Id, result: "save_failed");
             throw;
         }
         _sessionState.AddReceivedSignal(propCard);
         added = true;
-        Telemetry.Record("shot_result", recordId: propCard.Id, detail: "success", reference: sourceStoryId);
+        Telemetry.Record("shot_result", id: propCard.Id, result: "success", target: sourceStoryId);
         PropCardCollected?.Invoke();
         return propCard;
     }
@@ -395,7 +395,7 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
     public StoryPlacementChange PlaceStory(string storyId, StoryReasonSlot target)
     {
         EnsureConfigured();
-        Telemetry.Record("placement_attempt", "Reason", storyId, reference: SlotId(target));
+        Telemetry.Record("placement_attempt", "Reason", storyId, target: SlotId(target));
         ReasoningManager.Checkpoint recovery = Reasoning.Capture();
         StoryPlacementChange change = Reasoning.Place(storyId, target, GetReasoningCardIds());
         try { SaveNow(); }
@@ -423,9 +423,9 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
         // Kept newest first so a failed save restores the original order.
         string[] previous = _sessionState.GetFavoriteSignalsNewestFirst().Select(item => item.Id).ToArray();
         bool added = _sessionState.ToggleFavorite(_signalsById[story.Id]);
-        Telemetry.Record("favorite_attempt", recordId: story.Id);
-        try { SaveNow(); Telemetry.Record("favorite_result", recordId: story.Id, detail: added ? "added" : "removed"); return added; }
-        catch { _sessionState.RestoreFavorites(previous); _snapshot.FavoriteStoryIds = previous.Where(CanFavorite).ToList(); Telemetry.Record("favorite_result", recordId: story.Id, detail: "save_failed"); throw; }
+        Telemetry.Record("favorite_attempt", id: story.Id);
+        try { SaveNow(); Telemetry.Record("favorite_result", id: story.Id, result: added ? "added" : "removed"); return added; }
+        catch { _sessionState.RestoreFavorites(previous); _snapshot.FavoriteStoryIds = previous.Where(CanFavorite).ToList(); Telemetry.Record("favorite_result", id: story.Id, result: "save_failed"); throw; }
     }
 
     public IReadOnlyList<StorySignalDefinition> GetFavoriteStories()
@@ -448,7 +448,7 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
     public bool ToggleConnection(string firstStoryId, string secondStoryId)
     {
         EnsureConfigured();
-        Telemetry.Record("connection_attempt", "Reason", firstStoryId, reference: secondStoryId);
+        Telemetry.Record("connection_attempt", "Reason", firstStoryId, target: secondStoryId);
         StorySignalDefinition? pendingBeforeReward = _pendingStory;
         ReasoningManager.Checkpoint recovery = Reasoning.Capture();
         bool created = Reasoning.ToggleConnection(firstStoryId, secondStoryId, GetReasoningCardIds());
@@ -492,7 +492,7 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
         _snapshot.DecryptedModelStoryIds = _decryptedModelStoryIds.OrderBy(id => id, StringComparer.Ordinal).ToList();
         UpdateReasoningSnapshot();
         try { _store.Save(_snapshot); }
-        catch { Telemetry.Record("save_failed", detail: "story_progress"); throw; }
+        catch { Telemetry.Record("save_failed", result: "story_progress"); throw; }
         // The checkpoint counter is reset only after the store succeeds.
         _checkpointElapsed = 0;
     }
@@ -527,7 +527,7 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
         // Deduplicated on state and id, so countdown changes alone never log again.
         if (_loggedWaitState == signature) return;
         _loggedWaitState = signature;
-        Telemetry.Record("story_wait", recordId: recordId, detail: state, value: RemainingEffectiveSeconds);
+        Telemetry.Record("story_wait", id: recordId, result: state, value: RemainingEffectiveSeconds);
     }
 
     private bool InitializeFirstContact()
@@ -560,7 +560,7 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
         _snapshot.RemainingEffectiveSeconds = 0;
         try { SaveNow(); }
         catch { _pendingStory = null; _snapshot.PendingStoryId = null; _snapshot.RemainingEffectiveSeconds = previousDelay; throw; }
-        Telemetry.Record("signal_arrived", recordId: next.Id, detail: "immediate");
+        Telemetry.Record("signal_arrived", id: next.Id, result: "immediate");
         StoryAvailable?.Invoke(next);
     }
 

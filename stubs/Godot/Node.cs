@@ -169,9 +169,35 @@ public partial class Node : GodotObject
     public T GetNode<T>(NodePath path) where T : class
     {
         var found = Resolve(path);
-        if (found != null)
-            return found as T ?? throw new InvalidCastException($"Node '{path}' is a {found.GetType().Name}, not a {typeof(T).Name}.");
+        if (found is { _placeholder: true } && found is not T && found.GetType().IsAssignableFrom(typeof(T)) && !typeof(T).IsAbstract)
+            found = found.ReplaceWith(typeof(T));
+        if (found is T typed) { found._placeholder = false; return typed; }
+        if (found != null) throw new InvalidCastException($"Node '{path}' is a {found.GetType().Name}, not a {typeof(T).Name}.");
         return (T)(object)CreateAt(path, typeof(T));
+    }
+
+    /// <summary>
+    /// True for a node created only on the way to a deeper one; a later lookup of it as a more
+    /// derived type puts that type in its place, as the scene would have held it.
+    /// </summary>
+    private bool _placeholder;
+
+    private Node ReplaceWith(Type type)
+    {
+        var parent = _parent!;
+        var index = GetIndex();
+        var replacement = (Node)Activator.CreateInstance(type)!;
+        replacement._name = _name;
+        replacement.Owner = Owner;
+        replacement.UniqueNameInOwner = UniqueNameInOwner;
+        var children = _children.ToArray();
+        foreach (var child in children) RemoveChild(child);
+        parent.RemoveChild(this);
+        foreach (var child in children) replacement.AddChild(child);
+        parent.AddChild(replacement);
+        parent.MoveChild(replacement, index);
+        Free();
+        return replacement;
     }
 
     private Node? Resolve(string path)
@@ -228,6 +254,7 @@ public partial class Node : GodotObject
                     : typeof(Control).IsAssignableFrom(type) ? typeof(Control)
                     : typeof(Node3D).IsAssignableFrom(type) ? typeof(Node3D) : typeof(Node);
                 next = (Node)Activator.CreateInstance(createType)!;
+                next._placeholder = i < parts.Length - 1;
                 next.Name = part.TrimStart('%');
                 if (part.StartsWith('%')) { next.UniqueNameInOwner = true; next.Owner = node.Owner ?? node; }
                 node.AddChild(next);

@@ -73,6 +73,26 @@ public partial class Image : Resource
     public static Image CreateEmpty(int width, int height, bool useMipmaps, Format format) =>
         new() { _width = width, _height = height, _format = format, _mipmaps = useMipmaps, _pixels = new Color[width * height] };
 
+    /// <summary>Decodes a PNG (or other stb_image format) file; null when it can't be read, as the engine logs and returns null.</summary>
+    public static Image? LoadFromFile(string path)
+    {
+        var image = new Image();
+        path = ProjectSettings.GlobalizePath(path);
+        return File.Exists(path) && image.LoadPngFromBuffer(File.ReadAllBytes(path)) == Error.Ok ? image : null;
+    }
+
+    public Error LoadPngFromBuffer(byte[] buffer)
+    {
+        StbImageSharp.ImageResult decoded;
+        try { decoded = StbImageSharp.ImageResult.FromMemory(buffer, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+        catch (Exception) { return Error.Failed; }
+        _width = decoded.Width; _height = decoded.Height; _format = Format.Rgba8;
+        _pixels = new Color[_width * _height];
+        for (var i = 0; i < _pixels.Length; i++)
+            _pixels[i] = new Color(decoded.Data[i * 4] / 255f, decoded.Data[i * 4 + 1] / 255f, decoded.Data[i * 4 + 2] / 255f, decoded.Data[i * 4 + 3] / 255f);
+        return Error.Ok;
+    }
+
     public int GetWidth() => _width;
     public int GetHeight() => _height;
     public Vector2I GetSize() => new(_width, _height);

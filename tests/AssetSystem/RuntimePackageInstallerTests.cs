@@ -1,5 +1,6 @@
 using System.Text;
 using MisaDex.AssetSystem.Runtime;
+using MisaDex.Stubs.ContentServer;
 using MisaDex.Tests.Support;
 
 namespace MisaDex.Tests.AssetSystem;
@@ -12,11 +13,18 @@ public class RuntimePackageInstallerTests
         ["assets/ui.screen.main.ring.png"] = Encoding.ASCII.GetBytes("ring pixels"),
     };
 
+    private static (RuntimeReleaseDescriptor Descriptor, byte[] ManifestBytes, byte[] PackageBytes) Build(
+        string releaseId, IReadOnlyDictionary<string, byte[]> files, IReadOnlyDictionary<string, byte[]>? packageOnly = null)
+    {
+        var release = RuntimeRelease.Build("test", releaseId, 1, files, packageOnly);
+        return (RuntimeReleaseDescriptor.Parse(Encoding.UTF8.GetString(release.DescriptorBytes)), release.ManifestBytes, release.PackageBytes);
+    }
+
     [Fact]
     public void InstallFromBytesThenLoadCurrentGivesTheSameRelease()
     {
         using var cache = new TempDir();
-        var release = RuntimeReleaseFixture.Build("r1", 1, Files);
+        var release = Build("r1", Files);
 
         var installed = RuntimePackageInstaller.Install(release.Descriptor, release.ManifestBytes, release.PackageBytes, cache.Path);
         var loaded = RuntimePackageInstaller.LoadCurrent(cache.Path);
@@ -32,7 +40,7 @@ public class RuntimePackageInstallerTests
     public void LoadCurrentRejectsAnAssetChangedInTheCache()
     {
         using var cache = new TempDir();
-        var release = RuntimeReleaseFixture.Build("r1", 1, Files);
+        var release = Build("r1", Files);
         var installed = RuntimePackageInstaller.Install(release.Descriptor, release.ManifestBytes, release.PackageBytes, cache.Path);
         File.WriteAllText(Path.Combine(installed.RootDirectory, "content", "assets", "ui.screen.main.ring.png"), "ring pixelz");
 
@@ -43,8 +51,8 @@ public class RuntimePackageInstallerTests
     public void PackageThatDiffersFromTheDescriptorIsRejectedBeforeTheCacheIsTouched()
     {
         using var cache = new TempDir();
-        var release = RuntimeReleaseFixture.Build("r1", 1, Files);
-        var other = RuntimeReleaseFixture.Build("r1", 1, new Dictionary<string, byte[]> { ["assets/a.png"] = [1, 2, 3] });
+        var release = Build("r1", Files);
+        var other = Build("r1", new Dictionary<string, byte[]> { ["assets/a.png"] = [1, 2, 3] });
         var sameSize = (byte[])release.PackageBytes.Clone();
         sameSize[^1] ^= 0xFF;
 
@@ -63,7 +71,7 @@ public class RuntimePackageInstallerTests
     public void ManifestThatDiffersFromTheDescriptorIsRejected()
     {
         using var cache = new TempDir();
-        var release = RuntimeReleaseFixture.Build("r1", 1, Files);
+        var release = Build("r1", Files);
         var manifest = (byte[])release.ManifestBytes.Clone();
         manifest[^2] = (byte)' ';
 
@@ -77,8 +85,8 @@ public class RuntimePackageInstallerTests
     public void PathOutsideThePackageIsRejected()
     {
         using var cache = new TempDir();
-        var escaping = RuntimeReleaseFixture.Build("r1", 1, Files, path => path.Replace("assets/", "assets/../../"));
-        var unlisted = RuntimeReleaseFixture.Build("r1", 1, Files, unlisted: new Dictionary<string, byte[]> { ["../outside.png"] = [9] });
+        var escaping = Build("r1", Files.ToDictionary(file => file.Key.Replace("assets/", "assets/../../"), file => file.Value));
+        var unlisted = Build("r1", Files, new Dictionary<string, byte[]> { ["../outside.png"] = [9] });
 
         var path = Assert.Throws<InvalidOperationException>(() =>
             RuntimePackageInstaller.Install(escaping.Descriptor, escaping.ManifestBytes, escaping.PackageBytes, cache.Path));

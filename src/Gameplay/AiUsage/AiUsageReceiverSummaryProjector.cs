@@ -86,7 +86,7 @@ public static class AiUsageReceiverSummaryProjector
 			.Where(record =>
 				record.ProviderId == snapshot.ProviderId &&
 				record.AccountId == snapshot.Account.AccountId &&
-				record.SourceType == AiUsageSourceKind.Cli &&
+				record.SourceType is (null or AiUsageSourceKind.CliRpc or AiUsageSourceKind.CliCommand or AiUsageSourceKind.Pty or AiUsageSourceKind.LocalLog) &&
 				(!record.RecordId.StartsWith("claude-logs-", StringComparison.Ordinal) ||
 					record.RecordId.StartsWith("claude-logs-local-", StringComparison.Ordinal)) &&
 				((record.RecordId.StartsWith("codex-daily-", StringComparison.Ordinal) ||

@@ -138,7 +138,7 @@ public sealed class AiUsageRefreshPipeline : IDisposable
 				}
 
 				// An unavailable strategy is recorded but does not set hadFailure. This is what
-				// separates an Unknown outcome from an Error outcome.
+				// separates an Unavailable outcome from an Error outcome.
 				if (!availability.IsAvailable)
 				{
 					attempts.Add(CreateAttempt(strategy, AiUsageStrategyAttemptOutcome.Unavailable, availability.Reason));
@@ -199,9 +199,9 @@ public sealed class AiUsageRefreshPipeline : IDisposable
 				}
 			}
 
-			// Error means at least one strategy threw or returned nothing. Unknown means every
+			// Error means at least one strategy threw or returned nothing. Unavailable means every
 			// strategy reported itself unavailable, or none was declared.
-			var freshness = hadFailure ? AiUsageFreshness.Error : AiUsageFreshness.Unknown;
+			var freshness = hadFailure ? AiUsageFreshness.Error : AiUsageFreshness.Unavailable;
 			var failureSnapshot = AiUsageSnapshot.WithoutMeasurements(
 				descriptor.ProviderId,
 				accountId,
@@ -210,7 +210,7 @@ public sealed class AiUsageRefreshPipeline : IDisposable
 				attempts);
 			Commit(failureSnapshot);
 			return new AiUsageRefreshResult(
-				hadFailure ? AiUsageRefreshOutcome.Error : AiUsageRefreshOutcome.Unknown,
+				hadFailure ? AiUsageRefreshOutcome.Error : AiUsageRefreshOutcome.Unavailable,
 				failureSnapshot,
 				attempts);
 		}

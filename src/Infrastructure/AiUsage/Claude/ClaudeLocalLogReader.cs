@@ -11,6 +11,8 @@ internal sealed class ClaudeLocalLogReader(params string[] roots)
     internal const string StrategyId = "claude-local-logs";
     private readonly string[] _roots = roots;
 
+    internal bool HasRoot => _roots.Any(Directory.Exists);
+
     internal static ClaudeLocalLogReader Current()
     {
         var configured = ClaudeStatsCacheProfile.CreateCurrent().ConfigDirectory;

@@ -1,12 +1,12 @@
 using System.Diagnostics;
 using System.Text;
+using Porta.Pty;
 
 namespace MisaDex.Infrastructure.AiUsage.Claude;
 
 /// <summary>
 /// Starts the Claude Code command (project setting albenia/claude_command: a path, res:// or
-/// user:// path, or a name looked up on PATH) as an interactive session on its standard input and
-/// output.
+/// user:// path, or a name looked up on PATH) as an interactive session on a pseudo-terminal.
 /// </summary>
 internal sealed class ClaudeCliSessionFactory(string command) : IClaudeCliSessionFactory
 {
@@ -37,43 +37,49 @@ internal sealed class ClaudeCliSessionFactory(string command) : IClaudeCliSessio
 }
 
 /// <summary>
-/// Types one slash command at a time and returns what the screen showed after it: everything
-/// written until the output has been quiet for a moment, or the process ended.
+/// Runs the command on a pseudo-terminal, types one slash command at a time and returns what the
+/// screen showed after it: everything written until the output has been quiet for a moment, or the
+/// process ended.
 /// </summary>
 internal sealed class ClaudeCliProcessSession : IClaudeCliSession
 {
     private static readonly TimeSpan QuietPeriod = TimeSpan.FromMilliseconds(300);
-    private readonly Process _process;
+    private readonly IPtyConnection _terminal;
     private readonly StringBuilder _screen = new();
     private readonly Task _pump;
+    private volatile bool _exited;
 
     internal ClaudeCliProcessSession(string executable)
     {
-        _process = Process.Start(new ProcessStartInfo(executable)
+        // Spawned off the caller's thread, so no synchronization context is waited on.
+        _terminal = Task.Run(() => PtyProvider.SpawnAsync(new PtyOptions
         {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            UseShellExecute = false,
-            StandardOutputEncoding = new UTF8Encoding(false),
-        }) ?? throw new ClaudeCliUnavailableException();
+            Name = "claude",
+            Cols = 120,
+            Rows = 50,
+            Cwd = System.Environment.CurrentDirectory,
+            App = executable,
+            CommandLine = [],
+            Environment = new Dictionary<string, string>(),
+        }, CancellationToken.None)).GetAwaiter().GetResult();
+        _terminal.ProcessExited += (_, _) => _exited = true;
         _pump = Task.Run(PumpAsync);
     }
 
-    public bool HasExited => _process.HasExited;
+    public bool HasExited => _exited;
 
     public async Task<string> CaptureAsync(string command, CancellationToken cancellationToken)
     {
         int start;
         lock (_screen)
             start = _screen.Length;
-        await _process.StandardInput.WriteLineAsync(command.AsMemory(), cancellationToken).ConfigureAwait(false);
-        await _process.StandardInput.FlushAsync(cancellationToken).ConfigureAwait(false);
+        await TypeAsync(command, cancellationToken).ConfigureAwait(false);
         var seen = start;
         var quiet = Stopwatch.StartNew();
         while (true)
         {
             await Task.Delay(50, cancellationToken).ConfigureAwait(false);
-            var exited = _pump.IsCompleted;
+            var ended = _pump.IsCompleted;
             int length;
             lock (_screen)
                 length = _screen.Length;
@@ -82,7 +88,7 @@ internal sealed class ClaudeCliProcessSession : IClaudeCliSession
                 seen = length;
                 quiet.Restart();
             }
-            else if (exited || length > start && quiet.Elapsed >= QuietPeriod)
+            else if (ended || length > start && quiet.Elapsed >= QuietPeriod)
             {
                 lock (_screen)
                     return _screen.ToString(start, length - start);
@@ -92,45 +98,49 @@ internal sealed class ClaudeCliProcessSession : IClaudeCliSession
 
     public async Task RequestExitAsync(CancellationToken cancellationToken)
     {
-        await _process.StandardInput.WriteLineAsync("/exit".AsMemory(), cancellationToken).ConfigureAwait(false);
-        await _process.StandardInput.FlushAsync(cancellationToken).ConfigureAwait(false);
-        await _process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+        await TypeAsync("/exit", cancellationToken).ConfigureAwait(false);
+        while (!_exited)
+            await Task.Delay(20, cancellationToken).ConfigureAwait(false);
     }
 
     public void Kill()
     {
-        try
-        {
-            _process.Kill(entireProcessTree: true);
-        }
-        catch (InvalidOperationException)
-        {
-            // Already exited.
-        }
+        if (!_exited)
+            _terminal.Kill();
     }
 
     public async ValueTask DisposeAsync()
     {
-        if (!_process.HasExited)
-            Kill();
+        Kill();
+        _terminal.Dispose();
         try
         {
             await _pump.ConfigureAwait(false);
         }
-        catch (Exception error) when (error is IOException or ObjectDisposedException)
+        catch (Exception)
         {
+            // A read that fails once the terminal closes only ends the output.
         }
-        _process.Dispose();
+    }
+
+    private async Task TypeAsync(string command, CancellationToken cancellationToken)
+    {
+        var keys = Encoding.UTF8.GetBytes(command + "\r");
+        await _terminal.WriterStream.WriteAsync(keys, cancellationToken).ConfigureAwait(false);
+        await _terminal.WriterStream.FlushAsync(cancellationToken).ConfigureAwait(false);
     }
 
     private async Task PumpAsync()
     {
-        var buffer = new char[4096];
+        var buffer = new byte[4096];
+        var decoder = Encoding.UTF8.GetDecoder();
+        var characters = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         int count;
-        while ((count = await _process.StandardOutput.ReadAsync(buffer.AsMemory()).ConfigureAwait(false)) > 0)
+        while ((count = await _terminal.ReaderStream.ReadAsync(buffer).ConfigureAwait(false)) > 0)
         {
+            var decoded = decoder.GetChars(buffer, 0, count, characters, 0);
             lock (_screen)
-                _screen.Append(buffer, 0, count);
+                _screen.Append(characters, 0, decoded);
         }
     }
 }

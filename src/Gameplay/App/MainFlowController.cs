@@ -216,6 +216,88 @@ public partial class MainFlowController : Control
         }
     }
 
+    private void HandleScreenIntent(MainScreenIntent intent)
+    {
+        switch (intent.Kind)
+        {
+            case MainScreenIntentKind.ExitApplication:
+                RequestNavigation(MainNavigationIntent.ExitApplication);
+                break;
+            case MainScreenIntentKind.ReturnToMain:
+                // A back flag is used once: the screen it returns to goes back to Main next time.
+                if (_returnToHistory) { _returnToHistory = false; ShowHistory(); }
+                else if (_returnToLikes) { _returnToLikes = false; ShowLikes(true); }
+                else if (_returnToReason) { _returnToReason = false; ShowReason(true); }
+                else EnterMainReceiverState();
+                break;
+            case MainScreenIntentKind.OpenSignalDetail:
+                var signal = RequireSignal(intent);
+                LeaveMainReceiverState();
+                switch (_screenNavigator.ActiveScreen)
+                {
+                    case HistoryScreen history: _returnToHistory = true; _historyRingOffsets = history.CaptureRingOffsets(); break;
+                    case LikesScreen likes: _returnToLikes = true; _likesViewState = likes.CaptureViewState(); break;
+                    case ReasonScreen reason: _returnToReason = true; _reasonViewState = reason.CaptureViewState(); break;
+                }
+                ShowSignalDetail(signal);
+                break;
+            case MainScreenIntentKind.ToggleFavorite:
+                ApplyFavoriteIntent(RequireSignal(intent));
+                break;
+            case MainScreenIntentKind.CaptureProp:
+                ApplyCapturePropIntent(RequireSignal(intent));
+                break;
+            case MainScreenIntentKind.OpenSystem:
+                LeaveMainReceiverState();
+                ShowScreen(MainScreenId.Settings);
+                break;
+            case MainScreenIntentKind.OpenReason:
+                ShowReason();
+                break;
+            case MainScreenIntentKind.OpenLikes:
+                ShowLikes();
+                break;
+            case MainScreenIntentKind.OpenHistory:
+                ShowHistory();
+                break;
+            case MainScreenIntentKind.OpenReceive:
+                // StoryReceived opens the received signal's detail.
+                _storyRuntime.AcceptPendingStory();
+                break;
+            case MainScreenIntentKind.ShowEdgeWidget:
+                RequestNavigation(MainNavigationIntent.ReturnToWidget);
+                break;
+            case MainScreenIntentKind.SurveyAssetExport:
+                ShowPurchasePanel(ending: false, RequireSignal(intent));
+                break;
+            case MainScreenIntentKind.ReceiveReasoningReward:
+                _storyRuntime.AcceptReasoningReward(RequireSignal(intent).Id);
+                break;
+            case MainScreenIntentKind.DecryptModel:
+                ApplyModelDecryptionIntent(RequireSignal(intent));
+                break;
+        }
+    }
+
+    private void ApplyCapturePropIntent(StorySignalDefinition card)
+    {
+        if (_screenNavigator.ActiveScreen is not ModelDetailScreen screen || !screen.IsSnapshotTarget(card)) return;
+        try
+        {
+            _storyRuntime.CaptureProp(card.SourceStoryId, card.AssetKey, out _);
+            screen.ShowSnapshotResult(card, null);
+        }
+        catch (InvalidOperationException)
+        {
+            screen.ShowSnapshotResult(card, "RECEIVE SIGNAL FIRST");
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            screen.ShowSnapshotResult(card, "COULD NOT SAVE — PLEASE TRY AGAIN");
+            GD.PushWarning("Prop capture save failed: " + exception.GetType().Name);
+        }
+    }
+
     private void ShowScreen(MainScreenId screenId)
     {
         _screenNavigator.Show(screenId);

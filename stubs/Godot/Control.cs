@@ -324,6 +324,8 @@ public partial class BaseButton : Control
 {
     public enum ActionModeEnum { Press, Release }
     private bool _buttonPressed;
+    /// <summary>Buttons take focus by click and keyboard, as the engine's buttons do.</summary>
+    public BaseButton() => FocusMode = FocusModeEnum.All;
     public bool Disabled { get; set; }
     public bool ToggleMode { get; set; }
     public ActionModeEnum ActionMode { get; set; } = ActionModeEnum.Release;

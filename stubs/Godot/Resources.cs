@@ -144,6 +144,13 @@ public partial class Image : Resource
         }
     }
 
+    public Image GetRegion(Rect2I region)
+    {
+        var image = CreateEmpty(region.Size.X, region.Size.Y, false, _format);
+        image.BlitRect(this, region, Vector2I.Zero);
+        return image;
+    }
+
     /// <summary>Resamples to the new size by nearest pixel, whatever the interpolation asked.</summary>
     public void Resize(int width, int height, Interpolation interpolation = Interpolation.Bilinear)
     {
@@ -170,6 +177,7 @@ public partial class Bitmap : Resource
     public bool GetBit(int x, int y) => _bits[y * _size.X + x];
     public void SetBit(int x, int y, bool bit) => _bits[y * _size.X + x] = bit;
     public Vector2I GetSize() => _size;
+    public int GetTrueBitCount() => _bits.Count(bit => bit);
 }
 
 public partial class Shader : Resource

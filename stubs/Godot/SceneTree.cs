@@ -58,7 +58,9 @@ public partial class SceneTree : MainLoop
 
     /// <summary>
     /// Advances the engine by one frame of <paramref name="delta"/> seconds: the clock, _Process on
-    /// every node that processes, timers, tweens, then the deferred deletions (stand-in host use).
+    /// every node that processes, timers, tweens, awaits that resumed (when the host runs on a
+    /// GodotSynchronizationContext, as the engine's main thread does), then the deferred deletions
+    /// (stand-in host use).
     /// </summary>
     public void Step(double delta)
     {
@@ -84,6 +86,7 @@ public partial class SceneTree : MainLoop
         {
             if (!tween.Step(delta)) _tweens.Remove(tween);
         }
+        (SynchronizationContext.Current as GodotSynchronizationContext)?.ExecutePendingContinuations();
         FlushDeletions();
     }
 

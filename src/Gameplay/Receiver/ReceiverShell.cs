@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using MisaDex.AssetSystem.Runtime;
 using Godot;
+using Timer = Godot.Timer;
 
 namespace MisaDex.Gameplay.Receiver;
 

@@ -1,4 +1,9 @@
+using MisaDex.Gameplay.Story;
+
 namespace MisaDex.Gameplay.Screens.Common;
+
+/// <summary>What a screen asks the app to do; Signal is the payload of the signal-bound kinds.</summary>
+public sealed record MainScreenIntent(MainScreenIntentKind Kind, StorySignalDefinition? Signal = null);
 
 public enum MainScreenId
 {

@@ -1,5 +1,4 @@
 using System;
-using MisaDex.Core.App;
 using MisaDex.Gameplay.Story;
 using Godot;
 

@@ -471,6 +471,7 @@ public partial class MainScreenMotionController : Control
     private void EnterFocusRing(MainScreenButton button)
     {
         if (ReducedMotion ||
+            _ringShader == null ||
             !_hoverRings.TryGetValue(button, out var ring))
         {
             return;

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MisaDex.Gameplay.Screens.Main;
+using Godot;
+
+namespace MisaDex.Gameplay.Screens.Common;
+
+/// <summary>The scene of each screen in the build (node MainScreenScenes of the main scene).</summary>
+public partial class MainScreenSceneRegistry : Node
+{
+    // Each screen joins here with its scene when it joins the build.
+    private static readonly Dictionary<MainScreenId, MainScreenFactory.Entry> Scenes = new()
+    {
+        [MainScreenId.Main] = Scene<MainScreen>("res://gameplay/screens/main/MainScreen.tscn"),
+    };
+
+    public MainScreenFactory CreateFactory() => new(Scenes);
+
+    private static MainScreenFactory.Entry Scene<T>(string path) where T : MainScreenBase =>
+        new(path, scene => scene.Instantiate<T>());
+}
+
+public sealed class MainScreenFactory
+{
+    internal sealed record Entry(string ScenePath, Func<PackedScene, MainScreenBase> Instantiate);
+
+    private readonly IReadOnlyDictionary<MainScreenId, Entry> _entries;
+    private readonly Dictionary<MainScreenId, PackedScene> _loaded = [];
+
+    internal MainScreenFactory(IReadOnlyDictionary<MainScreenId, Entry> entries)
+    {
+        _entries = entries;
+    }
+
+    /// <summary>Throws unless every MainScreenId has a scene that loads.</summary>
+    public void ValidateAllConfigured()
+    {
+        var missing = Enum.GetValues<MainScreenId>().Where(id => TryLoad(id) is null).ToArray();
+        if (missing.Length > 0)
+            throw new InvalidOperationException("Main screens without a scene: " + string.Join(", ", missing));
+    }
+
+    /// <summary>A new, unconfigured instance of the screen's scene (not yet in the tree).</summary>
+    public MainScreenBase Create(MainScreenId screenId)
+    {
+        var scene = TryLoad(screenId) ?? throw new InvalidOperationException($"Main screen {screenId} has no scene.");
+        return _entries[screenId].Instantiate(scene);
+    }
+
+    private PackedScene? TryLoad(MainScreenId screenId)
+    {
+        if (_loaded.TryGetValue(screenId, out var scene)) return scene;
+        if (!_entries.TryGetValue(screenId, out var entry)) return null;
+        scene = GD.Load<PackedScene>(entry.ScenePath);
+        if (scene != null) _loaded[screenId] = scene;
+        return scene;
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for the Godot engine (GodotSharp 4.4.1): the audio stream player. Nothing is
+// heard; a player only keeps its stream and whether it is playing.
+namespace Godot;
+
+public partial class AudioStreamPlayer : Node
+{
+    public AudioStream? Stream { get; set; }
+    public bool Playing { get; private set; }
+    public event Action? Finished;
+
+    public void Play(float fromPosition = 0f) => Playing = Stream != null;
+    public void Stop() => Playing = false;
+    public bool IsPlaying() => Playing;
+
+    public new class SignalName : Node.SignalName
+    {
+        public static readonly StringName Finished = "Finished";
+    }
+}

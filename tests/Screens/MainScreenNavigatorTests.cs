@@ -1,0 +1,116 @@
+using Godot;
+using MisaDex.Gameplay.Audio;
+using MisaDex.Gameplay.Screens.Common;
+using MisaDex.Gameplay.Screens.Main;
+using MisaDex.Tests.Support;
+
+namespace MisaDex.Tests.Screens;
+
+[Collection(GodotTree.Collection)]
+public sealed class MainScreenNavigatorTests
+{
+    private readonly SceneTree _tree = new();
+    private readonly List<MainScreenIntent> _intents = [];
+    private readonly ScaledDesignScreenHost _host = new() { Name = "FullScreenHost", Size = new Vector2(1280, 720) };
+
+    // Built as MainFlowController builds it: the registry's factory, the host and the intent route.
+    private MainScreenNavigator Navigator(MainScreenFactory? factory = null)
+    {
+        _tree.Root.AddChild(_host);
+        return new MainScreenNavigator(_host, factory ?? new MainScreenSceneRegistry().CreateFactory(), _intents.Add, new SilentSfx());
+    }
+
+    [Fact]
+    public void MainShowsItsButtonsAndEachSendsItsIntent()
+    {
+        var navigator = Navigator();
+        var activated = new List<MainScreenBase>();
+        navigator.ScreenActivated += activated.Add;
+
+        navigator.Show(MainScreenId.Main);
+
+        var main = Assert.IsType<MainScreen>(navigator.ActiveScreen);
+        Assert.Equal([main], activated);
+        Assert.Same(_host, main.GetParent());
+        // The design is scaled to fit the host: 1280×720 is half of 2560×1440.
+        Assert.Equal(new Vector2(0.5f, 0.5f), main.Scale);
+        Assert.Equal(5, main.Buttons.Count);
+        Assert.All(main.Buttons, button => Assert.True(button.IsVisibleInTree()));
+        Assert.True(main.Buttons[0].HasFocus());
+        foreach (var button in main.Buttons) button.Click();
+        Assert.Equal(
+            [MainScreenIntentKind.OpenSystem, MainScreenIntentKind.OpenReason, MainScreenIntentKind.OpenLikes,
+             MainScreenIntentKind.OpenHistory, MainScreenIntentKind.OpenReceive],
+            _intents.Select(intent => intent.Kind));
+        Assert.All(_intents, intent => Assert.Null(intent.Signal));
+
+        // The shell's Dock asks for the desktop widget; Main has no Back.
+        main.GetNode<Button>("SurfaceShell/DockButton").Click();
+        Assert.Equal(MainScreenIntentKind.ShowEdgeWidget, _intents[^1].Kind);
+        Assert.False(main.GetNode<Button>("SurfaceShell/BackButton").Visible);
+    }
+
+    [Fact]
+    public void NavigatorShowsTheAskedScreenAndDetachesThePreviousOne()
+    {
+        var navigator = Navigator(WithProbe());
+        navigator.Show(MainScreenId.Main);
+        var main = (MainScreen)navigator.ActiveScreen!;
+
+        // Asking for the shown screen keeps it, without a second Enter.
+        navigator.Show(MainScreenId.Main);
+        Assert.Same(main, navigator.ActiveScreen);
+
+        ProbeScreen? configuredBeforeReady = null;
+        navigator.ShowConfigured<ProbeScreen>(MainScreenId.Settings, screen =>
+        {
+            Assert.False(screen.IsNodeReady());
+            configuredBeforeReady = screen;
+        });
+        var probe = Assert.IsType<ProbeScreen>(navigator.ActiveScreen);
+        Assert.Same(configuredBeforeReady, probe);
+        Assert.Equal(1, probe.Entered);
+        Assert.Equal([probe], _host.GetChildren());
+        Assert.False(main.IsInsideTree());
+        _tree.Step(0.016);
+        Assert.False(GodotObject.IsInstanceValid(main));
+
+        // The detached screen's intents no longer reach the app; the shown one's do.
+        probe.Ask(MainScreenIntentKind.ReturnToMain);
+        navigator.DetachActiveScreen();
+        probe.Ask(MainScreenIntentKind.ExitApplication);
+        Assert.Equal([MainScreenIntentKind.ReturnToMain], _intents.Select(intent => intent.Kind));
+        Assert.Equal(1, probe.Exited);
+        Assert.Null(navigator.ActiveScreen);
+    }
+
+    [Fact]
+    public void FactoryRefusesScreensWithoutAScene()
+    {
+        var factory = new MainScreenFactory(new Dictionary<MainScreenId, MainScreenFactory.Entry>());
+        Assert.Throws<InvalidOperationException>(() => factory.Create(MainScreenId.Main));
+        var error = Assert.Throws<InvalidOperationException>(factory.ValidateAllConfigured);
+        Assert.Contains("Main, History", error.Message);
+    }
+
+    private static MainScreenFactory WithProbe() => new(new Dictionary<MainScreenId, MainScreenFactory.Entry>
+    {
+        [MainScreenId.Main] = new("res://gameplay/screens/main/MainScreen.tscn", scene => scene.Instantiate<MainScreen>()),
+        [MainScreenId.Settings] = new("res://tests/probe.tscn", scene => scene.Instantiate<ProbeScreen>()),
+    });
+
+    private sealed partial class ProbeScreen : MainScreenBase
+    {
+        public int Entered;
+        public int Exited;
+        public override MainScreenId ScreenId => MainScreenId.Settings;
+        public override void Enter() => Entered++;
+        public override void Exit() => Exited++;
+        public void Ask(MainScreenIntentKind kind) => RequestIntent(kind);
+    }
+
+    private sealed class SilentSfx : IReceiverSfx
+    {
+        public void Play(ReceiverSfx cue) { }
+    }
+}

@@ -51,12 +51,23 @@ public class GodotObject : IDisposable
         _Notification((int)NotificationPredelete);
     }
 
-    public Variant Get(StringName property) => Variant.From(FindProperty(property)?.GetValue(this));
+    public Variant Get(StringName property) =>
+        TryGetDynamic(property, out var value) ? value : Variant.From(FindProperty(property)?.GetValue(this));
     public void Set(StringName property, Variant value)
     {
+        if (TrySetDynamic(property, value)) return;
         var info = FindProperty(property) ?? throw new InvalidOperationException($"{GetType().Name} has no property {property}.");
         info.SetValue(this, ConvertVariant(value, info.PropertyType));
     }
+
+    /// <summary>Properties an object answers itself, as the engine's _get and _set do (stand-in engine use).</summary>
+    internal virtual bool TryGetDynamic(string property, out Variant value)
+    {
+        value = default;
+        return false;
+    }
+
+    internal virtual bool TrySetDynamic(string property, Variant value) => false;
 
     private PropertyInfo? FindProperty(string name)
     {

@@ -197,6 +197,22 @@ public partial class ShaderMaterial : Material
     public Shader? Shader { get; set; }
     public void SetShaderParameter(StringName param, Variant value) => _parameters[param] = value;
     public Variant GetShaderParameter(StringName param) => _parameters.TryGetValue(param, out var value) ? value : default;
+
+    // Shader uniforms are also the material's "shader_parameter/<name>" properties (tweens use them).
+    private const string ParameterPrefix = "shader_parameter/";
+
+    internal override bool TryGetDynamic(string property, out Variant value)
+    {
+        value = property.StartsWith(ParameterPrefix) ? GetShaderParameter(property[ParameterPrefix.Length..]) : default;
+        return property.StartsWith(ParameterPrefix);
+    }
+
+    internal override bool TrySetDynamic(string property, Variant value)
+    {
+        if (!property.StartsWith(ParameterPrefix)) return false;
+        SetShaderParameter(property[ParameterPrefix.Length..], value);
+        return true;
+    }
     public override Resource Duplicate(bool subresources = false)
     {
         var copy = new ShaderMaterial { Shader = Shader, RenderPriority = RenderPriority, ResourcePath = ResourcePath };

@@ -1,14 +1,24 @@
 using Godot;
+using MisaDex.Gameplay.App;
 using MisaDex.Gameplay.Audio;
 using MisaDex.Gameplay.Screens.Common;
 using MisaDex.Gameplay.Screens.Main;
+using MisaDex.Gameplay.Story;
+using MisaDex.Gameplay.Telemetry;
+using MisaDex.Infrastructure.Persistence;
 using MisaDex.Tests.Support;
 
 namespace MisaDex.Tests.Screens;
 
 [Collection(GodotTree.Collection)]
-public sealed class MainScreenNavigatorTests
+public sealed class MainScreenNavigatorTests : IDisposable
 {
+    private readonly TempDir _dir = new();
+
+    public MainScreenNavigatorTests() => GodotTree.MountBuiltInContent();
+
+    public void Dispose() => _dir.Dispose();
+
     private readonly SceneTree _tree = new();
     private readonly List<MainScreenIntent> _intents = [];
     private readonly ScaledDesignScreenHost _host = new() { Name = "FullScreenHost", Size = new Vector2(1280, 720) };
@@ -91,6 +101,79 @@ public sealed class MainScreenNavigatorTests
         Assert.Throws<InvalidOperationException>(() => factory.Create(MainScreenId.Main));
         var error = Assert.Throws<InvalidOperationException>(factory.ValidateAllConfigured);
         Assert.Contains("Main, History", error.Message);
+    }
+
+    [Fact]
+    public void StoryArrivalIndicatorLightsWhenAStoryIsAvailable()
+    {
+        var navigator = Navigator();
+        navigator.Show(MainScreenId.Main);
+        var indicator = navigator.ActiveScreen!.GetNode<StoryArrivalIndicator>("SurfaceShell/StoryArrivalIndicator");
+        Assert.Equal(StoryArrivalIndicator.Blue, indicator.CurrentAssetKey);
+        var runtime = new StoryRuntimeManager();
+        var session = new MainSessionState([new StorySignalDefinition(0, "welcome-video", "WELCOME", "WELCOME TRANSMISSION", StorySignalKind.Video, "video.system.welcome_intro")]);
+        runtime.Configure(StoryCatalogReader.Load("res://game_data/story/story_catalog_v1.json", StoryPacingMode.PlayerTest), session,
+            OfflineTestStoryProgress.CreateStore(Path.Combine(_dir.Path, "progress.json")), StoryPacingMode.PlayerTest);
+        // As MainFlowController refreshes the indicators when a story becomes available.
+        runtime.StoryAvailable += _ => navigator.ActiveScreen!.ApplyStoryAvailability(runtime.HasPendingStory);
+        runtime.MarkOpeningStarted();
+
+        runtime.SetGameplayActive(true);
+
+        Assert.True(indicator.HasPendingStory);
+        // The lens turns from blue to the green breathing light.
+        Assert.Equal(StoryArrivalIndicator.BlueOff, indicator.CurrentAssetKey);
+        _tree.Advance(0.2);
+        Assert.Equal(StoryArrivalIndicator.Green, indicator.CurrentAssetKey);
+    }
+
+    [Fact]
+    public void OpeningVideoPlaysAndCompletes()
+    {
+        var (video, results) = Opening();
+        var player = video.GetNode<VideoStreamPlayer>("VideoPlayer");
+        var completed = 0;
+        video.Completed += () => completed++;
+
+        video.Enter();
+        Assert.True(player.IsPlaying());
+        Assert.IsAssignableFrom<VideoStream>(player.Stream);
+        _tree.Step(0.016);
+
+        Assert.Equal(1, completed);
+        Assert.Equal(["completed"], results);
+        // A later Enter (a desktop return) does not replay a finished opening.
+        video.Enter();
+        Assert.False(player.IsPlaying());
+    }
+
+    [Fact]
+    public void OpeningIsSkippedByBackAndNeverHoldsWithoutItsVideo()
+    {
+        var (video, results) = Opening();
+        video.GetNode<Button>("SurfaceShell/BackButton").Click();
+        Assert.Empty(results);
+        video.Enter();
+        video.GetNode<Button>("SurfaceShell/BackButton").Click();
+        Assert.Equal(["skipped"], results);
+
+        GodotTree.MountNothing();
+        var (missing, missingResults) = Opening("StartupVideoScreen2");
+        missing.Enter();
+        Assert.Equal(["unavailable"], missingResults);
+    }
+
+    private (StartupVideoScreen Video, List<string?> Results) Opening(string name = "StartupVideoScreen")
+    {
+        if (!_host.IsInsideTree()) _tree.Root.AddChild(_host);
+        var video = _host.GetNode<StartupVideoScreen>(name);
+        var results = new List<string?>();
+        video.Telemetry = new BetaTelemetry(action =>
+        {
+            if (action.Event == "opening_result") results.Add(action.Result);
+            return true;
+        });
+        return (video, results);
     }
 
     private static MainScreenFactory WithProbe() => new(new Dictionary<MainScreenId, MainScreenFactory.Entry>

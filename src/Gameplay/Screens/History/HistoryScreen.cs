@@ -471,7 +471,7 @@ public partial class HistoryScreen : MainScreenBase
         HistoryRecordFilter.Image => previewKind == SignalPreviewKind.Image,
         HistoryRecordFilter.Video => previewKind == SignalPreviewKind.Video,
         HistoryRecordFilter.Scan => previewKind is SignalPreviewKind.Scan
-            or SignalPreviewKind.Scan3dModel,
+            or SignalPreviewKind.Model,
         _ => true
     };
 

@@ -7,13 +7,12 @@ using MisaDex.Tests.Support;
 
 namespace MisaDex.Tests.Receiver;
 
-[Collection(GodotTree.Collection)]
 public sealed class ReceiverShellTests : IDisposable
 {
     private readonly SynchronizationContext? _previousContext = SynchronizationContext.Current;
     private readonly SceneTree _tree = new();
 
-    public ReceiverShellTests() => GodotTree.MountBuiltInContent();
+    public ReceiverShellTests() => TestContent.MountBuiltIn();
 
     public void Dispose() => SynchronizationContext.SetSynchronizationContext(_previousContext);
 
@@ -131,7 +130,7 @@ public sealed class ReceiverShellTests : IDisposable
         Assert.True(click.Playing && message.Playing);
         Assert.IsType<AudioStreamMP3>(message.Stream);
 
-        GodotTree.MountNothing();
+        TestContent.MountNothing();
         sfx.Play(ReceiverSfx.PaperAcquire);
         Assert.Null(sfx.GetNodeOrNull("PaperAcquirePlayer"));
         // A cue that played once keeps its stream.

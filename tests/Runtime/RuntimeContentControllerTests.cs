@@ -7,7 +7,6 @@ using MisaDex.Tests.Support;
 namespace MisaDex.Tests.Runtime;
 
 /// <summary>One class, so the tests that mount into the shared AssetRegistry run one at a time.</summary>
-[Collection(GodotTree.Collection)]
 public class RuntimeContentControllerTests : IDisposable
 {
     private const string Key = "ui.screen.settings.background";

@@ -1,4 +1,5 @@
 using Godot;
+using MisaDex.Gameplay.AiUsage;
 using MisaDex.Gameplay.App;
 using MisaDex.Gameplay.Audio;
 using MisaDex.Gameplay.Screens.Common;
@@ -10,12 +11,11 @@ using MisaDex.Tests.Support;
 
 namespace MisaDex.Tests.Screens;
 
-[Collection(GodotTree.Collection)]
 public sealed class MainScreenNavigatorTests : IDisposable
 {
     private readonly TempDir _dir = new();
 
-    public MainScreenNavigatorTests() => GodotTree.MountBuiltInContent();
+    public MainScreenNavigatorTests() => TestContent.MountBuiltIn();
 
     public void Dispose() => _dir.Dispose();
 
@@ -128,6 +128,26 @@ public sealed class MainScreenNavigatorTests : IDisposable
     }
 
     [Fact]
+    public void AiUsageSummaryReachesTheIndicatorLayerOnTheScreen()
+    {
+        var navigator = Navigator();
+        navigator.Show(MainScreenId.Main);
+        var layer = navigator.ActiveScreen!.GetNode<AiUsageIndicatorLayer>("AiUsageIndicators");
+        Label Slot(string name) => layer.GetNode<Label>(name);
+
+        // As MainFlowController pushes the receiver's summary to the shown screen.
+        navigator.ActiveScreen.ApplyAiUsageSummary(AiUsageReceiverSummary.Offline);
+        Assert.Equal("--", Slot("Slot1Value").Text);
+        navigator.ActiveScreen.ApplyAiUsageSummary(new AiUsageReceiverSummary(
+            new("LEFT", "72%", 72m, AiUsageIndicatorTone.Success, "Codex quota left."),
+            new("TODAY", "1.2M", null, AiUsageIndicatorTone.Info, "Tokens today."),
+            new("DATA", "LIVE", null, AiUsageIndicatorTone.Success, "Live data.")));
+
+        Assert.Equal(["LEFT", "TODAY"], new[] { Slot("Slot1Label").Text, Slot("Slot2Label").Text });
+        Assert.Equal(["72%", "1.2M"], new[] { Slot("Slot1Value").Text, Slot("Slot2Value").Text });
+    }
+
+    [Fact]
     public void OpeningVideoPlaysAndCompletes()
     {
         var (video, results) = Opening();
@@ -157,7 +177,7 @@ public sealed class MainScreenNavigatorTests : IDisposable
         video.GetNode<Button>("SurfaceShell/BackButton").Click();
         Assert.Equal(["skipped"], results);
 
-        GodotTree.MountNothing();
+        TestContent.MountNothing();
         var (missing, missingResults) = Opening("StartupVideoScreen2");
         missing.Enter();
         Assert.Equal(["unavailable"], missingResults);

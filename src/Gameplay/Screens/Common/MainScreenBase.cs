@@ -1,5 +1,6 @@
 using System;
 using MisaDex.AssetSystem.Runtime;
+using MisaDex.Gameplay.AiUsage;
 using MisaDex.Gameplay.Audio;
 using MisaDex.Gameplay.Story;
 using MisaDex.Gameplay.Telemetry;
@@ -80,5 +81,12 @@ public abstract partial class MainScreenBase : Control
     public void ApplyStoryAvailability(bool hasPending)
     {
         (FindChild("SurfaceShell", true, false) as ReceiverSurfaceShell)?.ApplyStoryAvailability(hasPending);
+    }
+
+    /// <summary>Shows the AI usage summary on every indicator layer the screen holds.</summary>
+    public void ApplyAiUsageSummary(AiUsageReceiverSummary summary)
+    {
+        foreach (var layer in FindChildren("*", "", true, false))
+            (layer as AiUsageIndicatorLayer)?.ApplySummary(summary);
     }
 }

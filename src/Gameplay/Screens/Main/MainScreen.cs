@@ -8,7 +8,8 @@ namespace MisaDex.Gameplay.Screens.Main;
 
 /// <summary>
 /// The receiver's home page: five buttons (Buttons/SystemButton … Buttons/ReceiveButton), each
-/// asking for its Open intent; the buttons' motion; the surface shell (no Back on Main).
+/// asking for its Open intent; the buttons' motion; the AI usage indicators (AiUsageIndicators);
+/// the surface shell (no Back on Main).
 /// </summary>
 public partial class MainScreen : MainScreenBase
 {
@@ -38,6 +39,8 @@ public partial class MainScreen : MainScreenBase
             _handlers.Add(handler);
         }
         _motion.Bind(Buttons);
+        // The AI usage indicators are part of Main; ApplyAiUsageSummary finds them below the screen.
+        GetNode<AiUsageIndicatorLayer>("AiUsageIndicators");
         GetNode<ReceiverSurfaceShell>("SurfaceShell").GetNode<Button>("BackButton").Visible = false;
         ApplyReasoningAvailability(IsReasoningRequired);
     }

@@ -3,14 +3,10 @@ using MisaDex.AssetSystem.Runtime;
 
 namespace MisaDex.Tests.Support;
 
-/// <summary>Tests that run a stand-in scene tree or mount into AssetRegistry share engine-wide state, so they run one at a time.</summary>
-[CollectionDefinition(Collection)]
-public sealed class GodotTree
+internal static class TestContent
 {
-    public const string Collection = "Godot scene tree";
-
     /// <summary>Mounts the placeholder release the game ships, as RuntimeContentController does when nothing is cached.</summary>
-    public static void MountBuiltInContent() =>
+    public static void MountBuiltIn() =>
         AssetRegistry.Instance.Mount(BuiltInRuntimeRelease.Load(ProjectSettings.GlobalizePath(BuiltInRuntimeRelease.DefaultRoot)));
 
     /// <summary>A release without assets: every key is not ready.</summary>

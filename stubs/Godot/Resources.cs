@@ -144,6 +144,13 @@ public partial class Image : Resource
         }
     }
 
+    public Image GetRegion(Rect2I region)
+    {
+        var image = CreateEmpty(region.Size.X, region.Size.Y, false, _format);
+        image.BlitRect(this, region, Vector2I.Zero);
+        return image;
+    }
+
     /// <summary>Resamples to the new size by nearest pixel, whatever the interpolation asked.</summary>
     public void Resize(int width, int height, Interpolation interpolation = Interpolation.Bilinear)
     {
@@ -170,6 +177,7 @@ public partial class Bitmap : Resource
     public bool GetBit(int x, int y) => _bits[y * _size.X + x];
     public void SetBit(int x, int y, bool bit) => _bits[y * _size.X + x] = bit;
     public Vector2I GetSize() => _size;
+    public int GetTrueBitCount() => _bits.Count(bit => bit);
 }
 
 public partial class Shader : Resource
@@ -189,6 +197,22 @@ public partial class ShaderMaterial : Material
     public Shader? Shader { get; set; }
     public void SetShaderParameter(StringName param, Variant value) => _parameters[param] = value;
     public Variant GetShaderParameter(StringName param) => _parameters.TryGetValue(param, out var value) ? value : default;
+
+    // Shader uniforms are also the material's "shader_parameter/<name>" properties (tweens use them).
+    private const string ParameterPrefix = "shader_parameter/";
+
+    internal override bool TryGetDynamic(string property, out Variant value)
+    {
+        value = property.StartsWith(ParameterPrefix) ? GetShaderParameter(property[ParameterPrefix.Length..]) : default;
+        return property.StartsWith(ParameterPrefix);
+    }
+
+    internal override bool TrySetDynamic(string property, Variant value)
+    {
+        if (!property.StartsWith(ParameterPrefix)) return false;
+        SetShaderParameter(property[ParameterPrefix.Length..], value);
+        return true;
+    }
     public override Resource Duplicate(bool subresources = false)
     {
         var copy = new ShaderMaterial { Shader = Shader, RenderPriority = RenderPriority, ResourcePath = ResourcePath };

@@ -33,6 +33,7 @@ public partial class HistoryScreen : MainScreenBase
     public static readonly Vector2 DesignSize = new(2560f, 1440f);
     public static readonly Rect2 ContentBounds = new(new Vector2(260f, 160f), new Vector2(2005f, 1065f));
     public const int MaximumVisibleCards = 11;
+    internal const ulong RingWheelThrottleMilliseconds = 160;
     public const string CleanBackgroundAssetKey = "ui.screen.archive.clean.background";
     public const string RingBackgroundAssetKey = "ui.screen.archive.ring.background";
 
@@ -118,6 +119,27 @@ public partial class HistoryScreen : MainScreenBase
         _ringMotion.Play(this, ring,
             RingSlots[ring].Select(index => _cards[index]).Where(card => card.Visible).ToArray(),
             direction);
+    }
+
+    /// <summary>
+    /// The mouse wheel over a card turns that card's ring one step (down is forward). A step in
+    /// the ring's last direction within RingWheelThrottleMilliseconds of its last step is dropped,
+    /// while a reversal passes at once.
+    /// </summary>
+    public override void _Input(InputEvent @event)
+    {
+        if (@event is not InputEventMouseButton { Pressed: true } wheel
+            || wheel.ButtonIndex is not (MouseButton.WheelUp or MouseButton.WheelDown)) return;
+        int ring = Array.FindIndex(RingSlots, slots => slots.Any(index =>
+            _cards[index] is { Visible: true } card && card.GetGlobalRect().HasPoint(wheel.Position)));
+        if (ring < 0) return;
+        GetViewport().SetInputAsHandled();
+        int direction = wheel.ButtonIndex == MouseButton.WheelDown ? 1 : -1;
+        ulong now = Time.GetTicksMsec();
+        if (direction == _lastDirection[ring] && now - _lastScroll[ring] < RingWheelThrottleMilliseconds) return;
+        _lastScroll[ring] = now;
+        _lastDirection[ring] = direction;
+        ScrollRing(ring, direction);
     }
 
     private void RefreshRing(int ring)
@@ -471,7 +493,7 @@ public partial class HistoryScreen : MainScreenBase
         HistoryRecordFilter.Image => previewKind == SignalPreviewKind.Image,
         HistoryRecordFilter.Video => previewKind == SignalPreviewKind.Video,
         HistoryRecordFilter.Scan => previewKind is SignalPreviewKind.Scan
-            or SignalPreviewKind.Scan3dModel,
+            or SignalPreviewKind.Model,
         _ => true
     };
 

@@ -51,6 +51,7 @@ namespace MisaDex.Gameplay.Screens.Likes
         public static readonly Vector2 DesignSize = new(2560, 1440);
         public static readonly Rect2 ContentBounds = new(260, 160, 2005, 1065);
         public const int MaximumVisibleCards = 11;
+        internal const ulong RingWheelThrottleMilliseconds = 160;
 
         private sealed record DemoRecord(string Id, string Code, string Title, SignalPreviewKind Kind);
 
@@ -207,6 +208,26 @@ namespace MisaDex.Gameplay.Screens.Likes
             RecordInteraction("likes_scroll", null, ring.ToString(), Math.Sign(direction));
             RefreshRing(ring);
             UpdateFocusOrder();
+        }
+        /// <summary>
+        /// The mouse wheel over a card of the active screen turns that card's ring one step (down
+        /// is forward). A step in the ring's last direction within RingWheelThrottleMilliseconds of
+        /// its last step is dropped, while a reversal passes at once.
+        /// </summary>
+        public override void _Input(InputEvent @event)
+        {
+            if (!_active || @event is not InputEventMouseButton { Pressed: true } wheel
+                || wheel.ButtonIndex is not (MouseButton.WheelUp or MouseButton.WheelDown)) return;
+            var ring = Array.FindIndex(RingSlots, slots => slots.Any(index =>
+                _cards[index] is { Visible: true } card && card.GetGlobalRect().HasPoint(wheel.Position)));
+            if (ring < 0) return;
+            GetViewport().SetInputAsHandled();
+            var direction = wheel.ButtonIndex == MouseButton.WheelDown ? 1 : -1;
+            var now = Time.GetTicksMsec();
+            if (direction == _lastDirection[ring] && now - _lastScroll[ring] < RingWheelThrottleMilliseconds) return;
+            _lastScroll[ring] = now;
+            _lastDirection[ring] = direction;
+            ScrollRing(ring, direction);
         }
         private void RefreshRing(int ring)
         {

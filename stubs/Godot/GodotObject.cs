@@ -146,6 +146,27 @@ public class GodotObject : IDisposable
         return null;
     }
 
+    /// <summary>
+    /// Calls the method of that name (any access) later, when the current tree starts its next
+    /// frame; nothing runs once the object is freed.
+    /// </summary>
+    public Variant CallDeferred(StringName method, params Variant[] args)
+    {
+        if (SceneTree.Current is not { } tree) return default;
+        var info = GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+            ?? throw new InvalidOperationException($"{GetType().Name} has no method {method}.");
+        Action? run = null;
+        run = () =>
+        {
+            tree.ProcessFrame -= run;
+            if (!IsInstanceValid(this)) return;
+            var parameters = info.GetParameters();
+            info.Invoke(this, parameters.Select((parameter, i) => i < args.Length ? ConvertVariant(args[i], parameter.ParameterType) : null).ToArray());
+        };
+        tree.ProcessFrame += run;
+        return default;
+    }
+
     public class SignalName
     {
     }

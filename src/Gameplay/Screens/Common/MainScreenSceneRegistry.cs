@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MisaDex.Gameplay.Screens.History;
+using MisaDex.Gameplay.Screens.Likes;
 using MisaDex.Gameplay.Screens.Main;
 using Godot;
 
@@ -13,6 +15,8 @@ public partial class MainScreenSceneRegistry : Node
     private static readonly Dictionary<MainScreenId, MainScreenFactory.Entry> Scenes = new()
     {
         [MainScreenId.Main] = Scene<MainScreen>("res://gameplay/screens/main/MainScreen.tscn"),
+        [MainScreenId.History] = Scene<HistoryScreen>("res://gameplay/screens/history/HistoryScreen.tscn"),
+        [MainScreenId.Likes] = Scene<LikesScreen>("res://gameplay/screens/likes/LikesScreen.tscn"),
     };
 
     public MainScreenFactory CreateFactory() => new(Scenes);

@@ -20,6 +20,7 @@ public static class Mathf
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Cos(float s) => MathF.Cos(s);
     public static float Sin(float s) => MathF.Sin(s);
+    public static float Tan(float s) => MathF.Tan(s);
     public static float Sqrt(float s) => MathF.Sqrt(s);
     public static float Exp(float s) => MathF.Exp(s);
     public static float Pow(float x, float y) => MathF.Pow(x, y);
@@ -129,6 +130,7 @@ public struct Vector3 : IEquatable<Vector3>
     public float Y;
     public float Z;
     public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
+    public readonly bool IsFinite() => float.IsFinite(X) && float.IsFinite(Y) && float.IsFinite(Z);
     public static Vector3 Zero => new(0, 0, 0);
     public static Vector3 One => new(1, 1, 1);
     public static Vector3 Up => new(0, 1, 0);

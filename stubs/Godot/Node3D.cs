@@ -73,6 +73,15 @@ public partial class Camera3D : Node3D
     public float Far { get; set; } = 4000;
     public bool Current { get; set; }
     public void MakeCurrent() => Current = true;
+    public bool IsPositionBehind(Vector3 worldPoint) => (GlobalTransform.AffineInverse() * worldPoint).Z >= -Near;
+    /// <summary>Perspective projection into the camera's viewport (the field of view is vertical).</summary>
+    public Vector2 UnprojectPosition(Vector3 worldPoint)
+    {
+        var local = GlobalTransform.AffineInverse() * worldPoint;
+        var size = GetViewport() is SubViewport sub ? (Vector2)sub.Size : GetViewport().GetVisibleRect().Size;
+        var scale = size.Y * 0.5f / MathF.Tan(Mathf.DegToRad(Fov) * 0.5f) / -local.Z;
+        return new Vector2(size.X * 0.5f + local.X * scale, size.Y * 0.5f - local.Y * scale);
+    }
 }
 
 public partial class World3D : Resource { }
@@ -110,6 +119,7 @@ public partial class ArrayMesh : Mesh
     public override int GetSurfaceCount() => _surfaces.Count;
     public override Collections.Array SurfaceGetArrays(int surfIdx) => _surfaces[surfIdx].Arrays;
     public void AddSurfaceFromArrays(PrimitiveType primitive, Collections.Array arrays) => _surfaces.Add((primitive, arrays));
+    public PrimitiveType SurfaceGetPrimitiveType(int surfIdx) => _surfaces[surfIdx].Primitive;
     public override Aabb GetAabb()
     {
         Aabb? box = null;

@@ -210,6 +210,8 @@ public partial class BaseMaterial3D : Material
     public DepthDrawModeEnum DepthDrawMode { get; set; }
     public CullModeEnum CullMode { get; set; }
     public bool VertexColorUseAsAlbedo { get; set; }
+    public bool UsePointSize { get; set; }
+    public float PointSize { get; set; } = 1;
     public bool EmissionEnabled { get; set; }
     public Color Emission { get; set; }
 }
@@ -222,7 +224,20 @@ public partial class PackedScene : Resource
 {
     public enum GenEditState { Disabled, Instance, Main, MainInherited }
     public Node Instantiate(GenEditState editState = GenEditState.Disabled) => Instantiate<Node>(editState);
+    private Node? _packed;
+    /// <summary>A packed node tree instantiates as a copy of its nodes, names, transforms and meshes.</summary>
     public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class =>
-        (T)Activator.CreateInstance(typeof(T))!;
+        _packed is null ? (T)Activator.CreateInstance(typeof(T))! : (T)(object)Copy(_packed);
     public bool CanInstantiate() => true;
+    public Error Pack(Node path) { _packed = Copy(path); return Error.Ok; }
+
+    private static Node Copy(Node node)
+    {
+        var copy = (Node)Activator.CreateInstance(node.GetType())!;
+        copy.Name = node.Name;
+        if (node is Node3D spatial && copy is Node3D copy3D) { copy3D.Transform = spatial.Transform; copy3D.Visible = spatial.Visible; }
+        if (node is MeshInstance3D mesh && copy is MeshInstance3D meshCopy) meshCopy.Mesh = mesh.Mesh;
+        foreach (var child in node.GetChildren()) copy.AddChild(Copy(child));
+        return copy;
+    }
 }

@@ -12,6 +12,7 @@ public enum Error
     FileNotFound = 7,
     FileCantOpen = 12,
     FileCantWrite = 15,
+    FileCorrupt = 16,
     InvalidParameter = 31,
 }
 
@@ -63,6 +64,7 @@ public readonly struct Variant
     public static implicit operator Variant(Rect2 from) => new(from);
     public static implicit operator Variant(Transform3D from) => new(from);
     public static implicit operator Variant(Basis from) => new(from);
+    public static implicit operator Variant(Projection from) => new(from);
     public static implicit operator Variant(GodotObject? from) => new(from);
     public static implicit operator Variant(Vector3[] from) => new(from);
     public static implicit operator Variant(Vector2[] from) => new(from);

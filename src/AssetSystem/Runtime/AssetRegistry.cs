@@ -28,10 +28,25 @@ public sealed class AssetRegistry
             ("image", "gifanim") => RuntimeGifTexture.LoadFromFile(path),
             ("video", "ogv") => new VideoStreamTheora { File = path },
             ("audio", "mp3") => AudioStreamMP3.LoadFromFile(path),
+            ("model", "glb") => LoadModel(path),
             _ => throw new InvalidOperationException($"Asset type cannot be loaded: {key} ({entry.Type}/{entry.Format})"),
         };
         if (resource == null) throw new InvalidOperationException($"Asset file could not be read: {key}");
         return resource as T ?? throw new InvalidOperationException($"Asset is not a {typeof(T).Name}: {key} ({entry.Type}/{entry.Format})");
+    }
+
+    /// <summary>A glTF binary model as a scene of its nodes.</summary>
+    private static PackedScene? LoadModel(string path)
+    {
+        var state = new GltfState();
+        if (new GltfDocument().AppendFromFile(path, state) != Error.Ok) return null;
+        var root = new GltfDocument().GenerateScene(state);
+        // Pack keeps only the nodes the root owns.
+        foreach (var node in root.FindChildren("*", "", true, false)) node.Owner = root;
+        var scene = new PackedScene();
+        var packed = scene.Pack(root);
+        root.Free();
+        return packed == Error.Ok ? scene : null;
     }
 
     private static (RuntimeContentSnapshot Snapshot, AssetManifestEntry Entry) Find(RuntimeContentSnapshot? snapshot, string key)

@@ -30,6 +30,7 @@ public static class BuiltInRuntimeRelease
                     ".gifanim" => ("image", "gifanim", "application/vnd.albenia.gif-animation+zip"),
                     ".ogv" => ("video", "ogv", "video/ogg"),
                     ".mp3" => ("audio", "mp3", "audio/mpeg"),
+                    ".glb" => ("model", "glb", "model/gltf-binary"),
                     _ => throw new InvalidOperationException("Built-in placeholder has an unknown type: " + path),
                 };
                 file = (path, type, format, mime, Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), bytes.LongLength);

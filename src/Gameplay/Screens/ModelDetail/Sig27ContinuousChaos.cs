@@ -126,7 +126,7 @@ internal sealed class Sig27ContinuousChaos
     /// <summary>
     /// Stage 0 keeps 40% brightness and 80% alpha, and later stages keep 75% and 90%.
     /// </summary>
-    static Color BackgroundColor(SourceBinding source)=>((BaseMaterial3D)source.Material).AlbedoColor*(source.Stage==0?new(.4f,.4f,.4f,.8f):new(.75f,.75f,.75f,.9f));
+    static Color BackgroundColor(SourceBinding source)=>((BaseMaterial3D)source.Material).AlbedoColor*(source.Stage==0?new Color(.4f,.4f,.4f,.8f):new Color(.75f,.75f,.75f,.9f));
     /// <summary>
     /// Nodes may have been freed, so each one is checked before it is touched.
     /// </summary>

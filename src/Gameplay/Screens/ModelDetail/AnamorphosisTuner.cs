@@ -100,7 +100,9 @@ internal sealed class AnamorphosisTuner
             }
             return;
         }
-        if (!dragging)
+        // A pointer held still loses its flick within about a tenth of a second.
+        if (dragging) _velocity *= Mathf.Exp(-30f * seconds);
+        else
         {
             // Released: momentum carries on and fades; near the target the angles are pulled in.
             Angles = Clamp(Angles + _velocity * seconds);

@@ -6,6 +6,10 @@ public partial class AudioStreamPlayer : Node
 {
     public AudioStream? Stream { get; set; }
     public bool Playing { get; private set; }
+    public float VolumeDb { get; set; }
+    public StringName Bus { get; set; } = "Master";
+    public int MaxPolyphony { get; set; } = 1;
+    public bool StreamPaused { get; set; }
     public event Action? Finished;
 
     public void Play(float fromPosition = 0f) => Playing = Stream != null;

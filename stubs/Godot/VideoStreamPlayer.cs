@@ -7,6 +7,9 @@ public partial class VideoStreamPlayer : Control
     private bool _playing;
     public VideoStream? Stream { get; set; }
     public bool Paused { get; set; }
+    public float VolumeDb { get; set; }
+    /// <summary>Nothing is decoded, so there is no frame.</summary>
+    public Texture2D? GetVideoTexture() => null;
     public event Action? Finished;
 
     public void Play() => _playing = Stream != null;

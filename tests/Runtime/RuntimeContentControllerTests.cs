@@ -82,6 +82,7 @@ public class RuntimeContentControllerTests : IDisposable
             {
                 "image" => AssetRegistry.Instance.Load<Texture2D>(asset.AssetKey),
                 "audio" => AssetRegistry.Instance.Load<AudioStream>(asset.AssetKey),
+                "model" => AssetRegistry.Instance.Load<PackedScene>(asset.AssetKey),
                 _ => AssetRegistry.Instance.Load<VideoStream>(asset.AssetKey),
             };
             Assert.Equal(asset.AssetKey.StartsWith("ui.indicator."), loaded is RuntimeGifTexture);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MisaDex.Gameplay.Screens.Main;
+using MisaDex.Gameplay.Screens.ModelDetail;
 using Godot;
 
 namespace MisaDex.Gameplay.Screens.Common;
@@ -13,6 +14,7 @@ public partial class MainScreenSceneRegistry : Node
     private static readonly Dictionary<MainScreenId, MainScreenFactory.Entry> Scenes = new()
     {
         [MainScreenId.Main] = Scene<MainScreen>("res://gameplay/screens/main/MainScreen.tscn"),
+        [MainScreenId.ModelDetail] = Scene<ModelDetailScreen>("res://gameplay/screens/model_detail/ModelDetailScreen.tscn"),
     };
 
     public MainScreenFactory CreateFactory() => new(Scenes);

@@ -27,7 +27,7 @@ public sealed class ModelDetailScreenTests
 
     // Shown as MainFlowController shows a signal: the registry's factory, the host, the intent route,
     // and the export survey offered on signal screens.
-    private ModelDetailScreen Show(StorySignalDefinition signal, VdeChaosSettings? chaos = null, bool persist = false)
+    private ModelDetailScreen Show(StorySignalDefinition signal, VdeChaosSettings? chaos = null, bool persist = false, bool preview = false)
     {
         var host = new ScaledDesignScreenHost { Name = "FullScreenHost", Size = ScaledDesignScreenHost.DesignSize };
         _tree.Root.AddChild(host);
@@ -36,7 +36,8 @@ public sealed class ModelDetailScreenTests
         navigator.ScreenActivated += screen => ((SignalScreenBase)screen).ExportSurveyEnabled = true;
         navigator.ShowConfigured<ModelDetailScreen>(MainScreenId.ModelDetail, screen =>
         {
-            screen.Configure(signal, isFavorite: false);
+            if (preview) screen.Configure(ModelSceneDefinition.FromStorySignal(signal));
+            else screen.Configure(signal, isFavorite: false);
             if (chaos is not null) screen.ConfigureChaos(chaos, persist);
         });
         var shown = (ModelDetailScreen)navigator.ActiveScreen!;
@@ -94,6 +95,19 @@ public sealed class ModelDetailScreenTests
         Assert.Equal(ModelRingState.Closed, menu.State);
         screen.GetNode<Button>("SurfaceShell/BackButton").Click();
         Assert.Equal(MainScreenIntentKind.ReturnToMain, _intents[^1].Kind);
+    }
+
+    [Fact]
+    public void APreviewWithoutASignalNeitherLikesNorSurveys()
+    {
+        var screen = Show(Signal04, preview: true);
+        screen.ToggleRingMenu();
+        var menu = screen.GetNode<ModelRingMenu>("RingMenu");
+        menu.GetNode<Button>("LikedButton").Click();
+        menu.GetNode<Button>("ExportButton").Click();
+        Assert.Empty(_intents);
+        Assert.False(menu.GetNode<Button>("LikedButton").ButtonPressed);
+        Assert.StartsWith("PREVIEW ONLY", screen.GetNode<Label>("FavoriteNotice").Text);
     }
 
     [Fact]

@@ -263,7 +263,7 @@ public partial class ModelDetailScreen : SignalScreenBase
 
     private void HandleMenuDemoAction(ModelRingAction action)
     {
-        if (action == ModelRingAction.Export && ExportSurveyEnabled)
+        if (action == ModelRingAction.Export && ExportSurveyEnabled && HasConfiguredSignal)
         {
             // Export uses a live prop card as is, the whole signal when no prop is focused, and
             // otherwise a prop card for the focused asset.

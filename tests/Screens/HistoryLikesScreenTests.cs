@@ -40,6 +40,7 @@ public sealed class HistoryLikesScreenTests
         Assert.Equal(["image3", "image4", "image5", "image6"], RingIds(history, 1, 4));
         Assert.Equal(["video"], RingIds(history, 2, 3));
         Assert.Equal(7, history.VisibleCardCount);
+        Assert.True(Card(history, 1).HasThumbnail);
         Assert.Equal(SignalCardRingLayout.Position(1, SignalCardRingLayout.Angle(1, 2, 4)), Card(history, 6).Position);
         Assert.Equal(SignalCardRingLayout.Position(2, SignalCardRingLayout.Angle(2, 0, 1)), Card(history, 2).Position);
 
@@ -220,7 +221,8 @@ public sealed class HistoryLikesScreenTests
     private static HistoryFilterButton Filter(Node screen, string name) => screen.GetNode<HistoryFilterButton>(name);
 
     private static StorySignalDefinition Signal(int sequence, string id, StorySignalKind kind, string? source = null) =>
-        new(sequence, id, id.ToUpperInvariant(), id, kind, "missing." + id, sourceStoryId: source);
+        new(sequence, id, id.ToUpperInvariant(), id, kind,
+            kind == StorySignalKind.Image ? "ui.screen.favorites.background" : "missing." + id, sourceStoryId: source);
 
     /// <summary>
     /// The screens' scenes as the .tscn files hold them: eleven cards in slot order under Cards and,

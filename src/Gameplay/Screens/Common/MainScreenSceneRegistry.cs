@@ -4,6 +4,7 @@ using System.Linq;
 using MisaDex.Gameplay.Screens.History;
 using MisaDex.Gameplay.Screens.Likes;
 using MisaDex.Gameplay.Screens.Main;
+using MisaDex.Gameplay.Screens.ModelDetail;
 using Godot;
 
 namespace MisaDex.Gameplay.Screens.Common;
@@ -17,6 +18,7 @@ public partial class MainScreenSceneRegistry : Node
         [MainScreenId.Main] = Scene<MainScreen>("res://gameplay/screens/main/MainScreen.tscn"),
         [MainScreenId.History] = Scene<HistoryScreen>("res://gameplay/screens/history/HistoryScreen.tscn"),
         [MainScreenId.Likes] = Scene<LikesScreen>("res://gameplay/screens/likes/LikesScreen.tscn"),
+        [MainScreenId.ModelDetail] = Scene<ModelDetailScreen>("res://gameplay/screens/model_detail/ModelDetailScreen.tscn"),
     };
 
     public MainScreenFactory CreateFactory() => new(Scenes);

@@ -70,7 +70,7 @@ public partial class ImageDetailScreen : SignalScreenBase
 	/// </summary>
 	public void Configure(StorySignalDefinition signal, bool isFavorite)
 	{
-		ConfigureSignal(signal, isFavorite, StorySignalKind.Animation);
+		ConfigureSignal(signal, isFavorite, StorySignalKind.Image);
 	}
 
 	public override void _Ready()

@@ -46,7 +46,7 @@ public partial class TextDetailScreen : SignalScreenBase
     {
         ArgumentNullException.ThrowIfNull(signal);
         ArgumentException.ThrowIfNullOrWhiteSpace(signal.Caption);
-        ConfigureSignal(signal, questionable: false, StorySignalKind.Text);
+        ConfigureSignal(signal, isFavorite: false, StorySignalKind.Text);
         _revealOnEnter = revealOnEnter;
     }
 

@@ -121,9 +121,9 @@ public partial class VideoDetailScreen : SignalScreenBase
             this.FindRequiredDescendant<Label>("PlayGlyph"),
             _progressArc,
             _volumeArc,
-            this.FindRequiredDescendant<Timer>("ControlsHideTimer"))
+            this.FindRequiredDescendant<Godot.Timer>("ControlsHideTimer"))
         {
-            Observe = (name, seconds) => RecordInteraction(name, seconds: seconds)
+            Observe = (name, seconds) => RecordInteraction(name, value: seconds)
         };
         _surfaceShell = this.FindRequiredDescendant<ReceiverSurfaceShell>("SurfaceShell");
         _backButton = this.FindRequiredDescendant<Button>("BackButton");

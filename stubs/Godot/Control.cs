@@ -39,7 +39,10 @@ public partial class CanvasItem : Node
         }
         return IsInsideTree();
     }
+    public const long NotificationTransformChanged = 2000;
     public void QueueRedraw() { }
+    /// <summary>Nothing moves on its own in the stand-in, so no transform notification is sent.</summary>
+    public void SetNotifyTransform(bool enable) { }
     public Transform2D GetGlobalTransformWithCanvas() => new(0, this is Control control ? control.GlobalPosition : Vector2.Zero);
     public Vector2 GetGlobalMousePosition() => GetViewport().GetMousePosition();
     public Vector2 GetLocalMousePosition() => GetViewport().GetMousePosition() - (this is Control control ? control.GlobalPosition : Vector2.Zero);

@@ -92,6 +92,16 @@ public class GodotObject : IDisposable
         return Convert.ChangeType(raw, type, System.Globalization.CultureInfo.InvariantCulture);
     }
 
+    /// <summary>Calls the named method at the end of the frame (SceneTree.Step), as the engine does.</summary>
+    public Variant CallDeferred(StringName method, params Variant[] args)
+    {
+        var info = GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+            ?? throw new InvalidOperationException($"{GetType().Name} has no method {method}.");
+        var values = info.GetParameters().Select((parameter, i) => ConvertVariant(args[i], parameter.ParameterType)).ToArray();
+        SceneTree.Current?.QueueDeferredCall(() => { if (IsInstanceValid(this)) info.Invoke(this, values); });
+        return default;
+    }
+
     public bool HasSignal(StringName signal) => FindSignal(GetType(), signal) != null;
 
     public Error EmitSignal(StringName signal, params Variant[] args)

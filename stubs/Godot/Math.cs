@@ -339,6 +339,7 @@ public struct Transform2D
     public Vector2 Origin;
     public Transform2D(Vector2 xAxis, Vector2 yAxis, Vector2 originPos) { X = xAxis; Y = yAxis; Origin = originPos; }
     public Transform2D(float rotation, Vector2 origin) : this(new(MathF.Cos(rotation), MathF.Sin(rotation)), new(-MathF.Sin(rotation), MathF.Cos(rotation)), origin) { }
+    public readonly Vector2 Scale => new(X.Length(), MathF.Sign(X.X * Y.Y - X.Y * Y.X) * Y.Length());
     public static Transform2D Identity => new(new(1, 0), new(0, 1), Vector2.Zero);
     public readonly Transform2D AffineInverse()
     {

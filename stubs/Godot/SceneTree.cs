@@ -11,6 +11,7 @@ public partial class SceneTree : MainLoop
     private readonly List<Tween> _tweens = [];
     private readonly List<SceneTreeTimer> _timers = [];
     private readonly List<Node> _deleteQueue = [];
+    private readonly List<Action> _deferredCalls = [];
 
     /// <summary>The tree that the stand-in engine runs now (the engine has one main loop).</summary>
     internal static SceneTree? Current { get; private set; }
@@ -51,6 +52,7 @@ public partial class SceneTree : MainLoop
 
     internal void AddTween(Tween tween) => _tweens.Add(tween);
     internal void QueueDelete(Node node) => _deleteQueue.Add(node);
+    internal void QueueDeferredCall(Action call) => _deferredCalls.Add(call);
     internal void NodeExited(Node node)
     {
         if (Root.GetViewport() is { } viewport && viewport.FocusOwner == node) viewport.FocusOwner = null;
@@ -59,7 +61,7 @@ public partial class SceneTree : MainLoop
     /// <summary>
     /// Advances the engine by one frame of <paramref name="delta"/> seconds: the clock, _Process on
     /// every node that processes, timers, tweens, awaits that resumed (when the host runs on a
-    /// GodotSynchronizationContext, as the engine's main thread does), then the deferred deletions
+    /// GodotSynchronizationContext, as the engine's main thread does), deferred calls, then the deferred deletions
     /// (stand-in host use).
     /// </summary>
     public void Step(double delta)
@@ -87,6 +89,7 @@ public partial class SceneTree : MainLoop
             if (!tween.Step(delta)) _tweens.Remove(tween);
         }
         (SynchronizationContext.Current as GodotSynchronizationContext)?.ExecutePendingContinuations();
+        FlushDeferredCalls();
         FlushDeletions();
     }
 
@@ -94,6 +97,16 @@ public partial class SceneTree : MainLoop
     public void Advance(double seconds, double frameSeconds = 1.0 / 60.0)
     {
         for (var elapsed = 0.0; elapsed < seconds - 1e-9; elapsed += frameSeconds) Step(Math.Min(frameSeconds, seconds - elapsed));
+    }
+
+    private void FlushDeferredCalls()
+    {
+        while (_deferredCalls.Count > 0)
+        {
+            var call = _deferredCalls[0];
+            _deferredCalls.RemoveAt(0);
+            call();
+        }
     }
 
     private void FlushDeletions()

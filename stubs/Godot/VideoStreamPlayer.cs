@@ -1,7 +1,6 @@
-// Stand-in for the Godot engine (GodotSharp 4.4.1): a video player. Nothing is decoded or drawn; a
-// playing stream's position runs on the stand-in frame clock, and every stream is StandInLength long.
-// Stand-in for the Godot engine (GodotSharp 4.4.1): the video stream player. Nothing is
-// decoded and the stand-in knows no stream length, so a started video ends on the next frame.
+// Stand-in for the Godot engine (GodotSharp 4.4.1): the video stream player. Nothing is decoded or
+// drawn; a playing stream's position runs on the stand-in frame clock, and every stream is
+// StandInLength seconds long.
 namespace Godot;
 
 public partial class VideoStreamPlayer : Control
@@ -44,14 +43,6 @@ public partial class VideoStreamPlayer : Control
     public bool IsPlaying() => _playing;
     public double GetStreamLength() => _stream == null ? 0 : StandInLength;
     public Texture2D GetVideoTexture() => new ImageTexture();
-    private bool _playing;
-    public VideoStream? Stream { get; set; }
-    public bool Paused { get; set; }
-    public event Action? Finished;
-
-    public void Play() => _playing = Stream != null;
-    public void Stop() => _playing = false;
-    public bool IsPlaying() => _playing;
 
     internal override void InternalProcess(double delta)
     {

@@ -158,7 +158,7 @@ public sealed class MainScreenNavigatorTests : IDisposable
         video.Enter();
         Assert.True(player.IsPlaying());
         Assert.IsAssignableFrom<VideoStream>(player.Stream);
-        _tree.Step(0.016);
+        _tree.Advance(VideoStreamPlayer.StandInLength);
 
         Assert.Equal(1, completed);
         Assert.Equal(["completed"], results);

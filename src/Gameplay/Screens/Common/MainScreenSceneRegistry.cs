@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MisaDex.Gameplay.Screens.ImageDetail;
 using MisaDex.Gameplay.Screens.Main;
+using MisaDex.Gameplay.Screens.TextDetail;
+using MisaDex.Gameplay.Screens.VideoDetail;
 using Godot;
 
 namespace MisaDex.Gameplay.Screens.Common;
@@ -13,6 +16,9 @@ public partial class MainScreenSceneRegistry : Node
     private static readonly Dictionary<MainScreenId, MainScreenFactory.Entry> Scenes = new()
     {
         [MainScreenId.Main] = Scene<MainScreen>("res://gameplay/screens/main/MainScreen.tscn"),
+        [MainScreenId.ImageDetail] = Scene<ImageDetailScreen>("res://gameplay/screens/image_detail/ImageDetailScreen.tscn"),
+        [MainScreenId.VideoDetail] = Scene<VideoDetailScreen>("res://gameplay/screens/video_detail/VideoDetailScreen.tscn"),
+        [MainScreenId.TextDetail] = Scene<TextDetailScreen>("res://gameplay/screens/text_detail/TextDetailScreen.tscn"),
     };
 
     public MainScreenFactory CreateFactory() => new(Scenes);

@@ -48,7 +48,8 @@ public partial class VideoStreamPlayer : Control
     {
         if (!_playing || Paused) return;
         _position += delta;
-        if (_position < GetStreamLength()) return;
+        // Frame times add up with rounding, so the end counts within a microsecond.
+        if (_position < GetStreamLength() - 1e-6) return;
         if (Loop) { _position = 0; return; }
         _position = GetStreamLength();
         _playing = false;

@@ -82,10 +82,19 @@ public partial class Viewport : Node
         for (var control = target; control != null && !_inputHandled; control = control.GetParent() as Control)
         {
             if (!control.CanProcess()) break;
-            control.DeliverGuiInput(@event);
+            control.DeliverGuiInput(@event is InputEventMouse pointer ? Local(pointer, control) : @event);
             if (control.MouseFilter == Control.MouseFilterEnum.Stop && @event is InputEventMouse) { SetInputAsHandled(); break; }
             if (@event is InputEventMouse && control.MouseFilter != Control.MouseFilterEnum.Pass) break;
         }
+    }
+
+    /// <summary>As in the engine, a control's GUI input has the pointer in the control's own coordinates.</summary>
+    private static InputEventMouse Local(InputEventMouse pointer, Control control)
+    {
+        var local = (InputEventMouse)pointer.Duplicate();
+        local.GlobalPosition = pointer.Position;
+        local.Position = pointer.Position - control.GlobalPosition;
+        return local;
     }
 
     public new class SignalName : Node.SignalName

@@ -26,6 +26,9 @@ public partial class VideoStreamPlayer : Control
         set => _position = Math.Clamp(value, 0, GetStreamLength());
     }
 
+    public float VolumeDb { get; set; }
+    /// <summary>Nothing is decoded, so there is no frame.</summary>
+    public Texture2D? GetVideoTexture() => null;
     public event Action? Finished;
 
     public void Play()
@@ -42,7 +45,6 @@ public partial class VideoStreamPlayer : Control
     }
     public bool IsPlaying() => _playing;
     public double GetStreamLength() => _stream == null ? 0 : StandInLength;
-    public Texture2D GetVideoTexture() => new ImageTexture();
 
     internal override void InternalProcess(double delta)
     {

@@ -5,6 +5,7 @@ using MisaDex.Gameplay.Screens.ImageDetail;
 using MisaDex.Gameplay.Screens.Main;
 using MisaDex.Gameplay.Screens.TextDetail;
 using MisaDex.Gameplay.Screens.VideoDetail;
+using MisaDex.Gameplay.Screens.ModelDetail;
 using Godot;
 
 namespace MisaDex.Gameplay.Screens.Common;
@@ -19,6 +20,7 @@ public partial class MainScreenSceneRegistry : Node
         [MainScreenId.ImageDetail] = Scene<ImageDetailScreen>("res://gameplay/screens/image_detail/ImageDetailScreen.tscn"),
         [MainScreenId.VideoDetail] = Scene<VideoDetailScreen>("res://gameplay/screens/video_detail/VideoDetailScreen.tscn"),
         [MainScreenId.TextDetail] = Scene<TextDetailScreen>("res://gameplay/screens/text_detail/TextDetailScreen.tscn"),
+        [MainScreenId.ModelDetail] = Scene<ModelDetailScreen>("res://gameplay/screens/model_detail/ModelDetailScreen.tscn"),
     };
 
     public MainScreenFactory CreateFactory() => new(Scenes);

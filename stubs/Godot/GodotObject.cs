@@ -92,6 +92,16 @@ public class GodotObject : IDisposable
         return Convert.ChangeType(raw, type, System.Globalization.CultureInfo.InvariantCulture);
     }
 
+    /// <summary>Calls the named method at the end of the frame (SceneTree.Step), as the engine does.</summary>
+    public Variant CallDeferred(StringName method, params Variant[] args)
+    {
+        var info = GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+            ?? throw new InvalidOperationException($"{GetType().Name} has no method {method}.");
+        var values = info.GetParameters().Select((parameter, i) => ConvertVariant(args[i], parameter.ParameterType)).ToArray();
+        SceneTree.Current?.QueueDeferredCall(() => { if (IsInstanceValid(this)) info.Invoke(this, values); });
+        return default;
+    }
+
     public bool HasSignal(StringName signal) => FindSignal(GetType(), signal) != null;
 
     public Error EmitSignal(StringName signal, params Variant[] args)
@@ -155,27 +165,6 @@ public class GodotObject : IDisposable
             if (field != null && typeof(Delegate).IsAssignableFrom(field.FieldType)) return field;
         }
         return null;
-    }
-
-    /// <summary>
-    /// Calls the method of that name (any access) later, when the current tree starts its next
-    /// frame; nothing runs once the object is freed.
-    /// </summary>
-    public Variant CallDeferred(StringName method, params Variant[] args)
-    {
-        if (SceneTree.Current is not { } tree) return default;
-        var info = GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
-            ?? throw new InvalidOperationException($"{GetType().Name} has no method {method}.");
-        Action? run = null;
-        run = () =>
-        {
-            tree.ProcessFrame -= run;
-            if (!IsInstanceValid(this)) return;
-            var parameters = info.GetParameters();
-            info.Invoke(this, parameters.Select((parameter, i) => i < args.Length ? ConvertVariant(args[i], parameter.ParameterType) : null).ToArray());
-        };
-        tree.ProcessFrame += run;
-        return default;
     }
 
     public class SignalName

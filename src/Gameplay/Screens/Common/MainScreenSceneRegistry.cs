@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using MisaDex.Gameplay.Screens.History;
 using MisaDex.Gameplay.Screens.Likes;
+using MisaDex.Gameplay.Screens.ImageDetail;
 using MisaDex.Gameplay.Screens.Main;
+using MisaDex.Gameplay.Screens.TextDetail;
+using MisaDex.Gameplay.Screens.VideoDetail;
 using MisaDex.Gameplay.Screens.ModelDetail;
 using Godot;
 
@@ -18,6 +21,9 @@ public partial class MainScreenSceneRegistry : Node
         [MainScreenId.Main] = Scene<MainScreen>("res://gameplay/screens/main/MainScreen.tscn"),
         [MainScreenId.History] = Scene<HistoryScreen>("res://gameplay/screens/history/HistoryScreen.tscn"),
         [MainScreenId.Likes] = Scene<LikesScreen>("res://gameplay/screens/likes/LikesScreen.tscn"),
+        [MainScreenId.ImageDetail] = Scene<ImageDetailScreen>("res://gameplay/screens/image_detail/ImageDetailScreen.tscn"),
+        [MainScreenId.VideoDetail] = Scene<VideoDetailScreen>("res://gameplay/screens/video_detail/VideoDetailScreen.tscn"),
+        [MainScreenId.TextDetail] = Scene<TextDetailScreen>("res://gameplay/screens/text_detail/TextDetailScreen.tscn"),
         [MainScreenId.ModelDetail] = Scene<ModelDetailScreen>("res://gameplay/screens/model_detail/ModelDetailScreen.tscn"),
     };
 

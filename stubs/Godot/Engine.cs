@@ -151,8 +151,18 @@ public static class OS
 
 public static class DisplayServer
 {
+    public enum Feature
+    {
+        GlobalMenu, Subwindows, Touchscreen, Mouse, MouseWarp, Clipboard, VirtualKeyboard, CursorShape, CustomCursorShape,
+        NativeDialog, Ime, WindowTransparency, Hidpi, Icon, NativeIcon, Orientation, SwapBuffers, ClipboardPrimary = 18,
+        TextToSpeech, ExtendToTitle, ScreenCapture, StatusIndicator, NativeHelp, NativeDialogInput, NativeDialogFile,
+        NativeDialogFileExtra, WindowDrag, ScreenExcludeFromCapture, WindowEmbedding, NativeDialogFileMime, EmojiAndSymbolPicker,
+    }
+
     private static string _clipboard = "";
     public static string GetName() => "headless";
+    /// <summary>The stand-in desktop has a clipboard and a status indicator area.</summary>
+    public static bool HasFeature(Feature feature) => feature is Feature.Clipboard or Feature.StatusIndicator;
     public static void ClipboardSet(string clipboard) => _clipboard = clipboard;
     public static string ClipboardGet() => _clipboard;
     public static int GetScreenCount() => 1;

@@ -160,6 +160,7 @@ public partial class Window : Viewport
     public void PopupCentered(Vector2I? minsize = null) => Show();
     public void Show() => Visible = true;
     public void Hide() => Visible = false;
+    public void StartDrag() { }
     internal void RequestClose() => CloseRequested?.Invoke();
 
     public new class SignalName : Viewport.SignalName

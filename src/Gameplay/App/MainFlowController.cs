@@ -295,7 +295,9 @@ public partial class MainFlowController : Control
         _startupVideo?.Exit();
         _screenNavigator.ActiveScreen?.Exit();
         // Progress is written every time the app drops to the widget state.
-        _storyRuntime.SaveNow();
+        try { _storyRuntime.SaveNow(); }
+        catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
+        { GD.PushWarning("Progress could not be saved on the way to the widget: " + exception.Message); }
         _receiverShell.SetHardwareMode(ReceiverHardwareMode.Default);
     }
 

@@ -164,7 +164,7 @@ public partial class ReasonScreen : MainScreenBase
             Bind($"Types/{filter}Button", () => SetTrayFilter(
                 filter,
                 ReasonScanFilter.All,
-                filter == ReasonTrayFilter.Scan ? ReasonFilterMenu.Models : ReasonFilterMenu.Subtypes));
+                filter == ReasonTrayFilter.Scan ? ReasonFilterMenu.Models : ReasonFilterMenu.Types));
         }
         // Back changes only the menu and keeps the selected filter.
         Bind("ScanFilters/BackButton", () =>
@@ -389,6 +389,63 @@ public partial class ReasonScreen : MainScreenBase
         }
     }
 
+    /// <summary>
+    /// Placement keys are taken here, before the GUI, where arrows would move focus and Enter would
+    /// press the focused card again. A card press becomes a pointer drag once the pointer has moved
+    /// PointerDragStartThresholdPixels; the release drops it. The wheel over the tray browses it.
+    /// </summary>
+    public override void _Input(InputEvent @event)
+    {
+        if (@event is InputEventKey { Pressed: true } key && HandleKeyboardPlacement(key.Keycode))
+            GetViewport().SetInputAsHandled();
+        else if (@event is InputEventMouseMotion motion)
+        {
+            if (_pointerDragCandidate is not null
+                && motion.Position.DistanceTo(_pointerPressViewportPosition) >= PointerDragStartThresholdPixels)
+                StartPointerStoryDrag(_pointerDragCandidate, motion.Position);
+            else
+                UpdatePointerStoryDrag(motion.Position);
+        }
+        else if (@event is InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: false } release)
+        {
+            // The release still reaches the GUI, so the pressed card ends its own press.
+            _pointerDragCandidate = null;
+            if (IsPointerStoryDragging) DropPointerStory(release.Position);
+        }
+        else if (@event is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.WheelUp or MouseButton.WheelDown } wheel
+            && SidebarInteractionBounds.HasPoint(ToLocalPosition(this, wheel.Position)))
+        {
+            TryShiftSidebarFromWheel(wheel.ButtonIndex == MouseButton.WheelUp ? -1 : 1, Time.GetTicksMsec());
+            GetViewport().SetInputAsHandled();
+        }
+    }
+
+    /// <summary>
+    /// A drop on a board slot places the card there; a board card dropped on the tray goes back to
+    /// the tray. Anywhere else the drag just ends.
+    /// </summary>
+    private void DropPointerStory(Vector2 viewportPosition)
+    {
+        string storyId = _pointerDragStoryId!;
+        StoryReasonSlot? slot = TryResolveBoardPosition(viewportPosition, out Vector2 boardPosition)
+            ? ReasonBoardLayout.GetSlotAt(boardPosition) : null;
+        bool overTray = SidebarInteractionBounds.HasPoint(ToLocalPosition(this, viewportPosition));
+        CancelPointerStoryDrag();
+        if (slot is { } target)
+            TryPlaceStoryAt(storyId, target);
+        else if (overTray && _reasoningSession!.Placements.ContainsKey(storyId))
+            TryReturnStoryToTray(storyId);
+    }
+
+    private bool TryReturnStoryToTray(string storyId)
+    {
+        try { _reasoningSession!.ReturnStoryToTray(storyId); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ShowSaveError("MOVE"); return false; }
+        _connectionStartStoryId = null;
+        RefreshFromStoryState();
+        return true;
+    }
+
     public override void _ExitTree()
     {
         UnbindTutorial();
@@ -499,7 +556,7 @@ public partial class ReasonScreen : MainScreenBase
             {
                 // Graph cards no longer exist after a final link, so focus goes to the first
                 // reward card or the sidebar centre.
-                Control? focusCard = _rewardEntries.Values.FirstOrDefault()?.Card ?? GetSidebarCenterCard();
+                Control? focusCard = (Control?)_rewardEntries.Values.FirstOrDefault()?.Card ?? GetSidebarCenterCard();
                 focusCard?.GrabFocus();
             }
             else
@@ -571,6 +628,38 @@ public partial class ReasonScreen : MainScreenBase
         entry.Root.QueueFree();
     }
 
+    /// <summary>
+    /// Keeps one reward card per unlocked, unreceived reward: cards for rewards no longer waiting
+    /// are released, new ones are added (with their entrance when animated), and the panel shows
+    /// only while it holds a card.
+    /// </summary>
+    private void RefreshRewardPreview(bool animate)
+    {
+        if (!_isReady) return;
+        IReadOnlyList<StorySignalDefinition> rewards = _reasoningSession?.UnreceivedReasoningRewards ?? Array.Empty<StorySignalDefinition>();
+        HashSet<string> rewardIds = rewards.Select(reward => reward.Id).ToHashSet(StringComparer.Ordinal);
+        bool changed = false;
+        foreach (string storyId in _rewardEntries.Keys.Where(id => !rewardIds.Contains(id)).ToArray())
+        {
+            ReleaseRewardEntry(_rewardEntries[storyId]);
+            changed = _rewardEntries.Remove(storyId);
+        }
+        foreach (StorySignalDefinition reward in rewards.Where(reward => !_rewardEntries.ContainsKey(reward.Id)))
+        {
+            Control root = RewardCardScene.Instantiate<Control>();
+            _rewardPreview.AddChild(root);
+            // The scene's root is the card itself or holds it as Card.
+            SignalPreviewCardButton card = root as SignalPreviewCardButton ?? root.GetNode<SignalPreviewCardButton>("Card");
+            card.Configure(reward, false);
+            card.CardSelected += HandleRewardSelected;
+            RewardPreviewEntry entry = new(root, card, new ReasonRewardPreviewMotion(root));
+            _rewardEntries.Add(reward.Id, entry);
+            if (animate) entry.Motion.PlayUnlock();
+            changed = true;
+        }
+        _rewardPreview.Visible = _rewardEntries.Count > 0;
+        if (changed) UpdateFocusOrder();
+    }
 
     private void RefreshSidebar()
     {
@@ -610,14 +699,14 @@ public partial class ReasonScreen : MainScreenBase
                 story.Title,
                 GetKindLabel(story.Kind),
                 slot.FrameAssetKey,
-                receiveIndicatorAssetKey: null,
+                thumbnail: null,
                 HumanColor,
                 selected: false,
-                active: center,
-                contentSize: slot.Bounds.Size,
+                interactive: center,
+                visualSize: slot.Bounds.Size,
                 slot.ContentRotationDegrees,
-                contentTint: center ? Colors.White : new Color(0.58f, 0.68f, 0.7f, 0.64f),
-                stableLattice: center);
+                contentModulate: center ? Colors.White : new Color(0.58f, 0.68f, 0.7f, 0.64f),
+                dragEnabled: center);
             _thumbnailRenderer.Request(story, card);
             card.Position = slot.Bounds.Position;
             card.Visible = true;
@@ -651,13 +740,13 @@ public partial class ReasonScreen : MainScreenBase
                 story.Title,
                 GetKindLabel(story.Kind),
                 GetFrameAssetKey(slot.Category),
-                receiveIndicatorAssetKey: null,
+                thumbnail: null,
                 ConnectionSelectionColor,
                 story.Id == _connectionStartStoryId,
-                active: true,
-                contentSize: GraphCardSize,
-                contentTint: Colors.White,
-                stableLattice: true);
+                interactive: true,
+                visualSize: GraphCardSize, contentRotationDegrees: 0,
+                contentModulate: Colors.White,
+                dragEnabled: true);
             card.Position = ReasonBoardLayout.GetCardPosition(slot);
             parent.AddChild(card);
             _thumbnailRenderer.Request(story, card);
@@ -781,6 +870,7 @@ public partial class ReasonScreen : MainScreenBase
             _pointerDragPreview.QueueFree();
         _pointerDragPreview = null;
         _graphViewport?.SetStoryDragActive(false);
+        _boardDropSurface?.UpdateStoryDragPosition(null);
     }
 
     private bool TryResolveBoardPosition(Vector2 viewportPosition, out Vector2 boardPosition)
@@ -818,10 +908,10 @@ public partial class ReasonScreen : MainScreenBase
         {
             // Columns and categories are clamped to 1..4 here, in line with the d1..d4 dimension
             // frame keys.
-            case Key.Left: slot.Column = Math.Max(1, slot.Column - 1); break;
-            case Key.Right: slot.Column = Math.Min(4, slot.Column + 1); break;
-            case Key.Up: slot.Category = (StoryReasonCategory)Math.Max(1, (int)slot.Category - 1); break;
-            case Key.Down: slot.Category = (StoryReasonCategory)Math.Min(4, (int)slot.Category + 1); break;
+            case Key.Left: slot = slot with { Column = Math.Max(1, slot.Column - 1) }; break;
+            case Key.Right: slot = slot with { Column = Math.Min(4, slot.Column + 1) }; break;
+            case Key.Up: slot = slot with { Category = (StoryReasonCategory)Math.Max(1, (int)slot.Category - 1) }; break;
+            case Key.Down: slot = slot with { Category = (StoryReasonCategory)Math.Min(4, (int)slot.Category + 1) }; break;
             case Key.Enter or Key.KpEnter:
                 // If saving fails, placement mode stays open with the target kept, so Enter can be
                 // retried.
@@ -1107,6 +1197,31 @@ public partial class ReasonScreen : MainScreenBase
         _showRewardHint = false;
         _tutorialStep = ReasonTutorialStep.Overview;
         PresentTutorial();
+    }
+
+    /// <summary>
+    /// Saves a guide state. On success the step and hint flag become current; when the save fails
+    /// the state waits as pending and the guide offers a retry. Without a saver only the shown step
+    /// changes.
+    /// </summary>
+    private bool CommitTutorial(ReasonTutorialStep step, bool rewardHintSeen)
+    {
+        if (_saveTutorial is not null)
+        {
+            try { _saveTutorial(step, rewardHintSeen); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                _pendingTutorialStep = step;
+                _pendingHintSeen = rewardHintSeen;
+                PresentTutorial();
+                return false;
+            }
+            _savedTutorialStep = step;
+            _rewardHintSeen = rewardHintSeen;
+        }
+        _tutorialStep = step;
+        _pendingTutorialStep = null;
+        return true;
     }
 
     private void RefreshTutorial()

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MisaDex.Gameplay.Screens.Main;
 using MisaDex.Gameplay.Screens.ModelDetail;
+using MisaDex.Gameplay.Screens.Reason;
 using Godot;
 
 namespace MisaDex.Gameplay.Screens.Common;
@@ -15,6 +16,14 @@ public partial class MainScreenSceneRegistry : Node
     {
         [MainScreenId.Main] = Scene<MainScreen>("res://gameplay/screens/main/MainScreen.tscn"),
         [MainScreenId.ModelDetail] = Scene<ModelDetailScreen>("res://gameplay/screens/model_detail/ModelDetailScreen.tscn"),
+        [MainScreenId.Reason] = new("res://gameplay/screens/reason/ReasonScreen.tscn", scene =>
+        {
+            var screen = scene.Instantiate<ReasonScreen>();
+            // The Reason scene sets its two card scenes; where it does not, they load from beside it.
+            screen.EvidenceCardScene ??= GD.Load<PackedScene>("res://gameplay/screens/reason/ReasonEvidenceCard.tscn");
+            screen.RewardCardScene ??= GD.Load<PackedScene>("res://gameplay/screens/reason/ReasonRewardCard.tscn");
+            return screen;
+        }),
     };
 
     public MainScreenFactory CreateFactory() => new(Scenes);

@@ -290,6 +290,7 @@ public partial class ReasonScreen : MainScreenBase
         AddChild(_thumbnailRenderer);
         LoadTextureOrHide("Background", BackgroundAssetKey);
         TextureRect background = GetNode<TextureRect>("Background");
+        _graphViewport = this.FindRequiredDescendant<ReasonGraphViewport>("GraphViewport");
         TextureRect boardBackground = GetNode<TextureRect>("GraphViewport/GraphPage/BoardBackground");
         // The board background is cut from the screen background at GraphBounds, so the board art
         // lines up with the full background.
@@ -297,7 +298,6 @@ public partial class ReasonScreen : MainScreenBase
             boardBackground.Texture = new AtlasTexture { Atlas = background.Texture, Region = GraphBounds, FilterClip = true };
         LoadSplitArtwork();
         LoadTextureOrHide("EvidenceShuffleFocus", EvidenceShuffleFocusAssetKey);
-        _graphViewport = this.FindRequiredDescendant<ReasonGraphViewport>("GraphViewport");
         _boardDropSurface = this.FindRequiredDescendant<ReasonBoardDropSurface>("DropSurface");
         _connectionLayer = this.FindRequiredDescendant<ReasonConnectionLayer>("Connections");
         _connectionMotion = this.FindRequiredDescendant<ReasonConnectionMotionController>("ConnectionMotion");

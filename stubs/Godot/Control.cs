@@ -382,7 +382,7 @@ public partial class Button : BaseButton
     public TextServer.AutowrapMode AutowrapMode { get; set; }
 }
 
-public partial class CheckButton : Button { }
+public partial class CheckButton : Button { public CheckButton() { ToggleMode = true; } }
 public partial class CheckBox : Button { }
 public partial class LinkButton : BaseButton { public string Text { get; set; } = ""; }
 

@@ -144,6 +144,13 @@ public partial class Image : Resource
         }
     }
 
+    public Image GetRegion(Rect2I region)
+    {
+        var image = CreateEmpty(region.Size.X, region.Size.Y, false, _format);
+        image.BlitRect(this, region, Vector2I.Zero);
+        return image;
+    }
+
     /// <summary>Resamples to the new size by nearest pixel, whatever the interpolation asked.</summary>
     public void Resize(int width, int height, Interpolation interpolation = Interpolation.Bilinear)
     {
@@ -170,6 +177,7 @@ public partial class Bitmap : Resource
     public bool GetBit(int x, int y) => _bits[y * _size.X + x];
     public void SetBit(int x, int y, bool bit) => _bits[y * _size.X + x] = bit;
     public Vector2I GetSize() => _size;
+    public int GetTrueBitCount() => _bits.Count(bit => bit);
 }
 
 public partial class Shader : Resource
@@ -189,6 +197,22 @@ public partial class ShaderMaterial : Material
     public Shader? Shader { get; set; }
     public void SetShaderParameter(StringName param, Variant value) => _parameters[param] = value;
     public Variant GetShaderParameter(StringName param) => _parameters.TryGetValue(param, out var value) ? value : default;
+
+    // Shader uniforms are also the material's "shader_parameter/<name>" properties (tweens use them).
+    private const string ParameterPrefix = "shader_parameter/";
+
+    internal override bool TryGetDynamic(string property, out Variant value)
+    {
+        value = property.StartsWith(ParameterPrefix) ? GetShaderParameter(property[ParameterPrefix.Length..]) : default;
+        return property.StartsWith(ParameterPrefix);
+    }
+
+    internal override bool TrySetDynamic(string property, Variant value)
+    {
+        if (!property.StartsWith(ParameterPrefix)) return false;
+        SetShaderParameter(property[ParameterPrefix.Length..], value);
+        return true;
+    }
     public override Resource Duplicate(bool subresources = false)
     {
         var copy = new ShaderMaterial { Shader = Shader, RenderPriority = RenderPriority, ResourcePath = ResourcePath };
@@ -210,6 +234,8 @@ public partial class BaseMaterial3D : Material
     public DepthDrawModeEnum DepthDrawMode { get; set; }
     public CullModeEnum CullMode { get; set; }
     public bool VertexColorUseAsAlbedo { get; set; }
+    public bool UsePointSize { get; set; }
+    public float PointSize { get; set; } = 1;
     public bool EmissionEnabled { get; set; }
     public Color Emission { get; set; }
 }
@@ -222,7 +248,20 @@ public partial class PackedScene : Resource
 {
     public enum GenEditState { Disabled, Instance, Main, MainInherited }
     public Node Instantiate(GenEditState editState = GenEditState.Disabled) => Instantiate<Node>(editState);
+    private Node? _packed;
+    /// <summary>A packed node tree instantiates as a copy of its nodes, names, transforms and meshes.</summary>
     public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class =>
-        (T)Activator.CreateInstance(typeof(T))!;
+        _packed is null ? (T)Activator.CreateInstance(typeof(T))! : (T)(object)Copy(_packed);
     public bool CanInstantiate() => true;
+    public Error Pack(Node path) { _packed = Copy(path); return Error.Ok; }
+
+    private static Node Copy(Node node)
+    {
+        var copy = (Node)Activator.CreateInstance(node.GetType())!;
+        copy.Name = node.Name;
+        if (node is Node3D spatial && copy is Node3D copy3D) { copy3D.Transform = spatial.Transform; copy3D.Visible = spatial.Visible; }
+        if (node is MeshInstance3D mesh && copy is MeshInstance3D meshCopy) meshCopy.Mesh = mesh.Mesh;
+        foreach (var child in node.GetChildren()) copy.AddChild(Copy(child));
+        return copy;
+    }
 }

@@ -8,6 +8,7 @@ using MisaDex.Gameplay.Screens.Main;
 using MisaDex.Gameplay.Screens.TextDetail;
 using MisaDex.Gameplay.Screens.VideoDetail;
 using MisaDex.Gameplay.Screens.ModelDetail;
+using MisaDex.Gameplay.Screens.Settings;
 using Godot;
 
 namespace MisaDex.Gameplay.Screens.Common;
@@ -25,6 +26,7 @@ public partial class MainScreenSceneRegistry : Node
         [MainScreenId.VideoDetail] = Scene<VideoDetailScreen>("res://gameplay/screens/video_detail/VideoDetailScreen.tscn"),
         [MainScreenId.TextDetail] = Scene<TextDetailScreen>("res://gameplay/screens/text_detail/TextDetailScreen.tscn"),
         [MainScreenId.ModelDetail] = Scene<ModelDetailScreen>("res://gameplay/screens/model_detail/ModelDetailScreen.tscn"),
+        [MainScreenId.Settings] = Scene<SettingsScreen>("res://gameplay/screens/settings/SettingsScreen.tscn"),
     };
 
     public MainScreenFactory CreateFactory() => new(Scenes);

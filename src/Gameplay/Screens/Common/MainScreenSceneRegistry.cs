@@ -1,9 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MisaDex.Gameplay.Screens.History;
+using MisaDex.Gameplay.Screens.Likes;
+using MisaDex.Gameplay.Screens.ImageDetail;
 using MisaDex.Gameplay.Screens.Main;
+using MisaDex.Gameplay.Screens.TextDetail;
+using MisaDex.Gameplay.Screens.VideoDetail;
 using MisaDex.Gameplay.Screens.ModelDetail;
 using MisaDex.Gameplay.Screens.Reason;
+using MisaDex.Gameplay.Screens.Settings;
 using Godot;
 
 namespace MisaDex.Gameplay.Screens.Common;
@@ -15,6 +21,11 @@ public partial class MainScreenSceneRegistry : Node
     private static readonly Dictionary<MainScreenId, MainScreenFactory.Entry> Scenes = new()
     {
         [MainScreenId.Main] = Scene<MainScreen>("res://gameplay/screens/main/MainScreen.tscn"),
+        [MainScreenId.History] = Scene<HistoryScreen>("res://gameplay/screens/history/HistoryScreen.tscn"),
+        [MainScreenId.Likes] = Scene<LikesScreen>("res://gameplay/screens/likes/LikesScreen.tscn"),
+        [MainScreenId.ImageDetail] = Scene<ImageDetailScreen>("res://gameplay/screens/image_detail/ImageDetailScreen.tscn"),
+        [MainScreenId.VideoDetail] = Scene<VideoDetailScreen>("res://gameplay/screens/video_detail/VideoDetailScreen.tscn"),
+        [MainScreenId.TextDetail] = Scene<TextDetailScreen>("res://gameplay/screens/text_detail/TextDetailScreen.tscn"),
         [MainScreenId.ModelDetail] = Scene<ModelDetailScreen>("res://gameplay/screens/model_detail/ModelDetailScreen.tscn"),
         [MainScreenId.Reason] = new("res://gameplay/screens/reason/ReasonScreen.tscn", scene =>
         {
@@ -24,6 +35,7 @@ public partial class MainScreenSceneRegistry : Node
             screen.RewardCardScene ??= GD.Load<PackedScene>("res://gameplay/screens/reason/ReasonRewardCard.tscn");
             return screen;
         }),
+        [MainScreenId.Settings] = Scene<SettingsScreen>("res://gameplay/screens/settings/SettingsScreen.tscn"),
     };
 
     public MainScreenFactory CreateFactory() => new(Scenes);

@@ -8,6 +8,8 @@ using MisaDex.Gameplay.Screens.Main;
 using MisaDex.Gameplay.Screens.TextDetail;
 using MisaDex.Gameplay.Screens.VideoDetail;
 using MisaDex.Gameplay.Screens.ModelDetail;
+using MisaDex.Gameplay.Screens.Reason;
+using MisaDex.Gameplay.Screens.Settings;
 using Godot;
 
 namespace MisaDex.Gameplay.Screens.Common;
@@ -25,6 +27,15 @@ public partial class MainScreenSceneRegistry : Node
         [MainScreenId.VideoDetail] = Scene<VideoDetailScreen>("res://gameplay/screens/video_detail/VideoDetailScreen.tscn"),
         [MainScreenId.TextDetail] = Scene<TextDetailScreen>("res://gameplay/screens/text_detail/TextDetailScreen.tscn"),
         [MainScreenId.ModelDetail] = Scene<ModelDetailScreen>("res://gameplay/screens/model_detail/ModelDetailScreen.tscn"),
+        [MainScreenId.Reason] = new("res://gameplay/screens/reason/ReasonScreen.tscn", scene =>
+        {
+            var screen = scene.Instantiate<ReasonScreen>();
+            // The Reason scene sets its two card scenes; where it does not, they load from beside it.
+            screen.EvidenceCardScene ??= GD.Load<PackedScene>("res://gameplay/screens/reason/ReasonEvidenceCard.tscn");
+            screen.RewardCardScene ??= GD.Load<PackedScene>("res://gameplay/screens/reason/ReasonRewardCard.tscn");
+            return screen;
+        }),
+        [MainScreenId.Settings] = Scene<SettingsScreen>("res://gameplay/screens/settings/SettingsScreen.tscn"),
     };
 
     public MainScreenFactory CreateFactory() => new(Scenes);

@@ -1,14 +1,12 @@
-// The start program of the stand-in build: the engine's part and no more. It builds the main
-// scene (MainFlowController as its root, with the optional RuntimeContent node the scene holds;
-// the rest of the scene's nodes are created as the code looks them up), runs frames on the
-// stand-in clock and takes typed commands from standard input (see StandInHost).
+// The start program of the stand-in build: the engine's part and no more. It loads the main scene
+// (MainScene), runs frames on the stand-in clock, with awaited work resuming on them as in the
+// engine, and takes typed commands from standard input (StandInHost).
 using Godot;
-using MisaDex.Gameplay.App;
 using MisaDex.Start;
 
+StandInScenes.Register();
+SynchronizationContext.SetSynchronizationContext(new GodotSynchronizationContext());
 var tree = new SceneTree();
-var main = new MainFlowController { Name = "Main" };
-main.AddChild(new RuntimeContentController { Name = "RuntimeContent" });
-tree.Root.AddChild(main);
+MainScene.Start(tree);
 new StandInHost(tree, Console.Out).Run(Console.In);
 return tree.ExitCode ?? 0;

@@ -250,8 +250,24 @@ public partial class PackedScene : Resource
     public Node Instantiate(GenEditState editState = GenEditState.Disabled) => Instantiate<Node>(editState);
     private Node? _packed;
     /// <summary>A packed node tree instantiates as a copy of its nodes, names, transforms and meshes.</summary>
-    public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class =>
-        _packed is null ? (T)Activator.CreateInstance(typeof(T))! : (T)(object)Copy(_packed);
+    public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class
+    {
+        if (_packed is not null) return (T)(object)Copy(_packed);
+        // The scene's root takes the scene file's name, as a scene saved from the editor would have it.
+        var instance = (T)Activator.CreateInstance(typeof(T))!;
+        if (instance is Node node && ResourcePath.Length > 0)
+        {
+            node.Name = Path.GetFileNameWithoutExtension(ResourcePath);
+            if (Contents.TryGetValue(ResourcePath, out var fill)) fill(node);
+        }
+        return instance;
+    }
+
+    /// <summary>
+    /// What a scene file holds beyond its root and the nodes that are found by path, for each
+    /// res:// scene path: the host fills a new instance's root with it (stand-in host use).
+    /// </summary>
+    public static Dictionary<string, Action<Node>> Contents { get; } = [];
     public bool CanInstantiate() => true;
     public Error Pack(Node path) { _packed = Copy(path); return Error.Ok; }
 

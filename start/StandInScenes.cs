@@ -1,0 +1,70 @@
+using Godot;
+using MisaDex.Gameplay.Screens.Common;
+using MisaDex.Gameplay.Screens.History;
+using MisaDex.Gameplay.Screens.ImageDetail;
+using MisaDex.Gameplay.Screens.VideoDetail;
+
+namespace MisaDex.Start;
+
+/// <summary>
+/// Stand-in for what the screens' scene files hold beyond the nodes the code finds by path: the
+/// card slots of History and Likes, the Video arcs with their art and states, and the actions the
+/// scenes give the Image and Video buttons. The engine would read these from the .tscn files,
+/// which are not written; the start program hands them to the stand-in's scene loading.
+/// </summary>
+public static class StandInScenes
+{
+    public static void Register()
+    {
+        PackedScene.Contents["res://gameplay/screens/history/HistoryScreen.tscn"] = screen =>
+        {
+            AddCards(screen);
+            foreach (var filter in new[] { HistoryRecordFilter.Image, HistoryRecordFilter.Video, HistoryRecordFilter.Scan })
+                screen.AddChild(new HistoryFilterButton { Name = $"{filter}FilterButton", Filter = filter });
+        };
+        PackedScene.Contents["res://gameplay/screens/likes/LikesScreen.tscn"] = AddCards;
+        PackedScene.Contents["res://gameplay/screens/image_detail/ImageDetailScreen.tscn"] = screen =>
+        {
+            AddButtons<ImageRingButton, ImageRingAction>(screen, ("LikedButton", ImageRingAction.ToggleFavorite),
+                ("ExportButton", ImageRingAction.OpenExport), ("ExportLikedButton", ImageRingAction.ToggleFavorite));
+            AddButtons<ImageExportButton, ImageExportAction>(screen, ("PngButton", ImageExportAction.SelectPng),
+                ("JpgButton", ImageExportAction.SelectJpg), ("TiffButton", ImageExportAction.SelectTiff), ("WebpButton", ImageExportAction.SelectWebp),
+                ("SelectPathButton", ImageExportAction.SelectPathDemo), ("ExportImageButton", ImageExportAction.ExportImageDemo));
+        };
+        PackedScene.Contents["res://gameplay/screens/video_detail/VideoDetailScreen.tscn"] = screen =>
+        {
+            screen.AddChild(Arc("ProgressArc", "ui.screen.video.arc.progress", 11, VideoDetailScreen.ProgressArcBounds));
+            screen.AddChild(Arc("VolumeArc", "ui.screen.video.arc.volume", 6, VideoDetailScreen.VolumeArcBounds));
+            AddButtons<VideoRingButton, VideoRingAction>(screen, ("LikedButton", VideoRingAction.ToggleFavorite),
+                ("ExportButton", VideoRingAction.OpenExport), ("ExportLikedButton", VideoRingAction.ToggleFavorite));
+            AddButtons<VideoExportButton, VideoExportAction>(screen, ("Mp4Button", VideoExportAction.SelectMp4),
+                ("MovButton", VideoExportAction.SelectMov), ("MkvButton", VideoExportAction.SelectMkv), ("WebmButton", VideoExportAction.SelectWebm),
+                ("SelectPathButton", VideoExportAction.SelectPathDemo), ("ExportVideoButton", VideoExportAction.ExportVideoDemo));
+        };
+    }
+
+    /// <summary>Eleven card slots under Cards, in slot order.</summary>
+    private static void AddCards(Node screen)
+    {
+        var cards = new Control { Name = "Cards" };
+        for (var index = 0; index < 11; index++)
+            cards.AddChild(new SignalPreviewCardButton { Name = $"Card{index}", Size = new Vector2(360, 200) });
+        screen.AddChild(cards);
+    }
+
+    private static void AddButtons<TButton, TAction>(Node screen, params (string Name, TAction Action)[] buttons)
+        where TButton : Node, new()
+    {
+        foreach (var (name, action) in buttons)
+        {
+            var button = new TButton { Name = name };
+            button.Set("Action", Variant.From(action));
+            screen.AddChild(button);
+        }
+    }
+
+    private static VideoArcSliderControl Arc(string name, string prefix, int states, Rect2 bounds) => new()
+    {
+        Name = name, AssetKeyPrefix = prefix, StateCount = states, Position = bounds.Position, Size = bounds.Size,
+    };
+}

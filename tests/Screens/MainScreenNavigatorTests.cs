@@ -80,10 +80,11 @@ public sealed class MainScreenNavigatorTests : IDisposable
         var probe = Assert.IsType<ProbeScreen>(navigator.ActiveScreen);
         Assert.Same(configuredBeforeReady, probe);
         Assert.Equal(1, probe.Entered);
-        Assert.Equal([probe], _host.GetChildren());
-        Assert.False(main.IsInsideTree());
+        // The old screen is hidden at once and gone at the end of the frame.
+        Assert.False(main.Visible);
         _tree.Step(0.016);
         Assert.False(GodotObject.IsInstanceValid(main));
+        Assert.Equal([probe], _host.GetChildren());
 
         // The detached screen's intents no longer reach the app; the shown one's do.
         probe.Ask(MainScreenIntentKind.ReturnToMain);

@@ -58,11 +58,9 @@ public sealed class MainScreenNavigator
         ActiveScreen = null;
         screen.Exit();
         screen.IntentHandler = null;
-        // Removed at once so the old screen's input and processing end with the switch.
-        if (screen.GetParent() == _host)
-        {
-            _host.RemoveChild(screen);
-        }
+        // Hidden at once and freed at the end of the frame, as the screen's own input handler may
+        // still be running (it marks the event handled after asking to leave).
+        screen.Visible = false;
         screen.QueueFree();
     }
 

@@ -8,6 +8,7 @@ namespace MisaDex.Start;
 /// Runs a scene tree on the stand-in engine's clock and carries out typed commands, one a line:
 ///   press PATH            press a button (a path from the root window, e.g. Main/ReceiverShell/LinkButton)
 ///   choose PATH INDEX     pick an item of an option button
+///   menu PATH ID          pick the item with that id in a popup menu (e.g. the tray's menu)
 ///   key NAME [NAME...]    press and release keys (Godot key names: Enter, Escape, Left, Space, A ...)
 ///   click X Y             a left click at a window position
 ///   drag X1 Y1 X2 Y2      a left-button drag between two window positions
@@ -52,6 +53,9 @@ public sealed class StandInHost(SceneTree tree, TextWriter output)
             case "choose":
                 Find<OptionButton>(words[1]).Choose(int.Parse(words[2], CultureInfo.InvariantCulture));
                 break;
+            case "menu":
+                Find<PopupMenu>(words[1]).EmitSignal(PopupMenu.SignalName.IdPressed, long.Parse(words[2], CultureInfo.InvariantCulture));
+                break;
             case "key":
                 foreach (var name in words.Skip(1))
                 {
@@ -69,7 +73,7 @@ public sealed class StandInHost(SceneTree tree, TextWriter output)
                 Drag(Point(words, 1), Point(words, 3));
                 break;
             case "wait":
-                tree.Advance(double.Parse(words[1], CultureInfo.InvariantCulture), FrameSeconds);
+                Wait(double.Parse(words[1], CultureInfo.InvariantCulture));
                 break;
             case "tree":
                 Print(words.Length > 1 ? Find<Node>(words[1]) : tree.Root, 0);
@@ -81,6 +85,19 @@ public sealed class StandInHost(SceneTree tree, TextWriter output)
                 break;
         }
         return true;
+    }
+
+    /// <summary>
+    /// Steps frames until the time has passed. Work that an await resumes through the thread pool
+    /// gets a moment of real time every tenth of a second, as it would between the engine's frames.
+    /// </summary>
+    private void Wait(double seconds)
+    {
+        for (var frame = 1; frame * FrameSeconds <= seconds + 1e-9; frame++)
+        {
+            if (frame % 6 == 0) Thread.Sleep(1);
+            tree.Step(FrameSeconds);
+        }
     }
 
     private void Drag(Vector2 from, Vector2 to)

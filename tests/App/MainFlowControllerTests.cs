@@ -1,4 +1,7 @@
+using System.Diagnostics;
+using System.Text.Json;
 using Godot;
+using MisaDex.Gameplay.AiUsage;
 using MisaDex.Gameplay.App;
 using MisaDex.Gameplay.Screens.Common;
 using MisaDex.Gameplay.Screens.History;
@@ -157,5 +160,48 @@ public sealed class MainFlowControllerTests : IDisposable
         // An answered offer shows its answer instead of asking again.
         Assert.True(panel.GetNode<Button>("WouldBuy").Disabled);
         Assert.Equal(PurchaseIntentPanel.NotInterested, Story.GetPurchaseIntentResponse("next_chapter_cny420_v1"));
+    }
+
+    [Fact]
+    public void TheReceiverAndTheWidgetShowTheAiUsageSummary()
+    {
+        var now = DateTimeOffset.UtcNow;
+        File.WriteAllText(Path.Combine(_app.Dir.Path, "ledger.json"), JsonSerializer.Serialize(new
+        {
+            codex = new
+            {
+                accounts = new[] { new { token = "token-1", account_id = "acct-1", plan_type = "pro", credits = 10,
+                    windows = new Dictionary<string, object> { ["primary_window"] = new { seconds = 18000, capacity = 100 } } } },
+                events = new[] { new { account_id = "acct-1", at = now.AddMinutes(-5).ToString("O"), units = 40, credits = 1 } },
+            },
+        }));
+        File.WriteAllText(Path.Combine(_app.Dir.Path, "codex.json"), JsonSerializer.Serialize(new { tokens = new { access_token = "token-1", account_id = "acct-1" } }));
+        using var service = Process.Start(new ProcessStartInfo("python3")
+        {
+            ArgumentList = { ProjectSettings.GlobalizePath("res://stubs/ai-usage/codex_usage_service.py"), "--ledger", Path.Combine(_app.Dir.Path, "ledger.json"), "--port", "0" },
+            RedirectStandardOutput = true,
+        })!;
+        try
+        {
+            ProjectSettings.SetSetting("albenia/codex_usage_url", service.StandardOutput.ReadLine()!);
+            _app.Launch();
+            _app.Wait(31);
+
+            var refresh = _app.Main.GetNode<AiUsageReceiverController>("AiUsageReceiver").RefreshAsync();
+            // The refresh resumes on the frames, as on the engine's main thread.
+            for (var wait = Stopwatch.StartNew(); !refresh.IsCompleted && wait.Elapsed < TimeSpan.FromSeconds(20);)
+            {
+                Thread.Sleep(1);
+                _app.Tree.Step(0);
+            }
+
+            Assert.Equal("60%", _app.Host.GetNode<Label>("MainScreen/AiUsageIndicators/Slot1Value").Text);
+            Assert.Equal("60%", _app.Main.GetNode<Label>("WidgetWindow/UsageLayer/Slot1Value").Text);
+        }
+        finally
+        {
+            service.Kill();
+            ProjectSettings.SetSetting("albenia/codex_usage_url", "");
+        }
     }
 }

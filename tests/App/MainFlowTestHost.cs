@@ -24,13 +24,15 @@ internal sealed class MainFlowTestHost : IDisposable
         ProjectSettings.SetSetting("albenia/codex_credentials_file", Path.Combine(Dir.Path, "codex.json"));
         ProjectSettings.SetSetting("albenia/claude_command", Path.Combine(Dir.Path, "no-claude"));
         StandInScenes.Register();
-        SynchronizationContext.SetSynchronizationContext(new GodotSynchronizationContext());
     }
 
     /// <summary>Starts the program; a second call is the next launch on the same saved progress.</summary>
     public MainFlowController Launch()
     {
         if (Tree != null) { Main.Free(); Tree.Step(0.016); }
+        // Awaited work resumes on the frames, as on the engine's main thread (set here: the test
+        // runner sets its own context after the constructor).
+        SynchronizationContext.SetSynchronizationContext(new GodotSynchronizationContext());
         Tree = new SceneTree();
         Main = MainScene.Start(Tree, main => main.StoryProgressStore = new StoryProgressJsonStore(ProgressPath));
         Tree.Step(0.016);

@@ -1,3 +1,4 @@
+using MisaDex.Start;
 using Godot;
 using MisaDex.Gameplay.Audio;
 using MisaDex.Gameplay.Screens.Common;
@@ -20,7 +21,9 @@ public sealed class HistoryLikesScreenTests
         TestContent.MountBuiltIn();
         var host = new ScaledDesignScreenHost { Name = "FullScreenHost", Size = ScaledDesignScreenHost.DesignSize };
         _tree.Root.AddChild(host);
-        _navigator = new MainScreenNavigator(host, Scenes(), _intents.Add, new SilentSfx());
+        // The screens' scene contents (card slots, filter buttons), as the start program hands them to the stand-in.
+        StandInScenes.Register();
+        _navigator = new MainScreenNavigator(host, new MainScreenSceneRegistry().CreateFactory(), _intents.Add, new SilentSfx());
     }
 
     [Fact]
@@ -223,31 +226,6 @@ public sealed class HistoryLikesScreenTests
     private static StorySignalDefinition Signal(int sequence, string id, StorySignalKind kind, string? source = null) =>
         new(sequence, id, id.ToUpperInvariant(), id, kind,
             kind == StorySignalKind.Image ? "ui.screen.favorites.background" : "missing." + id, sourceStoryId: source);
-
-    /// <summary>
-    /// The screens' scenes as the .tscn files hold them: eleven cards in slot order under Cards and,
-    /// on History, the three filter buttons with their filters. Other nodes are found by name.
-    /// </summary>
-    private static MainScreenFactory Scenes() => new(new Dictionary<MainScreenId, MainScreenFactory.Entry>
-    {
-        [MainScreenId.History] = new("res://gameplay/screens/history/HistoryScreen.tscn", scene =>
-        {
-            var screen = WithCards(scene.Instantiate<HistoryScreen>());
-            foreach (var filter in new[] { HistoryRecordFilter.Image, HistoryRecordFilter.Video, HistoryRecordFilter.Scan })
-                screen.AddChild(new HistoryFilterButton { Name = $"{filter}FilterButton", Filter = filter });
-            return screen;
-        }),
-        [MainScreenId.Likes] = new("res://gameplay/screens/likes/LikesScreen.tscn", scene => WithCards(scene.Instantiate<LikesScreen>())),
-    });
-
-    private static T WithCards<T>(T screen) where T : MainScreenBase
-    {
-        var cards = new Control { Name = "Cards" };
-        for (var index = 0; index < 11; index++)
-            cards.AddChild(new SignalPreviewCardButton { Name = $"Card{index}", Size = new Vector2(360, 200) });
-        screen.AddChild(cards);
-        return screen;
-    }
 
     private sealed class SilentSfx : IReceiverSfx
     {

@@ -1,3 +1,4 @@
+using MisaDex.Start;
 using Godot;
 using MisaDex.Gameplay.Audio;
 using MisaDex.Gameplay.Screens.Common;
@@ -25,12 +26,14 @@ public sealed class SignalDetailScreenTests
     public SignalDetailScreenTests()
     {
         TestContent.MountBuiltIn();
+        // The screens' scene contents, as the start program hands them to the stand-in.
+        StandInScenes.Register();
         _tree.Root.AddChild(_host);
     }
 
-    private T Show<T>(MainScreenId id, Action<T> configure, MainScreenFactory? factory = null) where T : MainScreenBase
+    private T Show<T>(MainScreenId id, Action<T> configure) where T : MainScreenBase
     {
-        var navigator = new MainScreenNavigator(_host, factory ?? new MainScreenSceneRegistry().CreateFactory(), _intents.Add, new SilentSfx())
+        var navigator = new MainScreenNavigator(_host, new MainScreenSceneRegistry().CreateFactory(), _intents.Add, new SilentSfx())
         {
             Telemetry = new BetaTelemetry(action => { _log.Add(action); return true; }),
         };
@@ -187,7 +190,7 @@ public sealed class SignalDetailScreenTests
     public void VideoSignalPlaysPausesScrubsAndChangesVolumeThroughItsArcs()
     {
         var signal = Signals[2];
-        var screen = Show<VideoDetailScreen>(MainScreenId.VideoDetail, video => video.Configure(signal, isFavorite: false), VideoScene());
+        var screen = Show<VideoDetailScreen>(MainScreenId.VideoDetail, video => video.Configure(signal, isFavorite: false));
         var player = screen.GetNode<VideoStreamPlayer>("VideoPlayer");
         var progress = screen.GetNode<VideoArcSliderControl>("ProgressArc");
         var volume = screen.GetNode<VideoArcSliderControl>("VolumeArc");
@@ -245,7 +248,7 @@ public sealed class SignalDetailScreenTests
     [Fact]
     public void VideoPlaysToItsEndAndPlayStartsItAgain()
     {
-        var screen = Show<VideoDetailScreen>(MainScreenId.VideoDetail, video => video.Configure(Signals[2], isFavorite: false), VideoScene());
+        var screen = Show<VideoDetailScreen>(MainScreenId.VideoDetail, video => video.Configure(Signals[2], isFavorite: false));
         var player = screen.GetNode<VideoStreamPlayer>("VideoPlayer");
 
         _tree.Advance(VideoStreamPlayer.StandInLength + 1);
@@ -264,7 +267,7 @@ public sealed class SignalDetailScreenTests
     {
         // An image key in place of the video: the manifest says image/png.
         var signal = new StorySignalDefinition(9, "story.test.video", "T09", "WRONG", StorySignalKind.Video, "image.story.ch01.signal02");
-        var screen = Show<VideoDetailScreen>(MainScreenId.VideoDetail, video => video.Configure(signal, isFavorite: false), VideoScene());
+        var screen = Show<VideoDetailScreen>(MainScreenId.VideoDetail, video => video.Configure(signal, isFavorite: false));
 
         Assert.Equal("T09\nVIDEO UNAVAILABLE", screen.GetNode<Label>("Status").Text);
         Assert.Equal("DURATION --:--", screen.GetNode<Label>("Duration").Text);
@@ -281,26 +284,6 @@ public sealed class SignalDetailScreenTests
         Assert.Equal("61:01", VideoPlaybackController.FormatTime(3661));
         Assert.Equal("00:00", VideoPlaybackController.FormatTime(double.NaN));
     }
-
-    /// <summary>
-    /// The Video screen as its scene holds it: the arcs with their art, states and design rectangles
-    /// (the arcs check that their state art is exactly their size).
-    /// </summary>
-    private static MainScreenFactory VideoScene() => new(new Dictionary<MainScreenId, MainScreenFactory.Entry>
-    {
-        [MainScreenId.VideoDetail] = new("res://gameplay/screens/video_detail/VideoDetailScreen.tscn", scene =>
-        {
-            var screen = scene.Instantiate<VideoDetailScreen>();
-            screen.AddChild(Arc("ProgressArc", "ui.screen.video.arc.progress", 11, VideoDetailScreen.ProgressArcBounds));
-            screen.AddChild(Arc("VolumeArc", "ui.screen.video.arc.volume", 6, VideoDetailScreen.VolumeArcBounds));
-            return screen;
-        }),
-    });
-
-    private static VideoArcSliderControl Arc(string name, string prefix, int states, Rect2 bounds) => new()
-    {
-        Name = name, AssetKeyPrefix = prefix, StateCount = states, Position = bounds.Position, Size = bounds.Size,
-    };
 
     private sealed class SilentSfx : IReceiverSfx
     {

@@ -13,7 +13,7 @@ namespace MisaDex.Start;
 ///   click X Y             a left click at a window position
 ///   drag X1 Y1 X2 Y2      a left-button drag between two window positions
 ///   wait SECONDS          let that much time pass, frame by frame
-///   tree [PATH]           print the node tree: name, type, visibility and text
+///   tree [PATH]           print the node tree: name, type, window position and size, visibility and text
 ///   quit                  leave
 /// Each command is followed by one frame. The program ends when the game quits.
 /// </summary>
@@ -136,6 +136,8 @@ public sealed class StandInHost(SceneTree tree, TextWriter output)
             Window window => window.Visible,
             _ => (bool?)null,
         };
+        if (node is Control { Size: { X: > 0, Y: > 0 } } control)
+            line.Append(CultureInfo.InvariantCulture, $" at ({control.GlobalPosition.X:0}, {control.GlobalPosition.Y:0}) size ({control.Size.X:0}, {control.Size.Y:0})");
         if (visible == false) line.Append(" hidden");
         if (node is BaseButton { Disabled: true }) line.Append(" disabled");
         var text = node switch { Label label => label.Text, Button button => button.Text, _ => "" };

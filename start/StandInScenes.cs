@@ -8,8 +8,8 @@ namespace MisaDex.Start;
 
 /// <summary>
 /// Stand-in for what the screens' scene files hold beyond the nodes the code finds by path: the
-/// card slots of History and Likes, the Video arcs with their art and states, and the actions the
-/// scenes give the Image and Video buttons. The engine would read these from the .tscn files,
+/// card slots of History and Likes, the Video arcs with their art and states, the actions the
+/// scenes give the Image and Video buttons, and the size of the model viewer's input surface. The engine would read these from the .tscn files,
 /// which are not written; the start program hands them to the stand-in's scene loading.
 /// </summary>
 public static class StandInScenes
@@ -41,6 +41,9 @@ public static class StandInScenes
                 ("MovButton", VideoExportAction.SelectMov), ("MkvButton", VideoExportAction.SelectMkv), ("WebmButton", VideoExportAction.SelectWebm),
                 ("SelectPathButton", VideoExportAction.SelectPathDemo), ("ExportVideoButton", VideoExportAction.ExportVideoDemo));
         };
+        // The model viewer's input surface over its viewport, 512×512 on the stand-in as the screen's tests have it.
+        PackedScene.Contents["res://gameplay/screens/model_detail/ModelDetailScreen.tscn"] = screen =>
+            screen.GetNode<Control>("ModelFrame/Viewer/InputSurface").Size = new Vector2(512, 512);
     }
 
     /// <summary>Eleven card slots under Cards, in slot order.</summary>

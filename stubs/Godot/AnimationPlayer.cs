@@ -9,5 +9,4 @@ public partial class AnimationPlayer : AnimationMixer
     public StringName CurrentAnimation { get; private set; } = "";
     public void Play(StringName? name = null, double customBlend = -1, float customSpeed = 1f, bool fromEnd = false) => CurrentAnimation = name ?? CurrentAnimation;
     public void Stop(bool keepState = false) => CurrentAnimation = "";
-    public bool IsPlaying() => CurrentAnimation != "";
 }

@@ -10,12 +10,10 @@ public static class AudioServer
     public static void AddBus(int atPosition = -1) => Buses.Insert(atPosition < 0 ? Buses.Count : atPosition, new Bus("New Bus"));
     public static void RemoveBus(int index) => Buses.RemoveAt(index);
     public static int GetBusIndex(StringName busName) => Buses.FindIndex(bus => bus.Name == busName);
-    public static string GetBusName(int busIdx) => Buses[busIdx].Name;
     public static void SetBusName(int busIdx, string name) => Buses[busIdx].Name = name;
     public static void SetBusSend(int busIdx, StringName send) => Buses[busIdx].Send = send;
     public static void SetBusVolumeDb(int busIdx, float volumeDb) => Buses[busIdx].VolumeDb = volumeDb;
     public static void SetBusMute(int busIdx, bool enable) => Buses[busIdx].Mute = enable;
-    public static bool IsBusMute(int busIdx) => Buses[busIdx].Mute;
     public static void AddBusEffect(int busIdx, AudioEffect effect, int atPosition = -1) => Buses[busIdx].Effects.Add(effect);
 }
 
@@ -39,7 +37,6 @@ public partial class AudioStreamWav : AudioStream
     public enum LoopModeEnum { Disabled, Forward, PingPong, Backward }
     public FormatEnum Format { get; set; }
     public LoopModeEnum LoopMode { get; set; }
-    public int LoopBegin { get; set; }
     public int LoopEnd { get; set; }
     public int MixRate { get; set; } = 44100;
     public bool Stereo { get; set; }

@@ -14,10 +14,4 @@ public partial class AudioStreamPlayer : Node
 
     public void Play(float fromPosition = 0f) => Playing = Stream != null;
     public void Stop() => Playing = false;
-    public bool IsPlaying() => Playing;
-
-    public new class SignalName : Node.SignalName
-    {
-        public static readonly StringName Finished = "Finished";
-    }
 }

@@ -8,11 +8,9 @@ public class Array : IEnumerable<Variant>
 {
     private readonly List<Variant> _items = [];
     public Array() { }
-    public Array(IEnumerable<Variant> items) { _items.AddRange(items); }
     public int Count => _items.Count;
     public Variant this[int index] { get => _items[index]; set => _items[index] = value; }
     public void Add(Variant item) => _items.Add(item);
-    public void Clear() => _items.Clear();
     public IEnumerator<Variant> GetEnumerator() => _items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -23,10 +23,7 @@ public partial class CanvasItem : Node
     public Color SelfModulate { get; set; } = Colors.White;
     public Material? Material { get; set; }
     public int ZIndex { get; set; }
-    public bool ZAsRelative { get; set; } = true;
-    public bool ClipChildren { get; set; }
     public event Action? VisibilityChanged;
-    public event Action? Draw;
     public virtual void _Draw() { }
     public void Show() => Visible = true;
     public void Hide() => Visible = false;
@@ -44,21 +41,14 @@ public partial class CanvasItem : Node
     /// <summary>Nothing moves on its own in the stand-in, so no transform notification is sent.</summary>
     public void SetNotifyTransform(bool enable) { }
     public Transform2D GetGlobalTransformWithCanvas() => new(0, this is Control control ? control.GlobalPosition : Vector2.Zero);
-    public Vector2 GetGlobalMousePosition() => GetViewport().GetMousePosition();
-    public Vector2 GetLocalMousePosition() => GetViewport().GetMousePosition() - (this is Control control ? control.GlobalPosition : Vector2.Zero);
     public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1f, bool antialiased = false) { }
     public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1f, bool antialiased = false) { }
     public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1f, bool antialiased = false) { }
-    public void DrawPolyline(Vector2[] points, Color color, float width = -1f, bool antialiased = false) { }
-    public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1f, bool antialiased = false) { }
     public void DrawSetTransform(Vector2 position, float rotation = 0f, Vector2? scale = null) { }
     public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) { }
-    public void DrawTexture(Texture2D texture, Vector2 position, Color? modulate = null) { }
 
     public new class SignalName : Node.SignalName
     {
-        public static readonly StringName VisibilityChanged = "VisibilityChanged";
-        public static readonly StringName Draw = "Draw";
     }
 }
 
@@ -68,8 +58,6 @@ public partial class Control : CanvasItem
     public enum MouseFilterEnum { Stop, Pass, Ignore }
     public enum CursorShape { Arrow, Ibeam, PointingHand, Cross, Wait, Busy, Drag, CanDrop, Forbidden }
     public enum LayoutPreset { TopLeft, TopRight, BottomLeft, BottomRight, CenterLeft, CenterTop, CenterRight, CenterBottom, Center, LeftWide, TopWide, RightWide, BottomWide, VcenterWide, HcenterWide, FullRect }
-    public enum LayoutPresetMode { Minsize, KeepWidth, KeepHeight, KeepSize }
-    public enum SizeFlags { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3, ShrinkCenter = 4, ShrinkEnd = 8 }
 
     private Vector2 _size;
     private readonly Dictionary<string, object> _themeOverrides = [];
@@ -103,15 +91,7 @@ public partial class Control : CanvasItem
     public CursorShape MouseDefaultCursorShape { get; set; }
     public NodePath FocusNext { get; set; } = new();
     public NodePath FocusPrevious { get; set; } = new();
-    public NodePath FocusNeighborLeft { get; set; } = new();
-    public NodePath FocusNeighborRight { get; set; } = new();
-    public NodePath FocusNeighborTop { get; set; } = new();
-    public NodePath FocusNeighborBottom { get; set; } = new();
-    public string TooltipText { get; set; } = "";
-    public SizeFlags SizeFlagsHorizontal { get; set; } = SizeFlags.Fill;
-    public SizeFlags SizeFlagsVertical { get; set; } = SizeFlags.Fill;
     public bool ClipContents { get; set; }
-    public Theme? Theme { get; set; }
 
     public Vector2 GlobalPosition
     {
@@ -130,21 +110,13 @@ public partial class Control : CanvasItem
     public virtual void _GuiInput(InputEvent @event) { }
     public virtual Vector2 _GetMinimumSize() => Vector2.Zero;
     public virtual bool _HasPoint(Vector2 point) => new Rect2(Vector2.Zero, Size).HasPoint(point);
-
-    public Rect2 GetRect() => new(Position, Size);
     public Rect2 GetGlobalRect() => new(GlobalPosition, Size);
     public Vector2 GetCombinedMinimumSize()
     {
         var minimum = _GetMinimumSize();
         return new(Math.Max(minimum.X, CustomMinimumSize.X), Math.Max(minimum.Y, CustomMinimumSize.Y));
     }
-    public Vector2 GetMinimumSize() => _GetMinimumSize();
-    public void SetSize(Vector2 size, bool keepOffsets = false) => Size = size;
-    public void SetPosition(Vector2 position, bool keepOffsets = false) => Position = position;
-    public void SetGlobalPosition(Vector2 position, bool keepOffsets = false) => GlobalPosition = position;
-    public void ResetSize() => Size = GetCombinedMinimumSize();
     public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false) => ApplyPreset(preset);
-    public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0) => ApplyPreset(preset);
 
     private void ApplyPreset(LayoutPreset preset)
     {
@@ -184,28 +156,16 @@ public partial class Control : CanvasItem
     public void AddThemeColorOverride(StringName name, Color color) => _themeOverrides["color/" + name] = color;
     public void AddThemeConstantOverride(StringName name, int constant) => _themeOverrides["constant/" + name] = constant;
     public void AddThemeFontSizeOverride(StringName name, int fontSize) => _themeOverrides["font_size/" + name] = fontSize;
-    public void AddThemeFontOverride(StringName name, Font font) => _themeOverrides["font/" + name] = font;
     public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => _themeOverrides["stylebox/" + name] = stylebox;
-    public void RemoveThemeColorOverride(StringName name) => _themeOverrides.Remove("color/" + name);
-    public Color GetThemeColor(StringName name, StringName? themeType = null) =>
-        _themeOverrides.TryGetValue("color/" + name, out var value) ? (Color)value : Colors.White;
-    public int GetThemeConstant(StringName name, StringName? themeType = null) =>
-        _themeOverrides.TryGetValue("constant/" + name, out var value) ? (int)value : 0;
     public int GetThemeFontSize(StringName name, StringName? themeType = null) =>
         _themeOverrides.TryGetValue("font_size/" + name, out var value) ? (int)value : 16;
     public Font GetThemeFont(StringName name, StringName? themeType = null) =>
         _themeOverrides.TryGetValue("font/" + name, out var value) ? (Font)value : new Font();
     public StyleBox GetThemeStylebox(StringName name, StringName? themeType = null) =>
         _themeOverrides.TryGetValue("stylebox/" + name, out var value) ? (StyleBox)value : new StyleBoxEmpty();
-    public bool HasThemeColorOverride(StringName name) => _themeOverrides.ContainsKey("color/" + name);
 
     public new class SignalName : CanvasItem.SignalName
     {
-        public static readonly StringName Resized = "Resized";
-        public static readonly StringName FocusEntered = "FocusEntered";
-        public static readonly StringName FocusExited = "FocusExited";
-        public static readonly StringName MouseEntered = "MouseEntered";
-        public static readonly StringName MouseExited = "MouseExited";
         public static readonly StringName GuiInput = "GuiInput";
     }
 }
@@ -213,13 +173,6 @@ public partial class Control : CanvasItem
 public partial class Container : Control { }
 public partial class ColorRect : Control { public Color Color { get; set; } = Colors.White; }
 public partial class Panel : Control { }
-public partial class PanelContainer : Container { }
-public partial class CenterContainer : Container { }
-public partial class MarginContainer : Container { }
-public partial class BoxContainer : Container { }
-public partial class VBoxContainer : BoxContainer { }
-public partial class HBoxContainer : BoxContainer { }
-public partial class GridContainer : Container { public int Columns { get; set; } = 1; }
 public partial class SubViewportContainer : Container { public bool Stretch { get; set; } }
 
 public partial class TextureRect : Control
@@ -229,8 +182,6 @@ public partial class TextureRect : Control
     public Texture2D? Texture { get; set; }
     public ExpandModeEnum ExpandMode { get; set; }
     public StretchModeEnum StretchMode { get; set; }
-    public bool FlipH { get; set; }
-    public bool FlipV { get; set; }
 }
 
 public partial class NinePatchRect : Control
@@ -244,37 +195,14 @@ public partial class Label : Control
     public HorizontalAlignment HorizontalAlignment { get; set; }
     public VerticalAlignment VerticalAlignment { get; set; }
     public TextServer.AutowrapMode AutowrapMode { get; set; }
-    public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
-    public int VisibleCharacters { get; set; } = -1;
     public float VisibleRatio { get; set; } = 1f;
-    public bool ClipText { get; set; }
-    public bool Uppercase { get; set; }
-    public LabelSettings? LabelSettings { get; set; }
-    public int GetLineCount() => Text.Split('\n').Length;
-    public int GetTotalCharacterCount() => Text.Length;
-}
-
-public partial class RichTextLabel : Control
-{
-    public string Text { get; set; } = "";
-    public bool BbcodeEnabled { get; set; }
-    public bool FitContent { get; set; }
-    public bool ScrollActive { get; set; } = true;
-    public int VisibleCharacters { get; set; } = -1;
-    public float VisibleRatio { get; set; } = 1f;
-    public TextServer.AutowrapMode AutowrapMode { get; set; }
-    public int GetTotalCharacterCount() => Text.Length;
-    public int GetContentHeight() => 0;
 }
 
 public partial class ScrollContainer : Container
 {
     private readonly VScrollBar _vScrollBar = new();
-    private readonly HScrollBar _hScrollBar = new();
     public int ScrollVertical { get => (int)_vScrollBar.Value; set => _vScrollBar.Value = value; }
-    public int ScrollHorizontal { get => (int)_hScrollBar.Value; set => _hScrollBar.Value = value; }
     public VScrollBar GetVScrollBar() => _vScrollBar;
-    public HScrollBar GetHScrollBar() => _hScrollBar;
 }
 
 public partial class Range : Control
@@ -295,11 +223,6 @@ public partial class Range : Control
             ValueChanged?.Invoke(_value);
         }
     }
-    public double Ratio
-    {
-        get => MaxValue - MinValue == 0 ? 0 : (_value - MinValue) / (MaxValue - MinValue);
-        set => Value = MinValue + value * (MaxValue - MinValue);
-    }
     public event ValueChangedEventHandler? ValueChanged;
     public delegate void ValueChangedEventHandler(double value);
     public void SetValueNoSignal(double value) => _value = Clamp(value);
@@ -311,28 +234,19 @@ public partial class Range : Control
 
     public new class SignalName : Control.SignalName
     {
-        public static readonly StringName ValueChanged = "ValueChanged";
     }
 }
 
 public partial class ScrollBar : Range { }
 public partial class VScrollBar : ScrollBar { }
-public partial class HScrollBar : ScrollBar { }
-public partial class Slider : Range { }
-public partial class HSlider : Slider { }
-public partial class VSlider : Slider { }
-public partial class ProgressBar : Range { }
 
 public partial class BaseButton : Control
 {
-    public enum ActionModeEnum { Press, Release }
     private bool _buttonPressed;
     /// <summary>Buttons take focus by click and keyboard, as the engine's buttons do.</summary>
     public BaseButton() => FocusMode = FocusModeEnum.All;
     public bool Disabled { get; set; }
     public bool ToggleMode { get; set; }
-    public ActionModeEnum ActionMode { get; set; } = ActionModeEnum.Release;
-    public ButtonGroup? ButtonGroup { get; set; }
     public bool ButtonPressed
     {
         get => _buttonPressed;
@@ -366,42 +280,21 @@ public partial class BaseButton : Control
         Pressed?.Invoke();
         ButtonUp?.Invoke();
     }
-
-    public new class SignalName : Control.SignalName
-    {
-        public static readonly StringName Pressed = "Pressed";
-        public static readonly StringName Toggled = "Toggled";
-        public static readonly StringName ButtonDown = "ButtonDown";
-        public static readonly StringName ButtonUp = "ButtonUp";
-    }
 }
-
-public partial class ButtonGroup : Resource { }
 
 public partial class Button : BaseButton
 {
     public string Text { get; set; } = "";
-    public Texture2D? Icon { get; set; }
-    public bool Flat { get; set; }
-    public HorizontalAlignment Alignment { get; set; } = HorizontalAlignment.Center;
-    public TextServer.AutowrapMode AutowrapMode { get; set; }
 }
 
 public partial class CheckButton : Button { public CheckButton() { ToggleMode = true; } }
-public partial class CheckBox : Button { }
-public partial class LinkButton : BaseButton { public string Text { get; set; } = ""; }
 
 public partial class TextureButton : BaseButton
 {
     public Texture2D? TextureNormal { get; set; }
     public Texture2D? TexturePressed { get; set; }
     public Texture2D? TextureHover { get; set; }
-    public Texture2D? TextureDisabled { get; set; }
-    public Texture2D? TextureFocused { get; set; }
     public Bitmap? TextureClickMask { get; set; }
-    public bool IgnoreTextureSize { get; set; }
-    public StretchModeEnum StretchMode { get; set; }
-    public enum StretchModeEnum { Scale, Tile, Keep, KeepCentered, KeepAspect, KeepAspectCentered, KeepAspectCovered }
 }
 
 public partial class OptionButton : Button
@@ -409,16 +302,10 @@ public partial class OptionButton : Button
     private readonly List<(string Label, int Id)> _items = [];
     private int _selected = -1;
     public int Selected => _selected;
-    public int ItemCount => _items.Count;
     public event ItemSelectedEventHandler? ItemSelected;
     public delegate void ItemSelectedEventHandler(long index);
     public void AddItem(string label, int id = -1) { _items.Add((label, id < 0 ? _items.Count : id)); if (_selected < 0) Select(0); }
-    public void Clear() { _items.Clear(); _selected = -1; Text = ""; }
     public void Select(int idx) { _selected = idx; Text = idx >= 0 && idx < _items.Count ? _items[idx].Label : ""; }
-    public int GetItemId(int idx) => _items[idx].Id;
-    public string GetItemText(int idx) => _items[idx].Label;
-    public int GetSelectedId() => _selected < 0 ? -1 : _items[_selected].Id;
-    public void SetItemDisabled(int idx, bool disabled) { }
 
     /// <summary>The player picks an item, as the popup would (stand-in host use).</summary>
     public void Choose(int idx)
@@ -428,17 +315,9 @@ public partial class OptionButton : Button
     }
 }
 
-public partial class LineEdit : Control
-{
-    public string Text { get; set; } = "";
-    public string PlaceholderText { get; set; } = "";
-    public bool Editable { get; set; } = true;
-}
-
 public partial class TextServer : GodotObject
 {
     public enum AutowrapMode { Off, Arbitrary, Word, WordSmart }
-    public enum OverrunBehavior { NoTrimming, TrimChar, TrimWord, TrimEllipsis, TrimWordEllipsis }
     [Flags] public enum JustificationFlag : long { None = 0, Kashida = 1, WordBound = 2, TrimEdgeSpaces = 4, AfterLastTab = 8, ConstrainEllipsis = 16 }
     public enum Direction { Auto, Ltr, Rtl, Inherited }
     public enum Orientation { Horizontal, Vertical }
@@ -451,20 +330,12 @@ public partial class Font : Resource
         TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
         TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) =>
         new(text.Length * fontSize * 0.6f, fontSize * 1.2f);
-    public float GetHeight(int fontSize = 16) => fontSize * 1.2f;
 }
-
-public partial class FontFile : Font { }
-public partial class SystemFont : Font { }
-public partial class LabelSettings : Resource { public int FontSize { get; set; } = 16; public Color FontColor { get; set; } = Colors.White; }
-public partial class Theme : Resource { }
 
 public partial class StyleBox : Resource
 {
     public float ContentMarginLeft { get; set; } = -1;
     public float ContentMarginRight { get; set; } = -1;
-    public float ContentMarginTop { get; set; } = -1;
-    public float ContentMarginBottom { get; set; } = -1;
 }
 
 public partial class StyleBoxEmpty : StyleBox { }
@@ -477,10 +348,4 @@ public partial class StyleBoxFlat : StyleBox
     public int BorderWidthTop { get; set; }
     public int BorderWidthRight { get; set; }
     public int BorderWidthBottom { get; set; }
-    public int CornerRadiusTopLeft { get; set; }
-    public int CornerRadiusTopRight { get; set; }
-    public int CornerRadiusBottomLeft { get; set; }
-    public int CornerRadiusBottomRight { get; set; }
-    public void SetCornerRadiusAll(int radius) => CornerRadiusTopLeft = CornerRadiusTopRight = CornerRadiusBottomLeft = CornerRadiusBottomRight = radius;
-    public void SetBorderWidthAll(int width) => BorderWidthLeft = BorderWidthTop = BorderWidthRight = BorderWidthBottom = width;
 }

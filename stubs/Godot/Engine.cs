@@ -7,23 +7,12 @@ namespace Godot;
 
 public static class GD
 {
-    private static readonly Random Random = new();
     public static void Print(string what) => Console.WriteLine(what);
-    public static void Print(params object[] what) => Console.WriteLine(string.Concat(what));
-    public static void PrintErr(string what) => Console.Error.WriteLine(what);
-    public static void PrintErr(params object[] what) => Console.Error.WriteLine(string.Concat(what));
     public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
-    public static void PushError(params object[] what) => PushError(string.Concat(what));
     public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
-    public static void PushWarning(params object[] what) => PushWarning(string.Concat(what));
-    public static float Randf() => Random.NextSingle();
-    public static uint Randi() => (uint)Random.NextInt64(0, uint.MaxValue);
-    public static double RandRange(double from, double to) => from + Random.NextDouble() * (to - from);
-    public static int RandRange(int from, int to) => Random.Next(from, to + 1);
 
     /// <summary>Loads a resource; one that isn't there loads as a blank placeholder of the asked type.</summary>
     public static T Load<T>(string path) where T : class => ResourceLoader.Load<T>(path)!;
-    public static Resource Load(string path) => Load<Resource>(path);
 }
 
 public static class ResourceLoader
@@ -79,8 +68,6 @@ public static class ProjectSettings
         return settings;
     }
 
-    public static bool HasSetting(string name) => Settings.ContainsKey(name);
-
     public static Variant GetSetting(string name, Variant defaultValue = default)
     {
         if (!Settings.TryGetValue(name, out var raw)) return defaultValue;
@@ -99,12 +86,6 @@ public static class ProjectSettings
         if (path.StartsWith("res://")) return Path.Combine(ProjectDir, path[6..]);
         if (path.StartsWith("user://")) return Path.Combine(OS.GetUserDataDir(), path[7..]);
         return path;
-    }
-
-    public static string LocalizePath(string path)
-    {
-        var full = Path.GetFullPath(path);
-        return full.StartsWith(ProjectDir) ? "res://" + Path.GetRelativePath(ProjectDir, full).Replace('\\', '/') : path;
     }
 }
 
@@ -130,10 +111,6 @@ public static class OS
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "godot", "app_userdata", name);
     }
     public static string GetExecutablePath() => Environment.ProcessPath ?? "";
-    public static string[] GetCmdlineArgs() => Environment.GetCommandLineArgs().Skip(1).ToArray();
-    public static string GetEnvironment(string variable) => Environment.GetEnvironmentVariable(variable) ?? "";
-    public static bool HasEnvironment(string variable) => Environment.GetEnvironmentVariable(variable) != null;
-    public static int GetProcessId() => Environment.ProcessId;
 
     /// <summary>Records what the file manager was asked to show; nothing is opened (stand-in).</summary>
     public static Error ShellShowInFileManager(string fileOrDirPath, bool openFolder = true)
@@ -141,12 +118,10 @@ public static class OS
         LastShownInFileManager = fileOrDirPath;
         return File.Exists(fileOrDirPath) || Directory.Exists(fileOrDirPath) ? Error.Ok : Error.FileNotFound;
     }
-    public static Error ShellOpen(string uri) { LastShellOpened = uri; return Error.Ok; }
     public static void Alert(string text, string title = "Alert!") => Console.Error.WriteLine($"ALERT {title}: {text}");
 
-    /// <summary>The last path shown in the file manager and the last URI opened (stand-in host use).</summary>
+    /// <summary>The last path shown in the file manager (stand-in host use).</summary>
     public static string? LastShownInFileManager { get; private set; }
-    public static string? LastShellOpened { get; private set; }
 }
 
 public static class DisplayServer
@@ -165,17 +140,5 @@ public static class DisplayServer
     public static bool HasFeature(Feature feature) => feature is Feature.Clipboard or Feature.StatusIndicator;
     public static void ClipboardSet(string clipboard) => _clipboard = clipboard;
     public static string ClipboardGet() => _clipboard;
-    public static int GetScreenCount() => 1;
-    public static int GetPrimaryScreen() => 0;
     public static Rect2I ScreenGetUsableRect(int screen = -1) => new(0, 0, 1920, 1040);
-    public static Vector2I ScreenGetSize(int screen = -1) => new(1920, 1080);
-    public static float ScreenGetScale(int screen = -1) => 1f;
-}
-
-public static class Engine
-{
-    public static bool IsEditorHint() => false;
-    public static MainLoop? GetMainLoop() => SceneTree.Current;
-    public static double TimeScale { get; set; } = 1;
-    public static int MaxFps { get; set; }
 }

@@ -15,12 +15,6 @@ public sealed class ExportAttribute : Attribute
 public sealed class SignalAttribute : Attribute { }
 
 [AttributeUsage(AttributeTargets.Class)]
-public sealed class GlobalClassAttribute : Attribute { }
-
-[AttributeUsage(AttributeTargets.Class)]
-public sealed class ToolAttribute : Attribute { }
-
-[AttributeUsage(AttributeTargets.Class)]
 public sealed class ScriptPathAttribute : Attribute
 {
     public ScriptPathAttribute(string path) { Path = path; }
@@ -34,14 +28,11 @@ public class GodotObject : IDisposable
     private static ulong _nextInstanceId = 1;
     private readonly ulong _instanceId = _nextInstanceId++;
     private bool _freed;
-
-    public const long NotificationPostinitialize = 0;
     public const long NotificationPredelete = 1;
 
     public static bool IsInstanceValid(GodotObject? instance) => instance != null && !instance._freed;
     public ulong GetInstanceId() => _instanceId;
     public virtual void _Notification(int what) { }
-    public void Notification(int what, bool reversed = false) => _Notification(what);
     public void Free() => Destroy();
     public void Dispose() { GC.SuppressFinalize(this); }
     internal virtual void Destroy()
@@ -101,8 +92,6 @@ public class GodotObject : IDisposable
         SceneTree.Current?.QueueDeferredCall(() => { if (IsInstanceValid(this)) info.Invoke(this, values); });
         return default;
     }
-
-    public bool HasSignal(StringName signal) => FindSignal(GetType(), signal) != null;
 
     public Error EmitSignal(StringName signal, params Variant[] args)
     {

@@ -22,21 +22,12 @@ public partial class InputEvent : Resource
 {
     public virtual bool IsPressed() => false;
     public virtual bool IsEcho() => false;
-    public virtual bool IsReleased() => false;
-    public bool IsAction(StringName action, bool exactMatch = false) => InputMap.Matches(this, action);
     public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) =>
         IsPressed() && (allowEcho || !IsEcho()) && InputMap.Matches(this, action);
-    public bool IsActionReleased(StringName action, bool exactMatch = false) => !IsPressed() && InputMap.Matches(this, action);
 }
 
-public partial class InputEventFromWindow : InputEvent { public long WindowId { get; set; } }
-public partial class InputEventWithModifiers : InputEventFromWindow
-{
-    public bool ShiftPressed { get; set; }
-    public bool CtrlPressed { get; set; }
-    public bool AltPressed { get; set; }
-    public bool MetaPressed { get; set; }
-}
+public partial class InputEventFromWindow : InputEvent { }
+public partial class InputEventWithModifiers : InputEventFromWindow { }
 
 public partial class InputEventKey : InputEventWithModifiers
 {
@@ -44,10 +35,8 @@ public partial class InputEventKey : InputEventWithModifiers
     public bool Echo { get; set; }
     public Key Keycode { get; set; }
     public Key PhysicalKeycode { get; set; }
-    public long Unicode { get; set; }
     public override bool IsPressed() => Pressed;
     public override bool IsEcho() => Echo;
-    public override bool IsReleased() => !Pressed;
 }
 
 public partial class InputEventMouse : InputEventWithModifiers
@@ -61,21 +50,17 @@ public partial class InputEventMouseButton : InputEventMouse
     public bool Pressed { get; set; }
     public bool DoubleClick { get; set; }
     public MouseButton ButtonIndex { get; set; }
-    public float Factor { get; set; } = 1;
     public override bool IsPressed() => Pressed;
-    public override bool IsReleased() => !Pressed;
 }
 
 public partial class InputEventMouseMotion : InputEventMouse
 {
     public Vector2 Relative { get; set; }
-    public Vector2 Velocity { get; set; }
 }
 
 public partial class InputEventScreenTouch : InputEventFromWindow
 {
     public int Index { get; set; }
-    public Vector2 Position { get; set; }
     public bool Pressed { get; set; }
     public override bool IsPressed() => Pressed;
 }
@@ -83,7 +68,6 @@ public partial class InputEventScreenTouch : InputEventFromWindow
 public partial class InputEventScreenDrag : InputEventFromWindow
 {
     public int Index { get; set; }
-    public Vector2 Position { get; set; }
     public Vector2 Relative { get; set; }
 }
 
@@ -112,23 +96,10 @@ public static class InputMap
         ["ui_end"] = [Key.End],
     };
 
-    public static bool HasAction(StringName action) => Actions.ContainsKey(action);
-
     internal static bool Matches(InputEvent @event, string action) => @event switch
     {
         InputEventAction named => named.Action == action,
         InputEventKey key => Actions.TryGetValue(action, out var keys) && keys.Contains(key.Keycode),
         _ => false,
     };
-}
-
-public static class Input
-{
-    public enum MouseModeEnum { Visible, Hidden, Captured, Confined, ConfinedHidden }
-    public static MouseModeEnum MouseMode { get; set; }
-    public static bool IsKeyPressed(Key keycode) => false;
-    public static bool IsMouseButtonPressed(MouseButton button) => false;
-    public static bool IsActionPressed(StringName action, bool exactMatch = false) => false;
-    public static void SetDefaultCursorShape(CursorShape shape = CursorShape.Arrow) { }
-    public enum CursorShape { Arrow, Ibeam, PointingHand }
 }

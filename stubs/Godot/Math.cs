@@ -7,46 +7,33 @@ public static class Mathf
     public const float Pi = MathF.PI;
     public const float Tau = MathF.Tau;
     public static float Abs(float s) => MathF.Abs(s);
-    public static int Abs(int s) => Math.Abs(s);
-    public static double Abs(double s) => Math.Abs(s);
     public static float Asin(float s) => MathF.Asin(s);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Ceil(float s) => MathF.Ceiling(s);
     public static int CeilToInt(float s) => (int)MathF.Ceiling(s);
-    public static float Floor(float s) => MathF.Floor(s);
     public static int FloorToInt(float s) => (int)MathF.Floor(s);
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-    public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
-    public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Cos(float s) => MathF.Cos(s);
     public static float Sin(float s) => MathF.Sin(s);
     public static float Tan(float s) => MathF.Tan(s);
     public static float Sqrt(float s) => MathF.Sqrt(s);
     public static float Exp(float s) => MathF.Exp(s);
-    public static float Pow(float x, float y) => MathF.Pow(x, y);
     public static float DegToRad(float deg) => deg * (Pi / 180f);
     public static float RadToDeg(float rad) => rad * (180f / Pi);
     public static float Lerp(float from, float to, float weight) => from + (to - from) * weight;
-    public static double Lerp(double from, double to, double weight) => from + (to - from) * weight;
     public static float LerpAngle(float from, float to, float weight)
     {
         var difference = (to - from) % Tau;
         var distance = (2f * difference) % Tau - difference;
         return from + distance * weight;
     }
-    public static float InverseLerp(float from, float to, float weight) => (weight - from) / (to - from);
     public static float LinearToDb(float linear) => MathF.Log(linear) * 8.6858896380650365530225783783321f;
-    public static float DbToLinear(float db) => MathF.Exp(db * 0.11512925464970228420089957273422f);
     public static float Max(float a, float b) => a > b ? a : b;
     public static double Max(double a, double b) => a > b ? a : b;
-    public static int Max(int a, int b) => a > b ? a : b;
     public static float Min(float a, float b) => a < b ? a : b;
-    public static double Min(double a, double b) => a < b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
     public static float Round(float s) => MathF.Round(s);
     public static int RoundToInt(float s) => (int)MathF.Round(s);
     public static float PosMod(float a, float b) { var c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
-    public static int PosMod(int a, int b) { var c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
     public static float Wrap(float value, float min, float max) { var range = max - min; return range == 0 ? min : min + PosMod(value - min, range); }
     public static float SmoothStep(float from, float to, float weight)
     {
@@ -55,8 +42,6 @@ public static class Mathf
         return x * x * (3 - 2 * x);
     }
     public static bool IsEqualApprox(float a, float b) => a == b || Abs(a - b) < Max(0.00001f * Abs(a), 0.00001f);
-    public static bool IsZeroApprox(float s) => Abs(s) < 0.00001f;
-    public static float MoveToward(float from, float to, float delta) => Abs(to - from) <= delta ? to : from + MathF.Sign(to - from) * delta;
 }
 
 public struct Vector2 : IEquatable<Vector2>
@@ -66,30 +51,16 @@ public struct Vector2 : IEquatable<Vector2>
     public Vector2(float x, float y) { X = x; Y = y; }
     public static Vector2 Zero => new(0, 0);
     public static Vector2 One => new(1, 1);
-    public static Vector2 Up => new(0, -1);
-    public static Vector2 Down => new(0, 1);
-    public static Vector2 Left => new(-1, 0);
-    public static Vector2 Right => new(1, 0);
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y);
-    public readonly float LengthSquared() => X * X + Y * Y;
-    public readonly Vector2 Normalized() { var l = Length(); return l == 0 ? this : new(X / l, Y / l); }
     public readonly float DistanceTo(Vector2 to) => (to - this).Length();
-    public readonly float Dot(Vector2 with) => X * with.X + Y * with.Y;
-    public readonly float Angle() => MathF.Atan2(Y, X);
-    public readonly Vector2 Abs() => new(MathF.Abs(X), MathF.Abs(Y));
-    public readonly Vector2 Rotated(float angle) { var c = MathF.Cos(angle); var s = MathF.Sin(angle); return new(X * c - Y * s, X * s + Y * c); }
     public readonly Vector2 Lerp(Vector2 to, float weight) => new(X + (to.X - X) * weight, Y + (to.Y - Y) * weight);
     public readonly Vector2 Clamp(Vector2 min, Vector2 max) => new(Mathf.Clamp(X, min.X, max.X), Mathf.Clamp(Y, min.Y, max.Y));
-    public readonly Vector2 Round() => new(MathF.Round(X), MathF.Round(Y));
     public readonly Vector2 Floor() => new(MathF.Floor(X), MathF.Floor(Y));
-    public readonly bool IsEqualApprox(Vector2 other) => Mathf.IsEqualApprox(X, other.X) && Mathf.IsEqualApprox(Y, other.Y);
-    public static Vector2 FromAngle(float angle) => new(MathF.Cos(angle), MathF.Sin(angle));
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
     public static Vector2 operator -(Vector2 a) => new(-a.X, -a.Y);
     public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.X * b.X, a.Y * b.Y);
     public static Vector2 operator *(Vector2 a, float s) => new(a.X * s, a.Y * s);
-    public static Vector2 operator *(float s, Vector2 a) => new(a.X * s, a.Y * s);
     public static Vector2 operator /(Vector2 a, float s) => new(a.X / s, a.Y / s);
     public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.X / b.X, a.Y / b.Y);
     public static bool operator ==(Vector2 a, Vector2 b) => a.Equals(b);
@@ -106,14 +77,12 @@ public struct Vector2I : IEquatable<Vector2I>
     public int Y;
     public Vector2I(int x, int y) { X = x; Y = y; }
     public static Vector2I Zero => new(0, 0);
-    public static Vector2I One => new(1, 1);
     public static Vector2I Up => new(0, -1);
     public static Vector2I Down => new(0, 1);
     public static Vector2I Left => new(-1, 0);
     public static Vector2I Right => new(1, 0);
     public static Vector2I operator +(Vector2I a, Vector2I b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2I operator -(Vector2I a, Vector2I b) => new(a.X - b.X, a.Y - b.Y);
-    public static Vector2I operator *(Vector2I a, int s) => new(a.X * s, a.Y * s);
     public static Vector2I operator /(Vector2I a, int s) => new(a.X / s, a.Y / s);
     public static bool operator ==(Vector2I a, Vector2I b) => a.Equals(b);
     public static bool operator !=(Vector2I a, Vector2I b) => !a.Equals(b);
@@ -134,30 +103,18 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Zero => new(0, 0, 0);
     public static Vector3 One => new(1, 1, 1);
     public static Vector3 Up => new(0, 1, 0);
-    public static Vector3 Down => new(0, -1, 0);
-    public static Vector3 Left => new(-1, 0, 0);
-    public static Vector3 Right => new(1, 0, 0);
-    public static Vector3 Forward => new(0, 0, -1);
-    public static Vector3 Back => new(0, 0, 1);
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y + Z * Z);
-    public readonly float LengthSquared() => X * X + Y * Y + Z * Z;
     public readonly Vector3 Normalized() { var l = Length(); return l == 0 ? this : new(X / l, Y / l, Z / l); }
-    public readonly float DistanceTo(Vector3 to) => (to - this).Length();
     public readonly float Dot(Vector3 with) => X * with.X + Y * with.Y + Z * with.Z;
     public readonly Vector3 Cross(Vector3 with) => new(Y * with.Z - Z * with.Y, Z * with.X - X * with.Z, X * with.Y - Y * with.X);
     public readonly Vector3 Lerp(Vector3 to, float weight) => new(X + (to.X - X) * weight, Y + (to.Y - Y) * weight, Z + (to.Z - Z) * weight);
-    public readonly Vector3 Abs() => new(MathF.Abs(X), MathF.Abs(Y), MathF.Abs(Z));
-    public readonly bool IsEqualApprox(Vector3 other) => Mathf.IsEqualApprox(X, other.X) && Mathf.IsEqualApprox(Y, other.Y) && Mathf.IsEqualApprox(Z, other.Z);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3 operator -(Vector3 a) => new(-a.X, -a.Y, -a.Z);
     public static Vector3 operator *(Vector3 a, Vector3 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z);
     public static Vector3 operator *(Vector3 a, float s) => new(a.X * s, a.Y * s, a.Z * s);
-    public static Vector3 operator *(float s, Vector3 a) => new(a.X * s, a.Y * s, a.Z * s);
     public static Vector3 operator /(Vector3 a, float s) => new(a.X / s, a.Y / s, a.Z / s);
     public static Vector3 operator /(Vector3 a, Vector3 b) => new(a.X / b.X, a.Y / b.Y, a.Z / b.Z);
-    public static bool operator ==(Vector3 a, Vector3 b) => a.Equals(b);
-    public static bool operator !=(Vector3 a, Vector3 b) => !a.Equals(b);
     public readonly bool Equals(Vector3 other) => X == other.X && Y == other.Y && Z == other.Z;
     public override readonly bool Equals(object? obj) => obj is Vector3 other && Equals(other);
     public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z);
@@ -183,12 +140,6 @@ public struct Rect2 : IEquatable<Rect2>
     public readonly Vector2 GetCenter() => Position + Size / 2;
     public readonly bool HasPoint(Vector2 point) =>
         point.X >= Position.X && point.Y >= Position.Y && point.X < Position.X + Size.X && point.Y < Position.Y + Size.Y;
-    public readonly bool Intersects(Rect2 b) =>
-        Position.X < b.Position.X + b.Size.X && Position.X + Size.X > b.Position.X &&
-        Position.Y < b.Position.Y + b.Size.Y && Position.Y + Size.Y > b.Position.Y;
-    public readonly Rect2 Grow(float by) => new(Position - new Vector2(by, by), Size + new Vector2(by * 2, by * 2));
-    public static bool operator ==(Rect2 a, Rect2 b) => a.Equals(b);
-    public static bool operator !=(Rect2 a, Rect2 b) => !a.Equals(b);
     public readonly bool Equals(Rect2 other) => Position == other.Position && Size == other.Size;
     public override readonly bool Equals(object? obj) => obj is Rect2 other && Equals(other);
     public override readonly int GetHashCode() => HashCode.Combine(Position, Size);
@@ -201,7 +152,6 @@ public struct Rect2I : IEquatable<Rect2I>
     public Rect2I(Vector2I position, Vector2I size) { Position = position; Size = size; }
     public Rect2I(int x, int y, int width, int height) : this(new(x, y), new(width, height)) { }
     public Vector2I End { readonly get => Position + Size; set => Size = value - Position; }
-    public readonly bool HasArea() => Size.X > 0 && Size.Y > 0;
     public readonly bool Encloses(Rect2I b) =>
         b.Position.X >= Position.X && b.Position.Y >= Position.Y && b.End.X <= End.X && b.End.Y <= End.Y;
     public readonly Rect2I Merge(Rect2I b)
@@ -210,8 +160,6 @@ public struct Rect2I : IEquatable<Rect2I>
         var end = new Vector2I(Math.Max(End.X, b.End.X), Math.Max(End.Y, b.End.Y));
         return new(begin, end - begin);
     }
-    public static bool operator ==(Rect2I a, Rect2I b) => a.Equals(b);
-    public static bool operator !=(Rect2I a, Rect2I b) => !a.Equals(b);
     public readonly bool Equals(Rect2I other) => Position == other.Position && Size == other.Size;
     public override readonly bool Equals(object? obj) => obj is Rect2I other && Equals(other);
     public override readonly int GetHashCode() => HashCode.Combine(Position, Size);
@@ -233,9 +181,6 @@ public struct Color : IEquatable<Color>
         float Channel(int index) => Convert.ToInt32(hex.Substring(index * 2, 2), 16) / 255f;
         R = Channel(0); G = Channel(1); B = Channel(2); A = hex.Length == 8 ? Channel(3) : 1f;
     }
-    public static Color FromHtml(string rgba) => new(rgba);
-    public static Color Color8(byte r8, byte g8, byte b8, byte a8 = 255) => new(r8 / 255f, g8 / 255f, b8 / 255f, a8 / 255f);
-    public readonly float Luminance => 0.2126f * R + 0.7152f * G + 0.0722f * B;
     public readonly Color Lerp(Color to, float weight) =>
         new(R + (to.R - R) * weight, G + (to.G - G) * weight, B + (to.B - B) * weight, A + (to.A - A) * weight);
     public readonly Color Blend(Color over)
@@ -245,21 +190,10 @@ public struct Color : IEquatable<Color>
         if (a == 0) return new(0, 0, 0, 0);
         return new((R * A * sa + over.R * over.A) / a, (G * A * sa + over.G * over.A) / a, (B * A * sa + over.B * over.A) / a, a);
     }
-    public readonly Color Lightened(float amount) => new(R + (1f - R) * amount, G + (1f - G) * amount, B + (1f - B) * amount, A);
-    public readonly Color Darkened(float amount) => new(R * (1f - amount), G * (1f - amount), B * (1f - amount), A);
-    public readonly string ToHtml(bool includeAlpha = true)
-    {
-        static string Hex(float v) => ((int)MathF.Round(Math.Clamp(v, 0f, 1f) * 255f)).ToString("x2");
-        return Hex(R) + Hex(G) + Hex(B) + (includeAlpha ? Hex(A) : "");
-    }
-    public static Color operator +(Color a, Color b) => new(a.R + b.R, a.G + b.G, a.B + b.B, a.A + b.A);
     public static Color operator -(Color a, Color b) => new(a.R - b.R, a.G - b.G, a.B - b.B, a.A - b.A);
     public static Color operator *(Color a, Color b) => new(a.R * b.R, a.G * b.G, a.B * b.B, a.A * b.A);
     public static Color operator *(Color a, float s) => new(a.R * s, a.G * s, a.B * s, a.A * s);
-    public static Color operator *(float s, Color a) => new(a.R * s, a.G * s, a.B * s, a.A * s);
     public static Color operator /(Color a, float s) => new(a.R / s, a.G / s, a.B / s, a.A / s);
-    public static bool operator ==(Color a, Color b) => a.Equals(b);
-    public static bool operator !=(Color a, Color b) => !a.Equals(b);
     public readonly bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
     public override readonly bool Equals(object? obj) => obj is Color other && Equals(other);
     public override readonly int GetHashCode() => HashCode.Combine(R, G, B, A);
@@ -269,13 +203,6 @@ public struct Color : IEquatable<Color>
 public static class Colors
 {
     public static Color White => new(1, 1, 1);
-    public static Color Black => new(0, 0, 0);
-    public static Color Transparent => new(1, 1, 1, 0);
-    public static Color Red => new(1, 0, 0);
-    public static Color Green => new(0, 1, 0);
-    public static Color Blue => new(0, 0, 1);
-    public static Color Yellow => new(1, 1, 0);
-    public static Color Gray => new(0.745098f, 0.745098f, 0.745098f);
 }
 
 public struct Basis
@@ -285,15 +212,6 @@ public struct Basis
     public Vector3 Z { get; set; }
     public Basis(Vector3 column0, Vector3 column1, Vector3 column2) { X = column0; Y = column1; Z = column2; }
     public static Basis Identity => new(new(1, 0, 0), new(0, 1, 0), new(0, 0, 1));
-    public Basis(Vector3 axis, float angle)
-    {
-        axis = axis.Normalized();
-        var c = MathF.Cos(angle); var s = MathF.Sin(angle); var t = 1 - c;
-        X = new(t * axis.X * axis.X + c, t * axis.X * axis.Y + s * axis.Z, t * axis.X * axis.Z - s * axis.Y);
-        Y = new(t * axis.X * axis.Y - s * axis.Z, t * axis.Y * axis.Y + c, t * axis.Y * axis.Z + s * axis.X);
-        Z = new(t * axis.X * axis.Z + s * axis.Y, t * axis.Y * axis.Z - s * axis.X, t * axis.Z * axis.Z + c);
-    }
-    public readonly Vector3 Scale => new(X.Length(), Y.Length(), Z.Length());
     public readonly float Determinant() => X.Dot(Y.Cross(Z));
     public readonly Basis Transposed() => new(new(X.X, Y.X, Z.X), new(X.Y, Y.Y, Z.Y), new(X.Z, Y.Z, Z.Z));
     public readonly Basis Inverse()
@@ -301,13 +219,6 @@ public struct Basis
         var det = Determinant();
         var r0 = Y.Cross(Z) / det; var r1 = Z.Cross(X) / det; var r2 = X.Cross(Y) / det;
         return new Basis(r0, r1, r2).Transposed();
-    }
-    public readonly Basis Orthonormalized()
-    {
-        var x = X.Normalized();
-        var y = (Y - x * x.Dot(Y)).Normalized();
-        var z = (Z - x * x.Dot(Z) - y * y.Dot(Z)).Normalized();
-        return new(x, y, z);
     }
     public static Vector3 operator *(Basis b, Vector3 v) => b.X * v.X + b.Y * v.Y + b.Z * v.Z;
     public static Basis operator *(Basis a, Basis b) => new(a * b.X, a * b.Y, a * b.Z);
@@ -371,5 +282,4 @@ public struct Aabb
         var end = new Vector3(MathF.Max(End.X, point.X), MathF.Max(End.Y, point.Y), MathF.Max(End.Z, point.Z));
         return new(begin, end - begin);
     }
-    public readonly Aabb Merge(Aabb with) => Expand(with.Position).Expand(with.End);
 }

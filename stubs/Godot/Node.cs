@@ -15,7 +15,6 @@ public partial class Node : GodotObject
     public const long NotificationReady = 13;
     public const long NotificationApplicationFocusIn = 2016;
     public const long NotificationApplicationFocusOut = 2017;
-    public const long NotificationWMCloseRequest = 1006;
 
     private readonly List<Node> _children = [];
     private Node? _parent;
@@ -91,25 +90,12 @@ public partial class Node : GodotObject
         while (_children.Any(child => child != node && child._name == node._name)) node._name = baseName + index++;
     }
 
-    public void AddSibling(Node sibling, bool forceReadableName = false)
-    {
-        var parent = _parent ?? throw new InvalidOperationException("Can't add a sibling to a node without a parent.");
-        parent.AddChild(sibling, forceReadableName);
-        parent.MoveChild(sibling, GetIndex() + 1);
-    }
-
     public void RemoveChild(Node node)
     {
         if (node._parent != this) throw new InvalidOperationException($"Cannot remove child '{node.Name}' as it is not a child of '{Name}'.");
         if (node._tree != null) node.PropagateExit();
         _children.Remove(node);
         node._parent = null;
-    }
-
-    public void Reparent(Node newParent, bool keepGlobalTransform = true)
-    {
-        _parent?.RemoveChild(this);
-        newParent.AddChild(this);
     }
 
     public void MoveChild(Node childNode, int toIndex)
@@ -120,7 +106,6 @@ public partial class Node : GodotObject
     }
 
     public int GetIndex(bool includeInternal = false) => _parent?._children.IndexOf(this) ?? -1;
-    public int GetChildCount(bool includeInternal = false) => _children.Count;
     public Node GetChild(int idx, bool includeInternal = false) => _children[idx < 0 ? _children.Count + idx : idx];
     public T GetChild<T>(int idx, bool includeInternal = false) where T : class => (T)(object)GetChild(idx, includeInternal);
     public Collections.Array<Node> GetChildren(bool includeInternal = false) => new(_children);
@@ -156,8 +141,6 @@ public partial class Node : GodotObject
         for (var t = node.GetType(); t != null; t = t.BaseType) if (t.Name == type) return true;
         return false;
     }
-
-    public bool HasNode(NodePath path) => Resolve(path) != null;
     public Node GetNode(NodePath path) => GetNode<Node>(path);
     public Node? GetNodeOrNull(NodePath path) => Resolve(path);
     public T? GetNodeOrNull<T>(NodePath path) where T : class => Resolve(path) as T;
@@ -303,13 +286,8 @@ public partial class Node : GodotObject
 
     public void SetProcess(bool enable) => _processing = enable;
     public bool IsProcessing() => _processing ?? Overrides(nameof(_Process));
-    public void SetPhysicsProcess(bool enable) { }
-    public void SetProcessInput(bool enable) => _processInput = enable;
-    public void SetProcessUnhandledInput(bool enable) => _processUnhandledInput = enable;
-    public bool IsProcessingInput() => _processInput ?? Overrides(nameof(_Input));
-    public bool IsProcessingUnhandledInput() => _processUnhandledInput ?? Overrides(nameof(_UnhandledInput));
-    private bool? _processInput;
-    private bool? _processUnhandledInput;
+    public bool IsProcessingInput() => Overrides(nameof(_Input));
+    public bool IsProcessingUnhandledInput() => Overrides(nameof(_UnhandledInput));
 
     private bool Overrides(string method)
     {
@@ -337,17 +315,6 @@ public partial class Node : GodotObject
         var tween = new Tween(this);
         (_tree ?? SceneTree.Current)?.AddTween(tween);
         return tween;
-    }
-
-    public void AddToGroup(StringName group, bool persistent = false) => _groups.Add(group);
-    public void RemoveFromGroup(StringName group) => _groups.Remove(group);
-    public bool IsInGroup(StringName group) => _groups.Contains(group);
-    private readonly HashSet<string> _groups = [];
-
-    public void PropagateNotification(int what)
-    {
-        Notification(what);
-        foreach (var child in _children.ToArray()) child.PropagateNotification(what);
     }
 
     private void PropagateEnter(SceneTree tree)
@@ -401,9 +368,5 @@ public partial class Node : GodotObject
 
     public new class SignalName : GodotObject.SignalName
     {
-        public static readonly StringName Ready = "Ready";
-        public static readonly StringName TreeEntered = "TreeEntered";
-        public static readonly StringName TreeExiting = "TreeExiting";
-        public static readonly StringName TreeExited = "TreeExited";
     }
 }

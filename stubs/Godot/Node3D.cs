@@ -13,22 +13,6 @@ public partial class Node3D : Node
     }
     public event Action? VisibilityChanged;
     public Vector3 Position { get => Transform.Origin; set => Transform = new(Transform.Basis, value); }
-    public Basis Basis { get => Transform.Basis; set => Transform = new(value, Transform.Origin); }
-    public Vector3 Scale
-    {
-        get => Transform.Basis.Scale;
-        set
-        {
-            var basis = Transform.Basis.Orthonormalized();
-            Transform = new(new Basis(basis.X * value.X, basis.Y * value.Y, basis.Z * value.Z), Transform.Origin);
-        }
-    }
-    public Vector3 Rotation { get; set; }
-    public Vector3 RotationDegrees
-    {
-        get => new(Mathf.RadToDeg(Rotation.X), Mathf.RadToDeg(Rotation.Y), Mathf.RadToDeg(Rotation.Z));
-        set => Rotation = new(Mathf.DegToRad(value.X), Mathf.DegToRad(value.Y), Mathf.DegToRad(value.Z));
-    }
     public Transform3D GlobalTransform
     {
         get => ParentTransform() * Transform;
@@ -45,8 +29,6 @@ public partial class Node3D : Node
         set => GlobalTransform = new(value, GlobalTransform.Origin);
     }
     private Transform3D ParentTransform() => GetParent() is Node3D parent ? parent.GlobalTransform : Transform3D.Identity;
-    public void Show() => Visible = true;
-    public void Hide() => Visible = false;
     public bool IsVisibleInTree()
     {
         for (Node? node = this; node != null; node = node.GetParent())
@@ -54,13 +36,8 @@ public partial class Node3D : Node
         return IsInsideTree();
     }
     public Vector3 ToLocal(Vector3 globalPoint) => GlobalTransform.AffineInverse() * globalPoint;
-    public Vector3 ToGlobal(Vector3 localPoint) => GlobalTransform * localPoint;
-    public void LookAt(Vector3 target, Vector3? up = null, bool useModelFront = false) =>
-        GlobalTransform = GlobalTransform.LookingAt(target, up);
     public void LookAtFromPosition(Vector3 position, Vector3 target, Vector3? up = null, bool useModelFront = false) =>
         GlobalTransform = new Transform3D(GlobalTransform.Basis, position).LookingAt(target, up);
-    public void RotateY(float angle) => Basis = new Basis(Vector3.Up, angle) * Basis;
-    public void RotateX(float angle) => Basis = new Basis(Vector3.Right, angle) * Basis;
 }
 
 public partial class Camera3D : Node3D
@@ -72,7 +49,6 @@ public partial class Camera3D : Node3D
     public float Near { get; set; } = 0.05f;
     public float Far { get; set; } = 4000;
     public bool Current { get; set; }
-    public void MakeCurrent() => Current = true;
     public bool IsPositionBehind(Vector3 worldPoint) => (GlobalTransform.AffineInverse() * worldPoint).Z >= -Near;
     /// <summary>Perspective projection into the camera's viewport (the field of view is vertical).</summary>
     public Vector2 UnprojectPosition(Vector3 worldPoint)
@@ -84,15 +60,12 @@ public partial class Camera3D : Node3D
     }
 }
 
-public partial class World3D : Resource { }
-public partial class VisualInstance3D : Node3D { public uint Layers { get; set; } = 1; }
+public partial class VisualInstance3D : Node3D { }
 
 public partial class GeometryInstance3D : VisualInstance3D
 {
     public float Transparency { get; set; }
     public Aabb CustomAabb { get; set; }
-    public Material? MaterialOverride { get; set; }
-    public Material? MaterialOverlay { get; set; }
 }
 
 public partial class MeshInstance3D : GeometryInstance3D
@@ -101,7 +74,6 @@ public partial class MeshInstance3D : GeometryInstance3D
     public Mesh? Mesh { get; set; }
     public Material? GetSurfaceOverrideMaterial(int surface) => _overrides.GetValueOrDefault(surface);
     public void SetSurfaceOverrideMaterial(int surface, Material? material) => _overrides[surface] = material;
-    public int GetSurfaceOverrideMaterialCount() => Mesh?.GetSurfaceCount() ?? 0;
 }
 
 public partial class Mesh : Resource

@@ -8,5 +8,4 @@ public struct Projection
     public Vector4 Z;
     public Vector4 W;
     public Projection(Vector4 x, Vector4 y, Vector4 z, Vector4 w) { X = x; Y = y; Z = z; W = w; }
-    public static Projection Identity => new(new(1, 0, 0, 0), new(0, 1, 0, 0), new(0, 0, 1, 0), new(0, 0, 0, 1));
 }

@@ -6,10 +6,6 @@ namespace Godot;
 public partial class Resource : RefCounted
 {
     public string ResourcePath { get; set; } = "";
-    public string ResourceName { get; set; } = "";
-    public bool ResourceLocalToScene { get; set; }
-    public event Action? Changed;
-    public void EmitChanged() => Changed?.Invoke();
     public virtual Resource Duplicate(bool subresources = false) => (Resource)MemberwiseClone();
     /// <summary>Reads the resource's file where the stand-in can (stand-in engine use).</summary>
     internal virtual void LoadFrom(string path) { }
@@ -23,7 +19,6 @@ public partial class Texture2D : Texture
     public virtual int GetHeight() => GetImage()?.GetHeight() ?? 0;
     public Vector2 GetSize() => new(GetWidth(), GetHeight());
     public virtual Image? GetImage() => null;
-    public virtual bool HasAlpha() => true;
 }
 
 public partial class ImageTexture : Texture2D
@@ -36,9 +31,6 @@ public partial class ImageTexture : Texture2D
     public override int GetWidth() => _image?.GetWidth() ?? 0;
     public override int GetHeight() => _image?.GetHeight() ?? 0;
 }
-
-public partial class CompressedTexture2D : Texture2D { }
-public partial class PlaceholderTexture2D : Texture2D { public Vector2 Size { get; set; } }
 
 public partial class AtlasTexture : Texture2D
 {
@@ -68,10 +60,9 @@ public partial class Image : Resource
     private int _height;
     private Format _format = Format.Rgba8;
     private Color[] _pixels = [];
-    private bool _mipmaps;
 
     public static Image CreateEmpty(int width, int height, bool useMipmaps, Format format) =>
-        new() { _width = width, _height = height, _format = format, _mipmaps = useMipmaps, _pixels = new Color[width * height] };
+        new() { _width = width, _height = height, _format = format, _pixels = new Color[width * height] };
 
     /// <summary>Decodes a PNG (or other stb_image format) file; null when it can't be read, as the engine logs and returns null.</summary>
     public static Image? LoadFromFile(string path)
@@ -98,13 +89,11 @@ public partial class Image : Resource
     public Vector2I GetSize() => new(_width, _height);
     public Format GetFormat() => _format;
     public bool IsEmpty() => _width == 0 || _height == 0;
-    public bool HasMipmaps() => _mipmaps;
-    public Error GenerateMipmaps(bool renormalize = false) { _mipmaps = true; return Error.Ok; }
+    public Error GenerateMipmaps(bool renormalize = false) => Error.Ok;
     public Color GetPixel(int x, int y) => _pixels[Index(x, y)];
     public Color GetPixelv(Vector2I point) => GetPixel(point.X, point.Y);
     public void SetPixel(int x, int y, Color color) => _pixels[Index(x, y)] = color;
     public void SetPixelv(Vector2I point, Color color) => SetPixel(point.X, point.Y, color);
-    public void Fill(Color color) => Array.Fill(_pixels, color);
     public void Convert(Format format) => _format = format;
     public override Resource Duplicate(bool subresources = false)
     {
@@ -175,20 +164,17 @@ public partial class Bitmap : Resource
             _bits[y * _size.X + x] = image.GetPixel(x, y).A > threshold;
     }
     public bool GetBit(int x, int y) => _bits[y * _size.X + x];
-    public void SetBit(int x, int y, bool bit) => _bits[y * _size.X + x] = bit;
     public Vector2I GetSize() => _size;
     public int GetTrueBitCount() => _bits.Count(bit => bit);
 }
 
 public partial class Shader : Resource
 {
-    public string Code { get; set; } = "";
 }
 
 public partial class Material : Resource
 {
     public int RenderPriority { get; set; }
-    public Material? NextPass { get; set; }
 }
 
 public partial class ShaderMaterial : Material
@@ -226,28 +212,21 @@ public partial class BaseMaterial3D : Material
     public enum TransparencyEnum { Disabled, Alpha, AlphaScissor, AlphaHash, AlphaDepthPrePass }
     public enum ShadingModeEnum { Unshaded, PerPixel, PerVertex }
     public enum DepthDrawModeEnum { OpaqueOnly, Always, Disabled }
-    public enum CullModeEnum { Back, Front, Disabled }
     public Color AlbedoColor { get; set; } = Colors.White;
-    public Texture2D? AlbedoTexture { get; set; }
     public TransparencyEnum Transparency { get; set; }
     public ShadingModeEnum ShadingMode { get; set; } = ShadingModeEnum.PerPixel;
     public DepthDrawModeEnum DepthDrawMode { get; set; }
-    public CullModeEnum CullMode { get; set; }
     public bool VertexColorUseAsAlbedo { get; set; }
     public bool UsePointSize { get; set; }
     public float PointSize { get; set; } = 1;
-    public bool EmissionEnabled { get; set; }
-    public Color Emission { get; set; }
 }
 
 public partial class StandardMaterial3D : BaseMaterial3D { }
-public partial class ORMMaterial3D : BaseMaterial3D { }
 
 /// <summary>A scene. Scenes are not written, so instantiating one creates the asked node type (stand-in).</summary>
 public partial class PackedScene : Resource
 {
     public enum GenEditState { Disabled, Instance, Main, MainInherited }
-    public Node Instantiate(GenEditState editState = GenEditState.Disabled) => Instantiate<Node>(editState);
     private Node? _packed;
     /// <summary>A packed node tree instantiates as a copy of its nodes, names, transforms and meshes.</summary>
     public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class
@@ -268,7 +247,6 @@ public partial class PackedScene : Resource
     /// res:// scene path: the host fills a new instance's root with it (stand-in host use).
     /// </summary>
     public static Dictionary<string, Action<Node>> Contents { get; } = [];
-    public bool CanInstantiate() => true;
     public Error Pack(Node path) { _packed = Copy(path); return Error.Ok; }
 
     private static Node Copy(Node node)

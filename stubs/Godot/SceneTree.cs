@@ -40,16 +40,6 @@ public partial class SceneTree : MainLoop
         return timer;
     }
 
-    public Tween CreateTween()
-    {
-        var tween = new Tween(null);
-        AddTween(tween);
-        return tween;
-    }
-
-    public Collections.Array<Node> GetNodesInGroup(StringName group) =>
-        new(Root.SelfAndDescendants().Where(node => node.IsInGroup(group)));
-
     internal void AddTween(Tween tween) => _tweens.Add(tween);
     internal void QueueDelete(Node node) => _deleteQueue.Add(node);
     internal void QueueDeferredCall(Action call) => _deferredCalls.Add(call);
@@ -129,23 +119,16 @@ public partial class SceneTreeTimer : RefCounted
     internal bool ProcessAlways;
     public event Action? Timeout;
     internal void EmitTimeout() => Timeout?.Invoke();
-
-    public new class SignalName : GodotObject.SignalName
-    {
-        public static readonly StringName Timeout = "Timeout";
-    }
 }
 
 public partial class Timer : Node
 {
-    public enum TimerProcessCallback { Physics, Idle }
     private double _timeLeft;
     private bool _running;
     public double WaitTime { get; set; } = 1.0;
     public bool OneShot { get; set; }
     public bool Autostart { get; set; }
     public bool Paused { get; set; }
-    public double TimeLeft => _running ? _timeLeft : 0;
     public event Action? Timeout;
 
     public void Start(double timeSec = -1)
@@ -155,7 +138,6 @@ public partial class Timer : Node
         _running = true;
     }
     public void Stop() => _running = false;
-    public bool IsStopped() => !_running;
 
     public override void _Notification(int what)
     {
@@ -184,5 +166,4 @@ public static class Time
     internal static void Advance(double delta) => _seconds += delta;
     public static ulong GetTicksMsec() => (ulong)(_seconds * 1000.0);
     public static ulong GetTicksUsec() => (ulong)(_seconds * 1_000_000.0);
-    public static double GetUnixTimeFromSystem() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
 }

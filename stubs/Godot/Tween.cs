@@ -7,22 +7,17 @@ public partial class Tween : RefCounted
 {
     public enum TransitionType { Linear, Sine, Quint, Quart, Quad, Expo, Elastic, Cubic, Circ, Bounce, Back, Spring }
     public enum EaseType { In, Out, InOut, OutIn }
-    public enum TweenProcessMode { Physics, Idle }
-    public enum TweenPauseMode { Bound, Stop, Process }
 
     private readonly Node? _boundNode;
     private readonly List<List<Tweener>> _steps = [];
     private bool _parallel;
-    private bool _nextParallel;
     private int _loops = 1;
     private int _loopsDone;
     private int _currentStep;
     private bool _running = true;
     private bool _valid = true;
-    private bool _started;
     internal TransitionType DefaultTransition = TransitionType.Linear;
     internal EaseType DefaultEase = EaseType.InOut;
-    private double _speed = 1;
 
     internal Tween(Node? boundNode) { _boundNode = boundNode; }
 
@@ -31,41 +26,28 @@ public partial class Tween : RefCounted
     public event Action<long>? StepFinished;
 
     public Tween SetParallel(bool parallel = true) { _parallel = parallel; return this; }
-    public Tween Parallel() { _nextParallel = true; return this; }
-    public Tween Chain() { _nextParallel = false; _parallel = false; return this; }
+    public Tween Chain() { _parallel = false; return this; }
     public Tween SetLoops(int loops = 0) { _loops = loops; return this; }
     public Tween SetTrans(TransitionType trans) { DefaultTransition = trans; return this; }
     public Tween SetEase(EaseType ease) { DefaultEase = ease; return this; }
-    public Tween SetSpeedScale(float speed) { _speed = speed; return this; }
-    public Tween SetProcessMode(TweenProcessMode mode) => this;
-    public Tween SetPauseMode(TweenPauseMode mode) => this;
-    public Tween SetIgnoreTimeScale(bool ignore = true) => this;
-    public Tween BindNode(Node node) => this;
     public void Kill() { _valid = false; _running = false; }
     public void Pause() => _running = false;
     public void Play() => _running = true;
-    public void Stop() { _running = false; _currentStep = 0; _started = false; }
     public bool IsRunning() => _running && _valid;
     public bool IsValid() => _valid;
-    public int GetLoopsLeft() => _loops <= 0 ? -1 : _loops - _loopsDone;
 
     public PropertyTweener TweenProperty(GodotObject @object, NodePath property, Variant finalVal, double duration) =>
         Append(new PropertyTweener(this, @object, property, finalVal, duration));
     public MethodTweener TweenMethod(Callable method, Variant from, Variant to, double duration) =>
         Append(new MethodTweener(this, method, from, to, duration));
     public CallbackTweener TweenCallback(Callable callback) => Append(new CallbackTweener(this, callback));
-    public IntervalTweener TweenInterval(double time) => Append(new IntervalTweener(this, time));
 
     private T Append<T>(T tweener) where T : Tweener
     {
-        if (_steps.Count == 0 || !(_parallel || _nextParallel)) _steps.Add([]);
+        if (_steps.Count == 0 || !_parallel) _steps.Add([]);
         _steps[^1].Add(tweener);
-        _nextParallel = false;
         return tweener;
     }
-
-    /// <summary>Advances the tween; false once it is finished or killed (stand-in engine use).</summary>
-    public bool CustomStep(double delta) => Step(delta);
 
     internal bool Step(double delta)
     {
@@ -74,8 +56,7 @@ public partial class Tween : RefCounted
         if (!_running) return true;
         if (_boundNode != null && (!_boundNode.IsInsideTree() || !_boundNode.CanProcess())) return true;
         if (_steps.Count == 0) { _valid = false; return false; }
-        var remaining = delta * _speed;
-        _started = true;
+        var remaining = delta;
         while (remaining >= 0 && _valid)
         {
             var step = _steps[_currentStep];
@@ -144,13 +125,6 @@ public partial class Tween : RefCounted
             Convert.ToDouble(from.Obj) + (Convert.ToDouble(to.Obj) - Convert.ToDouble(from.Obj)) * weight,
         _ => weight >= 1 ? to : from,
     };
-
-    public new class SignalName : GodotObject.SignalName
-    {
-        public static readonly StringName Finished = "Finished";
-        public static readonly StringName LoopFinished = "LoopFinished";
-        public static readonly StringName StepFinished = "StepFinished";
-    }
 }
 
 public abstract partial class Tweener : RefCounted
@@ -184,11 +158,6 @@ public abstract partial class Tweener : RefCounted
         Finish();
         return Elapsed - Delay - duration;
     }
-
-    public new class SignalName : GodotObject.SignalName
-    {
-        public static readonly StringName Finished = "Finished";
-    }
 }
 
 public partial class PropertyTweener : Tweener
@@ -199,7 +168,6 @@ public partial class PropertyTweener : Tweener
     private readonly double _duration;
     private Variant? _from;
     private Variant _initial;
-    private bool _relative;
 
     internal PropertyTweener(Tween owner, GodotObject target, string property, Variant final, double duration) : base(owner)
     {
@@ -207,8 +175,6 @@ public partial class PropertyTweener : Tweener
     }
 
     public PropertyTweener From(Variant value) { _from = value; return this; }
-    public PropertyTweener FromCurrent() { _from = PropertyPath.Get(_target, _property); return this; }
-    public PropertyTweener AsRelative() { _relative = true; return this; }
     public PropertyTweener SetDelay(double delay) { Delay = delay; return this; }
     public PropertyTweener SetTrans(Tween.TransitionType trans) { Trans = trans; return this; }
     public PropertyTweener SetEase(Tween.EaseType ease) { EaseMode = ease; return this; }
@@ -216,18 +182,8 @@ public partial class PropertyTweener : Tweener
     internal override double Advance(double delta) => AdvanceTimed(delta, _duration, weight =>
     {
         if (!IsInstanceValid(_target)) return;
-        var to = _relative ? Add(_initial, _final) : _final;
-        PropertyPath.Set(_target, _property, Tween.Interpolate(_initial, to, weight));
+        PropertyPath.Set(_target, _property, Tween.Interpolate(_initial, _final, weight));
     }, () => _initial = _from ?? PropertyPath.Get(_target, _property));
-
-    private static Variant Add(Variant a, Variant b) => (a.Obj, b.Obj) switch
-    {
-        (float x, float y) => x + y,
-        (Vector2 x, Vector2 y) => x + y,
-        (Vector3 x, Vector3 y) => x + y,
-        (double x, double y) => x + y,
-        _ => b,
-    };
 }
 
 public partial class MethodTweener : Tweener
@@ -241,8 +197,6 @@ public partial class MethodTweener : Tweener
     {
         _method = method; _from = from; _to = to; _duration = duration;
     }
-
-    public MethodTweener SetDelay(double delay) { Delay = delay; return this; }
     public MethodTweener SetTrans(Tween.TransitionType trans) { Trans = trans; return this; }
     public MethodTweener SetEase(Tween.EaseType ease) { EaseMode = ease; return this; }
 
@@ -254,15 +208,7 @@ public partial class CallbackTweener : Tweener
 {
     private readonly Callable _callback;
     internal CallbackTweener(Tween owner, Callable callback) : base(owner) { _callback = callback; }
-    public CallbackTweener SetDelay(double delay) { Delay = delay; return this; }
     internal override double Advance(double delta) => AdvanceTimed(delta, 0, _ => { }, () => _callback.Call());
-}
-
-public partial class IntervalTweener : Tweener
-{
-    private readonly double _time;
-    internal IntervalTweener(Tween owner, double time) : base(owner) { _time = time; }
-    internal override double Advance(double delta) => AdvanceTimed(delta, _time, _ => { }, null);
 }
 
 /// <summary>Reads and writes a property path such as "modulate:a" by reflection (stand-in engine use).</summary>

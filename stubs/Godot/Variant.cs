@@ -21,15 +21,8 @@ public readonly struct Variant
     private readonly object? _value;
     private Variant(object? value) { _value = value; }
     public object? Obj => _value;
-    public Type VariantType => _value == null ? Type.Nil : Type.Object;
-    public enum Type { Nil, Object }
     public static Variant From<[System.Diagnostics.CodeAnalysis.DynamicallyAccessedMembers(System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.All)] T>(in T from) => new(from);
-    public T As<T>() => _value is T value ? value : (T)Convert.ChangeType(_value!, typeof(T), CultureInfo.InvariantCulture);
     public bool AsBool() => _value switch { bool b => b, null => false, string s => s.Length > 0, _ => Convert.ToDouble(_value, CultureInfo.InvariantCulture) != 0 };
-    public int AsInt32() => _value == null ? 0 : Convert.ToInt32(_value, CultureInfo.InvariantCulture);
-    public long AsInt64() => _value == null ? 0 : Convert.ToInt64(_value, CultureInfo.InvariantCulture);
-    public float AsSingle() => _value == null ? 0 : Convert.ToSingle(_value, CultureInfo.InvariantCulture);
-    public double AsDouble() => _value == null ? 0 : Convert.ToDouble(_value, CultureInfo.InvariantCulture);
     public string AsString() => _value switch
     {
         null => "<null>",
@@ -38,11 +31,6 @@ public readonly struct Variant
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
         _ => _value.ToString() ?? "",
     };
-    public StringName AsStringName() => new(AsString());
-    public Vector2 AsVector2() => (Vector2)_value!;
-    public Vector3 AsVector3() => (Vector3)_value!;
-    public Color AsColor() => (Color)_value!;
-    public GodotObject AsGodotObject() => (GodotObject)_value!;
     public Vector3[] AsVector3Array() => (Vector3[])_value!;
     public Color[] AsColorArray() => (Color[])_value!;
     public override string ToString() => AsString();
@@ -50,37 +38,18 @@ public readonly struct Variant
     public static implicit operator Variant(bool from) => new(from);
     public static implicit operator Variant(int from) => new(from);
     public static implicit operator Variant(long from) => new(from);
-    public static implicit operator Variant(ulong from) => new(from);
     public static implicit operator Variant(float from) => new(from);
     public static implicit operator Variant(double from) => new(from);
     public static implicit operator Variant(string from) => new(from);
-    public static implicit operator Variant(StringName from) => new(from);
-    public static implicit operator Variant(NodePath from) => new(from);
     public static implicit operator Variant(Vector2 from) => new(from);
-    public static implicit operator Variant(Vector2I from) => new(from);
     public static implicit operator Variant(Vector3 from) => new(from);
     public static implicit operator Variant(Vector4 from) => new(from);
     public static implicit operator Variant(Color from) => new(from);
-    public static implicit operator Variant(Rect2 from) => new(from);
     public static implicit operator Variant(Transform3D from) => new(from);
-    public static implicit operator Variant(Basis from) => new(from);
     public static implicit operator Variant(Projection from) => new(from);
     public static implicit operator Variant(GodotObject? from) => new(from);
     public static implicit operator Variant(Vector3[] from) => new(from);
-    public static implicit operator Variant(Vector2[] from) => new(from);
     public static implicit operator Variant(Color[] from) => new(from);
-    public static implicit operator Variant(float[] from) => new(from);
-    public static implicit operator Variant(Collections.Array from) => new(from);
-
-    public static explicit operator bool(Variant from) => from.AsBool();
-    public static explicit operator int(Variant from) => from.AsInt32();
-    public static explicit operator long(Variant from) => from.AsInt64();
-    public static explicit operator float(Variant from) => from.AsSingle();
-    public static explicit operator double(Variant from) => from.AsDouble();
-    public static explicit operator string(Variant from) => from.AsString();
-    public static explicit operator Vector2(Variant from) => from.AsVector2();
-    public static explicit operator Vector3(Variant from) => from.AsVector3();
-    public static explicit operator Color(Variant from) => from.AsColor();
 }
 
 public sealed class StringName : IEquatable<StringName>
@@ -88,7 +57,6 @@ public sealed class StringName : IEquatable<StringName>
     private readonly string _name;
     public StringName() { _name = ""; }
     public StringName(string name) { _name = name ?? ""; }
-    public bool IsEmpty => _name.Length == 0;
     public static implicit operator StringName(string from) => new(from);
     public static implicit operator string(StringName? from) => from?._name ?? "";
     public static bool operator ==(StringName? left, StringName? right) => left is null ? right is null : left.Equals(right);
@@ -104,8 +72,6 @@ public sealed class NodePath : IEquatable<NodePath>
     private readonly string _path;
     public NodePath() { _path = ""; }
     public NodePath(string path) { _path = path ?? ""; }
-    public bool IsAbsolute() => _path.StartsWith('/');
-    public bool IsEmpty => _path.Length == 0;
     public static implicit operator NodePath(string from) => new(from);
     public static implicit operator string(NodePath from) => from._path;
     public bool Equals(NodePath? other) => other is not null && other._path == _path;
@@ -120,7 +86,6 @@ public readonly struct Callable
     public Callable(Delegate @delegate) { Delegate = @delegate; }
     public static Callable From(Action action) => new(action);
     public static Callable From<T0>(Action<T0> action) => new(action);
-    public static Callable From<TResult>(Func<TResult> func) => new(func);
     public Variant Call(params Variant[] args)
     {
         var parameters = Delegate!.Method.GetParameters();

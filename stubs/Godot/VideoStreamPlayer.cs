@@ -57,9 +57,4 @@ public partial class VideoStreamPlayer : Control
         _playing = false;
         Finished?.Invoke();
     }
-
-    public new class SignalName : Control.SignalName
-    {
-        public static readonly StringName Finished = "Finished";
-    }
 }

@@ -6,32 +6,23 @@ public partial class Viewport : Node
 {
     public enum RenderInfo { ObjectsInFrame, PrimitivesInFrame, DrawCallsInFrame }
     public enum RenderInfoType { Visible, Shadow, Canvas }
-    public enum MsaaEnum { Disabled, Msaa2X, Msaa4X, Msaa8X }
 
     private bool _inputHandled;
     private Control? _hovered;
     internal Control? FocusOwner { get; set; }
     internal Vector2 MousePosition { get; set; }
-    public bool TransparentBg { get; set; }
     public bool GuiDisableInput { get; set; }
-    public MsaaEnum Msaa3D { get; set; }
-    public World3D? World3D { get; set; }
-    public bool OwnWorld3D { get; set; }
 
     public event Action? SizeChanged;
     protected void EmitSizeChanged() => SizeChanged?.Invoke();
 
     public virtual Rect2 GetVisibleRect() => new(Vector2.Zero, new Vector2(1920, 1080));
     public Control? GuiGetFocusOwner() => FocusOwner;
-    public void GuiReleaseFocus() => FocusOwner?.ReleaseFocus();
     public Vector2 GetMousePosition() => MousePosition;
-    public void WarpMouse(Vector2 position) => MousePosition = position;
     public Transform2D GetFinalTransform() => Transform2D.Identity;
     public void SetInputAsHandled() => _inputHandled = true;
-    public bool IsInputHandled() => _inputHandled;
     public ViewportTexture GetTexture() => new();
     public int GetRenderInfo(RenderInfoType type, RenderInfo info) => 0;
-    public Camera3D? GetCamera3D() => SelfAndDescendants().OfType<Camera3D>().FirstOrDefault(camera => camera.Current);
 
     /// <summary>
     /// Delivers one event: _Input on every node (last first), then the GUI (the focused control for
@@ -99,16 +90,12 @@ public partial class Viewport : Node
 
     public new class SignalName : Node.SignalName
     {
-        public static readonly StringName SizeChanged = "SizeChanged";
     }
 }
 
 public partial class Window : Viewport
 {
     public enum ModeEnum { Windowed, Minimized, Maximized, Fullscreen, ExclusiveFullscreen }
-    public enum Flags { ResizeDisabled, Borderless, AlwaysOnTop, Transparent, NoFocus, Popup, ExtendToTitle, MousePassthrough }
-    public enum ContentScaleModeEnum { Disabled, CanvasItems, Viewport }
-    public enum ContentScaleAspectEnum { Ignore, Keep, KeepWidth, KeepHeight, Expand }
 
     private bool _visible = true;
     private Vector2I _size = new(1920, 1080);
@@ -135,24 +122,17 @@ public partial class Window : Viewport
         }
     }
     public Vector2I Position { get; set; }
-    public Vector2I MinSize { get; set; }
-    public string Title { get; set; } = "";
     public ModeEnum Mode { get; set; }
     public bool Borderless { get; set; }
     public bool Transparent { get; set; }
     public bool AlwaysOnTop { get; set; }
     public bool Unresizable { get; set; }
-    public bool Unfocusable { get; set; }
     public int CurrentScreen { get; set; }
-    public Vector2I ContentScaleSize { get; set; }
-    public ContentScaleModeEnum ContentScaleMode { get; set; }
-    public ContentScaleAspectEnum ContentScaleAspect { get; set; }
     public Vector2[] MousePassthroughPolygon { get; set; } = [];
 
     public event Action? VisibilityChanged;
     public event Action? CloseRequested;
     public event Action? FocusEntered;
-    public event Action? FocusExited;
 
     public override Rect2 GetVisibleRect() => new(Vector2.Zero, _size);
     public bool HasFocus() => _focused;
@@ -162,19 +142,12 @@ public partial class Window : Viewport
         _focused = true;
         FocusEntered?.Invoke();
     }
-    public void SetFlag(Flags flag, bool enabled) { }
-    public int GetWindowId() => (int)GetInstanceId();
-    public void MoveToForeground() => GrabFocus();
-    public void Popup(Rect2I? rect = null) => Show();
-    public void PopupCentered(Vector2I? minsize = null) => Show();
     public void Show() => Visible = true;
     public void Hide() => Visible = false;
     public void StartDrag() { }
-    internal void RequestClose() => CloseRequested?.Invoke();
 
     public new class SignalName : Viewport.SignalName
     {
-        public static readonly StringName VisibilityChanged = "VisibilityChanged";
         public static readonly StringName CloseRequested = "CloseRequested";
     }
 }
@@ -182,9 +155,7 @@ public partial class Window : Viewport
 public partial class SubViewport : Viewport
 {
     public enum UpdateMode { Disabled, Once, WhenVisible, WhenParentVisible, Always }
-    public enum ClearMode { Always, Never, Once }
     public Vector2I Size { get; set; } = new(512, 512);
     public UpdateMode RenderTargetUpdateMode { get; set; } = UpdateMode.WhenVisible;
-    public ClearMode RenderTargetClearMode { get; set; }
     public override Rect2 GetVisibleRect() => new(Vector2.Zero, Size);
 }

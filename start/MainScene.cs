@@ -12,12 +12,12 @@ namespace MisaDex.Start;
 /// </summary>
 public static class MainScene
 {
-    public static MainFlowController Start(SceneTree tree, Action<MainFlowController>? configure = null, bool withRuntimeContent = true)
+    public static MainFlowController Start(SceneTree tree, Action<MainFlowController>? configure = null)
     {
         tree.Root.Size = new Vector2I((int)ScaledDesignScreenHost.DesignSize.X, (int)ScaledDesignScreenHost.DesignSize.Y);
         var main = new MainFlowController { Name = "Main", Size = ScaledDesignScreenHost.DesignSize };
         main.AddChild(new ScaledDesignScreenHost { Name = "FullScreenHost", Size = ScaledDesignScreenHost.DesignSize });
-        if (withRuntimeContent) main.AddChild(new RuntimeContentController { Name = "RuntimeContent" });
+        main.AddChild(new RuntimeContentController { Name = "RuntimeContent" });
         main.AddChild(new DesktopWindowCoordinator { Name = "DesktopWindowCoordinator" });
         configure?.Invoke(main);
         tree.Root.AddChild(main);

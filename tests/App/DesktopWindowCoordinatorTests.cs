@@ -19,11 +19,7 @@ public sealed class DesktopWindowCoordinatorTests : IDisposable
         _app.Main.GetNode<Button>("ReceiverShell/" + shellButton).Click();
         _app.Wait(seconds);
         // The shell's action ends through the thread pool, then resumes on a frame.
-        for (var wait = System.Diagnostics.Stopwatch.StartNew(); !done() && wait.Elapsed < TimeSpan.FromSeconds(10);)
-        {
-            Thread.Sleep(1);
-            _app.Tree.Step(0);
-        }
+        _app.Settle(done, TimeSpan.FromSeconds(10));
     }
 
     private string[] BetaLogLines() =>

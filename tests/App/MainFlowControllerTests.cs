@@ -189,11 +189,7 @@ public sealed class MainFlowControllerTests : IDisposable
 
             var refresh = _app.Main.GetNode<AiUsageReceiverController>("AiUsageReceiver").RefreshAsync();
             // The refresh resumes on the frames, as on the engine's main thread.
-            for (var wait = Stopwatch.StartNew(); !refresh.IsCompleted && wait.Elapsed < TimeSpan.FromSeconds(20);)
-            {
-                Thread.Sleep(1);
-                _app.Tree.Step(0);
-            }
+            _app.Settle(() => refresh.IsCompleted, TimeSpan.FromSeconds(20));
 
             Assert.Equal("60%", _app.Host.GetNode<Label>("MainScreen/AiUsageIndicators/Slot1Value").Text);
             Assert.Equal("60%", _app.Main.GetNode<Label>("WidgetWindow/UsageLayer/Slot1Value").Text);

@@ -60,6 +60,19 @@ internal sealed class MainFlowTestHost : IDisposable
 
     public void Wait(double seconds) => Tree.Advance(seconds);
 
+    /// <summary>
+    /// Steps empty frames, with a moment of real time between them, until <paramref name="done"/>:
+    /// work that ends through the thread pool resumes on a frame, as on the engine's main thread.
+    /// </summary>
+    public void Settle(Func<bool> done, TimeSpan limit)
+    {
+        for (var wait = System.Diagnostics.Stopwatch.StartNew(); !done() && wait.Elapsed < limit;)
+        {
+            Thread.Sleep(1);
+            Tree.Step(0);
+        }
+    }
+
     public void Dispose()
     {
         if (Tree != null && GodotObject.IsInstanceValid(Main)) Main.Free();

@@ -34,7 +34,7 @@ await using var server = await RuntimeContentServer.StartAsync(
     Setting("token", "local-runtime-token"),
     new Dictionary<string, string> { [channel] = Path.GetFullPath(folder) },
     Setting("base_url", "http://127.0.0.1:0"),
-    int.Parse(options.GetValueOrDefault("sequence", "1")));
+    options.TryGetValue("sequence", out var first) ? int.Parse(first) : null);
 Console.WriteLine($"Runtime content server on {server.BaseUrl}, channel '{channel}' from {Path.GetFullPath(folder)}; Ctrl+C stops it.");
 await server.WaitForShutdownAsync();
 return 0;

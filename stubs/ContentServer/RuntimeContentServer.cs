@@ -2,6 +2,8 @@
 // RuntimeContentUpdater calls it. Each channel is a folder of asset files; on every channel request
 // the folder is read again and, when its files changed, published as a release with the next
 // sequence. Every request must carry the X-AlbeNia-Runtime-Token header with the server's token.
+// The last published sequence and files of a channel are recorded in its folder (.published), so a
+// restarted server continues from there: the same release for unchanged files, else the next one.
 using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -14,23 +16,23 @@ public sealed class RuntimeContentServer : IAsyncDisposable
 {
     private readonly WebApplication _app;
     private readonly IReadOnlyDictionary<string, string> _channelFolders;
-    private readonly int _firstSequence;
+    private readonly int? _firstSequence;
     private readonly Dictionary<string, (string Fingerprint, RuntimeRelease Release)> _latest = [];
     private readonly Dictionary<string, RuntimeRelease> _releases = [];
 
     /// <summary>The origin the server listens on, e.g. http://127.0.0.1:5123.</summary>
     public string BaseUrl { get; private set; } = "";
 
-    private RuntimeContentServer(WebApplication app, IReadOnlyDictionary<string, string> channelFolders, int firstSequence)
+    private RuntimeContentServer(WebApplication app, IReadOnlyDictionary<string, string> channelFolders, int? firstSequence)
     {
         _app = app;
         _channelFolders = channelFolders;
         _firstSequence = firstSequence;
     }
 
-    /// <summary>Starts listening on url; port 0 takes a free port.</summary>
+    /// <summary>Starts listening on url; port 0 takes a free port. A first sequence, when given, replaces the recorded one.</summary>
     public static async Task<RuntimeContentServer> StartAsync(string token, IReadOnlyDictionary<string, string> channelFolders,
-        string url = "http://127.0.0.1:0", int firstSequence = 1)
+        string url = "http://127.0.0.1:0", int? firstSequence = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
@@ -65,12 +67,23 @@ public sealed class RuntimeContentServer : IAsyncDisposable
         lock (_releases)
         {
             if (_latest.TryGetValue(channel, out var latest) && latest.Fingerprint == fingerprint) return latest.Release;
-            var sequence = latest.Release?.Sequence + 1 ?? _firstSequence;
+            var record = Path.Combine(folder, ".published");
+            var sequence = latest.Release?.Sequence + 1 ?? _firstSequence ?? RecordedSequence(record, fingerprint);
             var release = RuntimeRelease.Build(channel, $"{channel}-{sequence}-{fingerprint[..8]}", sequence, files);
+            File.WriteAllText(record, $"{sequence} {fingerprint}");
             _latest[channel] = (fingerprint, release);
             _releases[release.ReleaseId] = release;
             return release;
         }
+    }
+
+    /// <summary>The sequence recorded by an earlier run for the same files, the one above it for changed files, else 1.</summary>
+    private static int RecordedSequence(string record, string fingerprint)
+    {
+        if (!File.Exists(record)) return 1;
+        var parts = File.ReadAllText(record).Split(' ');
+        var sequence = int.Parse(parts[0]);
+        return parts[1] == fingerprint ? sequence : sequence + 1;
     }
 
     private RuntimeRelease? Find(string releaseId)

@@ -41,6 +41,27 @@ public partial class AudioStreamWav : AudioStream
     public int MixRate { get; set; } = 44100;
     public bool Stereo { get; set; }
     public byte[] Data { get; set; } = [];
+
+    /// <summary>A PCM WAV file's format and samples; null when the file can't be read as one, as the engine logs and returns null.</summary>
+    public static AudioStreamWav? LoadFromFile(string path)
+    {
+        path = ProjectSettings.GlobalizePath(path);
+        var bytes = System.IO.File.Exists(path) ? System.IO.File.ReadAllBytes(path) : [];
+        if (bytes.Length < 12 || System.Text.Encoding.ASCII.GetString(bytes, 0, 4) != "RIFF" || System.Text.Encoding.ASCII.GetString(bytes, 8, 4) != "WAVE") return null;
+        AudioStreamWav? stream = null;
+        for (var at = 12; at + 8 <= bytes.Length; at += 8 + (BitConverter.ToInt32(bytes, at + 4) + 1) / 2 * 2)
+        {
+            var (id, size) = (System.Text.Encoding.ASCII.GetString(bytes, at, 4), Math.Min(BitConverter.ToInt32(bytes, at + 4), bytes.Length - at - 8));
+            if (id == "fmt " && size >= 16)
+                stream = new AudioStreamWav { Stereo = bytes[at + 10] == 2, MixRate = BitConverter.ToInt32(bytes, at + 12), Format = bytes[at + 22] == 8 ? FormatEnum.Format8Bits : FormatEnum.Format16Bits };
+            else if (id == "data" && stream != null)
+            {
+                stream.Data = bytes[(at + 8)..(at + 8 + size)];
+                return stream;
+            }
+        }
+        return null;
+    }
 }
 
 public static class RenderingServer

@@ -30,8 +30,9 @@ public class RuntimeContentControllerTests : IDisposable
     }
 
     [Fact]
-    public async Task ControllerMountsTheCacheAtStartThenTheRefreshedReleaseAndAScreenAssetLoadsByKey()
+    public async Task ControllerMountsTheCacheAtStartThenTheRefreshedReleasePrunesTheOldOneAndAssetsLoadByKey()
     {
+        File.WriteAllBytes(Path.Combine(_folder.Path, "audio.receiver.music.track01.wav"), [.. "RIFF\0\0\0\0WAVEfmt \x10\0\0\0\x01\0\x01\0\x40\x1f\0\0\0\0\0\0\x02\0\x10\0data\x02\0\0\0\0\0"u8]);
         File.Copy(ProjectSettings.GlobalizePath("res://game_data/runtime/builtin/content/assets/placeholder.png"), Path.Combine(_folder.Path, Key + ".png"));
         await using var server = await RuntimeContentServer.StartAsync("test-token", new Dictionary<string, string> { ["test"] = _folder.Path });
         using (var updater = new RuntimeContentUpdater(server.BaseUrl, "test-token")) await updater.RefreshAsync("test");
@@ -49,6 +50,8 @@ public class RuntimeContentControllerTests : IDisposable
         Assert.Equal(RuntimeContentNoticeKind.Success, notices[1].Notice.Kind);
         Assert.Equal(server.Publish("test")!.ReleaseId, controller.MountedReleaseId);
         Assert.Equal(new Vector2(3, 2), AssetRegistry.Instance.Load<Texture2D>(Key).GetSize());
+        Assert.Equal(2, Assert.IsType<AudioStreamWav>(AssetRegistry.Instance.Load<AudioStream>("audio.receiver.music.track01")).Data.Length);
+        Assert.Equal([controller.MountedReleaseId], Directory.GetDirectories(Path.Combine(_user.Path, "cache/runtime/snapshots")).Select(Path.GetFileName));
     }
 
     [Fact]

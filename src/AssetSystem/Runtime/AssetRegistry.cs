@@ -28,6 +28,7 @@ public sealed class AssetRegistry
             ("image", "gifanim") => RuntimeGifTexture.LoadFromFile(path),
             ("video", "ogv") => new VideoStreamTheora { File = path },
             ("audio", "mp3") => AudioStreamMP3.LoadFromFile(path),
+            ("audio", "wav") => AudioStreamWav.LoadFromFile(path),
             ("model", "glb") => LoadModel(path),
             _ => throw new InvalidOperationException($"Asset type cannot be loaded: {key} ({entry.Type}/{entry.Format})"),
         };

@@ -59,6 +59,7 @@ public partial class RuntimeContentController : Node
             AssetRegistry.Instance.Mount(snapshot);
             var installed = updater.LastDisposition is RuntimeRefreshDisposition.HigherSequenceInstalled
                 or RuntimeRefreshDisposition.HigherSequenceIncrementalInstalled;
+            if (installed) PruneCache(snapshot.ReleaseId);
             Publish(new(
                 RuntimeContentState.Current,
                 installed ? RuntimeContentNoticeKind.Success : RuntimeContentNoticeKind.Hidden,
@@ -71,6 +72,19 @@ public partial class RuntimeContentController : Node
         {
             GD.PushWarning($"Runtime content refresh failed; keeping {MountedReleaseId}: {exception.Message}");
             Publish(new(mounted, RuntimeContentNoticeKind.Warning, "Content update failed; using the content on this device"));
+        }
+    }
+
+    /// <summary>Removes the releases older than the mounted one; one that can't be removed stays until the next install.</summary>
+    private static void PruneCache(string mountedReleaseId)
+    {
+        try
+        {
+            RuntimePackageInstaller.PruneCache(ProjectSettings.GlobalizePath(CacheRoot), mountedReleaseId);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            GD.PushWarning("Old runtime content could not be removed: " + exception.Message);
         }
     }
 

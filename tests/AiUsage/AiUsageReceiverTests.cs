@@ -115,7 +115,7 @@ public sealed class AiUsageReceiverTests : IDisposable
         var session = claude.RateWindows[0].ResetsAt!.Value;
         Assert.InRange(session, _now.AddHours(4).AddMinutes(-1), _now.AddHours(4).AddMinutes(1));
         Assert.Equal("CONNECTED", controller.Monitor.View("claude")!.Status);
-        // Claude is not projected: the receiver still shows Codex, which is signed out.
+        // The default slots show Codex, which is signed out.
         Assert.Equal("OFF", controller.CurrentSummary.DataStatus.Value);
     }
 
@@ -177,6 +177,34 @@ public sealed class AiUsageReceiverTests : IDisposable
             (fresh.CurrentSummary.RemainingQuota.Value, fresh.CurrentSummary.DataStatus.Value, fresh.CurrentSummary.DataStatus.Effect));
     }
 
+    [Fact]
+    public async Task BoundSlotsShowTheirProvidersMetric()
+    {
+        StartService();
+        WriteCredentials(null);
+        ProjectSettings.SetSetting("albenia/claude_command", Path.Combine(Stubs, "claude"));
+        var folder = Path.Combine(_temp.Path, "claude", "projects", "game");
+        Directory.CreateDirectory(folder);
+        File.WriteAllLines(Path.Combine(folder, "session.jsonl"), [Row(_now, "q1", "m1", 5000, 2500, "end_turn")]);
+        var controller = Start();
+        await controller.RefreshAsync();
+
+        controller.Monitor.SetSlot(0, new AiSlotBinding("claude", AiSlotMetric.TodayTokens));
+        controller.Monitor.SetSlot(1, new AiSlotBinding("codex", AiSlotMetric.WeeklyQuota));
+        controller.Monitor.SetSlot(2, new AiSlotBinding("claude", AiSlotMetric.Quota));
+
+        // Codex 7d: 350 of 1000 used; its 5h window has 75% left. Claude's quota comes from the
+        // /usage snapshot, older than the local logs one: its session has 70% left.
+        var summary = controller.CurrentSummary;
+        Assert.Equal(("TODAY", "7.5K", "claude", "Claude used 7,500 tokens today."),
+            (summary.RemainingQuota.Label, summary.RemainingQuota.Value, summary.RemainingQuota.ProviderId, summary.RemainingQuota.Description));
+        Assert.Equal(("WEEK", "65%", "codex"), (summary.TodayTokens.Label, summary.TodayTokens.Value, summary.TodayTokens.ProviderId));
+        Assert.Equal(("LEFT", "70%", "claude", false), (summary.DataStatus.Label, summary.DataStatus.Value, summary.DataStatus.ProviderId, summary.DataStatus.IsStatus));
+        var restarted = Start();
+        await restarted.RefreshAsync();
+        Assert.Equal(summary, restarted.CurrentSummary);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -206,7 +234,8 @@ public sealed class AiUsageReceiverTests : IDisposable
 
         controller.Monitor.SetEnabled("codex", false, _now);
 
-        Assert.Equal(AiUsageReceiverSummary.Offline, controller.CurrentSummary);
+        Assert.Equal(("--", "--", "OFF"),
+            (controller.CurrentSummary.RemainingQuota.Value, controller.CurrentSummary.TodayTokens.Value, controller.CurrentSummary.DataStatus.Value));
         Assert.False(Start().Monitor.Settings.Provider("codex").Enabled);
     }
 

@@ -1,4 +1,5 @@
 using Godot;
+using MisaDex.Gameplay.Screens.Common;
 using MisaDex.Gameplay.Screens.Main;
 using MisaDex.Gameplay.Widget;
 
@@ -36,6 +37,13 @@ public sealed class DesktopWindowCoordinatorTests : IDisposable
 
         Assert.True(Widget.Visible);
         Assert.False(_app.Tree.Root.Visible);
+        // The slots' shown labels and the lens's artwork lie inside the widget's window.
+        bool Inside(Vector2 from, Vector2 to) => from.X >= 0 && from.Y >= 0 && to.X <= Widget.Size.X && to.Y <= Widget.Size.Y;
+        Assert.All(Widget.GetNode("UsageLayer").GetChildren().OfType<Label>().Where(label => label.Visible),
+            label => Assert.True(Inside(label.GlobalPosition, label.GetGlobalRect().End), label.Name));
+        var lens = Widget.GetNode<StoryArrivalIndicator>("StoryArrivalIndicator");
+        var half = Vector2.One * lens.SocketRadius * 768 / 220 / 2;
+        Assert.True(Inside(lens.GlobalPosition + lens.LensCenter - half, lens.GlobalPosition + lens.LensCenter + half));
         Assert.Contains(BetaLogLines(), line => line.Contains("main_visibility") && line.Contains("hidden"));
 
         Tray.EmitSignal(PopupMenu.SignalName.IdPressed, 1L);

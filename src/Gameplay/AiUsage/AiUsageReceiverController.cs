@@ -8,7 +8,7 @@ namespace MisaDex.Gameplay.AiUsage;
 /// Runs the AI usage refresh for the receiver: Codex quota through its OAuth usage service,
 /// Claude quota through the Claude Code CLI and Claude token totals from local logs. It refreshes
 /// on start and then every five minutes, keeps its settings and last snapshots across starts
-/// (project setting albenia/ai_usage_dir) and projects the Codex summary for the receiver slots.
+/// (project setting albenia/ai_usage_dir) and projects the summary of the slots' bindings.
 /// </summary>
 public partial class AiUsageReceiverController : Node
 {
@@ -65,7 +65,7 @@ public partial class AiUsageReceiverController : Node
             SaveState();
             Publish();
         });
-        CurrentSummary = AiUsageReceiverSummaryProjector.Project(Dataset(), now);
+        CurrentSummary = AiUsageReceiverSummaryProjector.Project(Dataset(), Monitor.Settings.Slots, now);
 
         var timer = new Godot.Timer { WaitTime = (int)RefreshInterval * 60, Autostart = true };
         timer.Timeout += () => _ = RefreshAsync();
@@ -185,7 +185,7 @@ public partial class AiUsageReceiverController : Node
 
     private void Publish()
     {
-        var summary = AiUsageReceiverSummaryProjector.Project(Dataset(), _clock());
+        var summary = AiUsageReceiverSummaryProjector.Project(Dataset(), Monitor.Settings.Slots, _clock());
         if (summary == CurrentSummary)
             return;
         CurrentSummary = summary;

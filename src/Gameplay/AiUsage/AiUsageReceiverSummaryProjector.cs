@@ -3,39 +3,58 @@ using System.Globalization;
 namespace MisaDex.Gameplay.AiUsage;
 
 /// <summary>
-/// Builds the three indicator slots (quota left, tokens today, data status) from the newest Codex
-/// snapshot in a dataset.
+/// Builds the three indicator slots from a dataset, each showing its binding's metric of the bound
+/// provider.
 /// </summary>
 public static class AiUsageReceiverSummaryProjector
 {
-	private const string CodexProviderId = "codex";
+	/// <summary>
+	/// The window lengths that count as the short window (5h) and the weekly window (7d).
+	/// </summary>
+	private const long ShortWindowMinutes = 5 * 60;
+	private const long WeeklyWindowMinutes = 7 * 24 * 60;
 
-	public static AiUsageReceiverSummary Project(AiUsageDataset dataset, DateTimeOffset now)
+	public static AiUsageReceiverSummary Project(AiUsageDataset dataset, IReadOnlyList<AiSlotBinding> slots, DateTimeOffset now)
 	{
 		ArgumentNullException.ThrowIfNull(dataset);
 
-		// When several Codex snapshots exist, the one with the latest FetchedAt wins. With no
-		// Codex snapshot at all, every slot shows the offline state.
-		var snapshot = dataset.Snapshots
-			.Where(candidate => candidate.ProviderId == CodexProviderId)
-			.OrderByDescending(candidate => candidate.FetchedAt)
-			.FirstOrDefault();
-		if (snapshot is null)
-			return AiUsageReceiverSummary.Offline;
-
-		return new AiUsageReceiverSummary(
-			BuildQuotaSlot(snapshot),
-			BuildTodayTokensSlot(snapshot, dataset.History, now),
-			BuildDataStatusSlot(snapshot));
+		var built = slots.Select(binding => ProjectSlot(dataset, binding, now)).ToArray();
+		return new AiUsageReceiverSummary(built[0], built[1], built[2]);
 	}
 
-	private static AiUsageIndicatorSlot BuildQuotaSlot(AiUsageSnapshot snapshot)
+	private static AiUsageIndicatorSlot ProjectSlot(AiUsageDataset dataset, AiSlotBinding binding, DateTimeOffset now)
 	{
-		// Only windows with a positive limit and a non-negative used count are considered. The
-		// window with the least remaining quota is shown. For example, 30 used of 40 gives (40 -
-		// 30) / 40 * 100 = 25%. Usage above the limit clamps to 0%.
+		// The provider's snapshots are tried latest FetchedAt first and the first one holding the
+		// metric is shown, as Claude's quota and its token totals come in separate snapshots. With
+		// no snapshot (the provider is off or was never read), the slot shows its unknown value.
+		var slots = dataset.Snapshots
+			.Where(candidate => candidate.ProviderId == binding.ProviderId)
+			.OrderByDescending(candidate => candidate.FetchedAt)
+			.DefaultIfEmpty(AiUsageSnapshot.WithoutMeasurements(binding.ProviderId, binding.ProviderId, AiUsageFreshness.Unavailable, now, []))
+			.Select(snapshot => binding.Metric switch
+			{
+				AiSlotMetric.ShortQuota => BuildQuotaSlot(snapshot, "5H", ShortWindowMinutes),
+				AiSlotMetric.WeeklyQuota => BuildQuotaSlot(snapshot, "WEEK", WeeklyWindowMinutes),
+				AiSlotMetric.TodayTokens => BuildTodayTokensSlot(snapshot, dataset.History, now),
+				AiSlotMetric.TotalTokens => BuildTotalTokensSlot(snapshot),
+				AiSlotMetric.Status => BuildDataStatusSlot(snapshot),
+				_ => BuildQuotaSlot(snapshot, "LEFT", null),
+			})
+			.ToArray();
+		var slot = slots.FirstOrDefault(candidate => candidate.Value != "--") ?? slots[0];
+		return slot with { ProviderId = binding.ProviderId, IsStatus = binding.Metric == AiSlotMetric.Status };
+	}
+
+	private static string Name(AiUsageSnapshot snapshot) => CultureInfo.InvariantCulture.TextInfo.ToTitleCase(snapshot.ProviderId);
+
+	private static AiUsageIndicatorSlot BuildQuotaSlot(AiUsageSnapshot snapshot, string label, long? windowMinutes)
+	{
+		// Only windows with a positive limit and a non-negative used count, and of the given length
+		// when one is given, are considered. The window with the least remaining quota is shown.
+		// For example, 30 used of 40 gives (40 - 30) / 40 * 100 = 25%. Usage above the limit
+		// clamps to 0%.
 		var window = snapshot.RateWindows
-			.Where(item => item.Limit is > 0 && item.Used is >= 0)
+			.Where(item => item.Limit is > 0 && item.Used is >= 0 && (windowMinutes is null || item.WindowMinutes == windowMinutes))
 			.Select(item =>
 			{
 				var used = item.Used!.Value;
@@ -48,11 +67,11 @@ public static class AiUsageReceiverSummaryProjector
 		if (window is null)
 		{
 			return new AiUsageIndicatorSlot(
-				"LEFT",
+				label,
 				"--",
 				null,
 				AiUsageIndicatorTone.Neutral,
-				"Codex remaining quota is unknown.");
+				$"{Name(snapshot)} remaining quota is unknown.");
 		}
 
 		var displayed = decimal.Round(window.Percent, 0, MidpointRounding.AwayFromZero);
@@ -65,11 +84,11 @@ public static class AiUsageReceiverSummaryProjector
 			_ => AiUsageIndicatorTone.Success,
 		};
 		return new AiUsageIndicatorSlot(
-			"LEFT",
+			label,
 			$"{displayed.ToString("0", CultureInfo.InvariantCulture)}%",
 			window.Percent,
 			tone,
-			$"Codex {window.Label} has {displayed.ToString("0", CultureInfo.InvariantCulture)} percent remaining.");
+			$"{Name(snapshot)} {window.Label} has {displayed.ToString("0", CultureInfo.InvariantCulture)} percent remaining.");
 	}
 
 	internal static AiUsageHistoryRecord? TodayRecord(
@@ -112,7 +131,7 @@ public static class AiUsageReceiverSummaryProjector
 				"--",
 				null,
 				AiUsageIndicatorTone.Neutral,
-				"Codex token usage for today is unknown.");
+				$"{Name(snapshot)} token usage for today is unknown.");
 		}
 
 		return new AiUsageIndicatorSlot(
@@ -120,7 +139,28 @@ public static class AiUsageReceiverSummaryProjector
 			FormatCompactCount(tokens.Value),
 			null,
 			AiUsageIndicatorTone.Info,
-			$"Codex used {tokens.Value.ToString("N0", CultureInfo.InvariantCulture)} tokens today.");
+			$"{Name(snapshot)} used {tokens.Value.ToString("N0", CultureInfo.InvariantCulture)} tokens today.");
+	}
+
+	private static AiUsageIndicatorSlot BuildTotalTokensSlot(AiUsageSnapshot snapshot)
+	{
+		var tokens = snapshot.Usage?.TotalTokens;
+		if (tokens is null)
+		{
+			return new AiUsageIndicatorSlot(
+				"TOTAL",
+				"--",
+				null,
+				AiUsageIndicatorTone.Neutral,
+				$"{Name(snapshot)} total token usage is unknown.");
+		}
+
+		return new AiUsageIndicatorSlot(
+			"TOTAL",
+			FormatCompactCount(tokens.Value),
+			null,
+			AiUsageIndicatorTone.Info,
+			$"{Name(snapshot)} used {tokens.Value.ToString("N0", CultureInfo.InvariantCulture)} tokens in total.");
 	}
 
 	private static AiUsageIndicatorSlot BuildDataStatusSlot(AiUsageSnapshot snapshot)
@@ -132,26 +172,26 @@ public static class AiUsageReceiverSummaryProjector
 				"LIVE",
 				null,
 				AiUsageIndicatorTone.Success,
-				"Codex usage data is live."),
+				$"{Name(snapshot)} usage data is live."),
 			AiUsageFreshness.Stale => new AiUsageIndicatorSlot(
 				"DATA",
 				"OLD",
 				null,
 				AiUsageIndicatorTone.Warning,
-				"Codex usage data is restored or stale."),
+				$"{Name(snapshot)} usage data is restored or stale."),
 			AiUsageFreshness.Error => new AiUsageIndicatorSlot(
 				"DATA",
 				"ERR",
 				null,
 				AiUsageIndicatorTone.Danger,
-				"Codex usage data refresh failed.",
+				$"{Name(snapshot)} usage data refresh failed.",
 				AiUsageIndicatorEffect.ErrorBreathing),
 			_ => new AiUsageIndicatorSlot(
 				"DATA",
 				"OFF",
 				null,
 				AiUsageIndicatorTone.Neutral,
-				"Codex usage data is unavailable."),
+				$"{Name(snapshot)} usage data is unavailable."),
 		};
 	}
 

@@ -30,8 +30,11 @@ public partial class EdgePanelWindow : Window
         try
         {
             _usage = new AiUsageIndicatorLayer { Name = "UsageLayer", CompactLayout = true, Size = new Vector2(PanelSize.X, 220) };
+            // The three slots in a row across the top 220 px and the lens centred below them.
+            _usage.ConfigureLayout([new(75, 110), new(210, 110), new(345, 110)], [50, 50, 50]);
             AddChild(_usage);
-            _indicator = new StoryArrivalIndicator { Name = "StoryArrivalIndicator", Position = new Vector2(0, 220) };
+            _indicator = new StoryArrivalIndicator { Name = "StoryArrivalIndicator", Position = new Vector2(0, 220), Size = new Vector2(PanelSize.X, 80) };
+            _indicator.ConfigureLayout(new Vector2(210, 40), 20);
             AddChild(_indicator);
             PresentationState = WidgetPresentationState.Ready;
         }

@@ -2,6 +2,8 @@ using Godot;
 using MisaDex.Gameplay.Screens.Common;
 using MisaDex.Gameplay.Screens.History;
 using MisaDex.Gameplay.Screens.ImageDetail;
+using MisaDex.Gameplay.Screens.ModelDetail;
+using MisaDex.Gameplay.Screens.Reason;
 using MisaDex.Gameplay.Screens.VideoDetail;
 
 namespace MisaDex.Start;
@@ -9,8 +11,10 @@ namespace MisaDex.Start;
 /// <summary>
 /// Stand-in for what the screens' scene files hold beyond the nodes the code finds by path: the
 /// card slots of History and Likes, the Video arcs with their art and states, the actions the
-/// scenes give the Image and Video buttons, and the size of the model viewer's input surface. The engine would read these from the .tscn files,
-/// which are not written; the start program hands them to the stand-in's scene loading.
+/// scenes give the Image and Video buttons, the model frame and its viewer's input surface, the
+/// letter's focusable reading scroll, and the Reason board's page parts and reward panel. The engine
+/// would read these from the .tscn files, which are not written; the start program hands them to
+/// the stand-in's scene loading.
 /// </summary>
 public static class StandInScenes
 {
@@ -41,9 +45,30 @@ public static class StandInScenes
                 ("MovButton", VideoExportAction.SelectMov), ("MkvButton", VideoExportAction.SelectMkv), ("WebmButton", VideoExportAction.SelectWebm),
                 ("SelectPathButton", VideoExportAction.SelectPathDemo), ("ExportVideoButton", VideoExportAction.ExportVideoDemo));
         };
-        // The model viewer's input surface over its viewport, 512×512 on the stand-in as the screen's tests have it.
         PackedScene.Contents["res://gameplay/screens/model_detail/ModelDetailScreen.tscn"] = screen =>
-            screen.GetNode<Control>("ModelFrame/Viewer/InputSurface").Size = new Vector2(512, 512);
+        {
+            // The model frame is the display; the tuning readout and the save-error panel are laid out from its edges.
+            var frame = screen.GetNode<Control>("ModelFrame");
+            frame.Position = ModelDetailScreen.DisplayBounds.Position;
+            frame.Size = ModelDetailScreen.DisplayBounds.Size;
+            // The model viewer's input surface over its viewport, 512×512 on the stand-in as the viewport is.
+            frame.GetNode<Control>("Viewer/InputSurface").Size = new Vector2(512, 512);
+        };
+        // The letter's reading scroll takes the focus the screen gives it, so Up and Down reach it.
+        PackedScene.Contents["res://gameplay/screens/text_detail/TextDetailScreen.tscn"] = screen =>
+            screen.GetNode<ScrollContainer>("ReadingScroll").FocusMode = Control.FocusModeEnum.All;
+        PackedScene.Contents["res://gameplay/screens/reason/ReasonScreen.tscn"] = screen =>
+        {
+            // The board's parts lie on the page the graph viewport zooms and pans, in page coordinates;
+            // the page lets a press on the empty board through to the viewport, which pans.
+            var page = screen.GetNode<ReasonGraphViewport>("GraphViewport").GetNode<Control>("GraphPage");
+            page.MouseFilter = Control.MouseFilterEnum.Pass;
+            page.AddChild(new ReasonBoardDropSurface { Name = "DropSurface" });
+            page.AddChild(new ReasonConnectionLayer { Name = "Connections" });
+            page.AddChild(new Control { Name = "EvidenceCards" });
+            // The reward panel at the lower right, where the guide's last step points.
+            screen.AddChild(new Control { Name = "RewardPreview", Position = new Vector2(1810, 850), Size = new Vector2(360, 240) });
+        };
     }
 
     /// <summary>Eleven card slots under Cards, in slot order.</summary>

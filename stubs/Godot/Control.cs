@@ -1,5 +1,6 @@
 // Stand-in for the Godot engine (GodotSharp 4.4.1): canvas items and controls. Nothing is drawn;
-// layout values are kept as set, and focus and GUI input follow the engine's rules.
+// a control's rect follows its anchors and offsets in its parent control, its transform adds scale,
+// rotation and pivot, and focus and GUI input follow the engine's rules. Containers lay out nothing.
 namespace Godot;
 
 public enum HorizontalAlignment { Left, Center, Right, Fill }
@@ -40,7 +41,7 @@ public partial class CanvasItem : Node
     public void QueueRedraw() { }
     /// <summary>Nothing moves on its own in the stand-in, so no transform notification is sent.</summary>
     public void SetNotifyTransform(bool enable) { }
-    public Transform2D GetGlobalTransformWithCanvas() => new(0, this is Control control ? control.GlobalPosition : Vector2.Zero);
+    public Transform2D GetGlobalTransformWithCanvas() => this is Control control ? control.GlobalTransform : Transform2D.Identity;
     public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1f, bool antialiased = false) { }
     public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1f, bool antialiased = false) { }
     public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1f, bool antialiased = false) { }
@@ -59,19 +60,30 @@ public partial class Control : CanvasItem
     public enum CursorShape { Arrow, Ibeam, PointingHand, Cross, Wait, Busy, Drag, CanDrop, Forbidden }
     public enum LayoutPreset { TopLeft, TopRight, BottomLeft, BottomRight, CenterLeft, CenterTop, CenterRight, CenterBottom, Center, LeftWide, TopWide, RightWide, BottomWide, VcenterWide, HcenterWide, FullRect }
 
-    private Vector2 _size;
+    // As in the engine, each edge sits at its anchor's share of the parent control's size plus its
+    // offset: _offsetPosition is (offset_left, offset_top), _offsetSize the offsets' span.
+    private Vector2 _offsetPosition;
+    private Vector2 _offsetSize;
     private readonly Dictionary<string, object> _themeOverrides = [];
 
-    public Vector2 Position { get; set; }
+    private Vector2 ParentSize => GetParent() is Control parent ? parent.Size : Vector2.Zero;
+    private Vector2 AnchorBegin => new(AnchorLeft, AnchorTop);
+    private Vector2 AnchorSpan => new(AnchorRight - AnchorLeft, AnchorBottom - AnchorTop);
+    public Vector2 Position
+    {
+        get => _offsetPosition + AnchorBegin * ParentSize;
+        set => _offsetPosition = value - AnchorBegin * ParentSize;
+    }
     public Vector2 Size
     {
-        get => _size;
-        set
-        {
-            if (_size == value) return;
-            _size = value;
-            Resized?.Invoke();
-        }
+        get => _offsetSize + AnchorSpan * ParentSize;
+        set => SetOffsetSize(value - AnchorSpan * ParentSize);
+    }
+    private void SetOffsetSize(Vector2 offsetSize)
+    {
+        var before = Size;
+        _offsetSize = offsetSize;
+        if (Size != before) Resized?.Invoke();
     }
     public Vector2 Scale { get; set; } = Vector2.One;
     public float Rotation { get; set; }
@@ -82,10 +94,18 @@ public partial class Control : CanvasItem
     public float AnchorTop { get; set; }
     public float AnchorRight { get; set; }
     public float AnchorBottom { get; set; }
-    public float OffsetLeft { get => Position.X; set => Position = new(value, Position.Y); }
-    public float OffsetTop { get => Position.Y; set => Position = new(Position.X, value); }
-    public float OffsetRight { get => Position.X + Size.X; set => Size = new(value - Position.X, Size.Y); }
-    public float OffsetBottom { get => Position.Y + Size.Y; set => Size = new(Size.X, value - Position.Y); }
+    public float OffsetLeft
+    {
+        get => _offsetPosition.X;
+        set { SetOffsetSize(new(OffsetRight - value, _offsetSize.Y)); _offsetPosition.X = value; }
+    }
+    public float OffsetTop
+    {
+        get => _offsetPosition.Y;
+        set { SetOffsetSize(new(_offsetSize.X, OffsetBottom - value)); _offsetPosition.Y = value; }
+    }
+    public float OffsetRight { get => _offsetPosition.X + _offsetSize.X; set => SetOffsetSize(new(value - _offsetPosition.X, _offsetSize.Y)); }
+    public float OffsetBottom { get => _offsetPosition.Y + _offsetSize.Y; set => SetOffsetSize(new(_offsetSize.X, value - _offsetPosition.Y)); }
     public FocusModeEnum FocusMode { get; set; }
     public MouseFilterEnum MouseFilter { get; set; }
     public CursorShape MouseDefaultCursorShape { get; set; }
@@ -95,9 +115,23 @@ public partial class Control : CanvasItem
 
     public Vector2 GlobalPosition
     {
-        get => (GetParent() is Control parent ? parent.GlobalPosition : Vector2.Zero) + Position;
-        set => Position = value - (GetParent() is Control parent ? parent.GlobalPosition : Vector2.Zero);
+        get => GlobalTransform.Origin;
+        set => Position = ParentTransform.AffineInverse() * value;
     }
+
+    /// <summary>As in the engine: the parent's transform, then the position, then rotation and scale about the pivot.</summary>
+    internal Transform2D GlobalTransform
+    {
+        get
+        {
+            var local = new Transform2D(Rotation, Vector2.Zero);
+            local.X *= Scale.X;
+            local.Y *= Scale.Y;
+            local.Origin = Position + PivotOffset - (local * PivotOffset);
+            return ParentTransform * local;
+        }
+    }
+    private Transform2D ParentTransform => GetParent() is Control parent ? parent.GlobalTransform : Transform2D.Identity;
 
     public event Action? Resized;
     public event Action? FocusEntered;
@@ -110,7 +144,7 @@ public partial class Control : CanvasItem
     public virtual void _GuiInput(InputEvent @event) { }
     public virtual Vector2 _GetMinimumSize() => Vector2.Zero;
     public virtual bool _HasPoint(Vector2 point) => new Rect2(Vector2.Zero, Size).HasPoint(point);
-    public Rect2 GetGlobalRect() => new(GlobalPosition, Size);
+    public Rect2 GetGlobalRect() => new(GlobalPosition, GlobalTransform.Scale * Size);
     public Vector2 GetCombinedMinimumSize()
     {
         var minimum = _GetMinimumSize();

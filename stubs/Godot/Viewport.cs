@@ -60,7 +60,7 @@ public partial class Viewport : Node
         {
             target = nodes.OfType<Control>().FirstOrDefault(control =>
                 control.IsVisibleInTree() && control.MouseFilter != Control.MouseFilterEnum.Ignore &&
-                control._HasPoint(mouse.Position - control.GlobalPosition));
+                control._HasPoint(control.GetGlobalTransformWithCanvas().AffineInverse() * mouse.Position));
             if (@event is InputEventMouseMotion && target != _hovered)
             {
                 _hovered?.EmitMouseExited();
@@ -84,7 +84,7 @@ public partial class Viewport : Node
     {
         var local = (InputEventMouse)pointer.Duplicate();
         local.GlobalPosition = pointer.Position;
-        local.Position = pointer.Position - control.GlobalPosition;
+        local.Position = control.GetGlobalTransformWithCanvas().AffineInverse() * pointer.Position;
         return local;
     }
 

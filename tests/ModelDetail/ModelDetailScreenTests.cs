@@ -3,6 +3,7 @@ using MisaDex.Gameplay.Audio;
 using MisaDex.Gameplay.Screens.Common;
 using MisaDex.Gameplay.Screens.ModelDetail;
 using MisaDex.Gameplay.Story;
+using MisaDex.Start;
 using MisaDex.Tests.Support;
 
 namespace MisaDex.Tests.ModelDetail;
@@ -14,14 +15,17 @@ public sealed class ModelDetailScreenTests
         "model.story.ch01.signal04", modelPropAssetKeys: [Prop01, "model.story.ch01.signal04.prop02"]);
     private static readonly StorySignalDefinition Signal27 = new(27, "story.ch01.signal27", "S27", "Core", StorySignalKind.Model,
         "model.story.ch01.signal27", modelPropAssetKeys: ["model.story.ch01.signal27.prop01"]);
-    private static readonly Vector2 Centre = new(256, 256);
     private readonly SceneTree _tree = new();
     private readonly List<MainScreenIntent> _intents = [];
     private Action<MainScreenIntent>? _answer;
+    // The middle of the viewer's input surface, in the window.
+    private Vector2 _centre;
 
     public ModelDetailScreenTests()
     {
         TestContent.MountBuiltIn();
+        // The screen's scene contents, as the start program hands them to the stand-in.
+        StandInScenes.Register();
         _tree.Root.GrabFocus();
     }
 
@@ -41,8 +45,7 @@ public sealed class ModelDetailScreenTests
             if (chaos is not null) screen.ConfigureChaos(chaos, persist);
         });
         var shown = (ModelDetailScreen)navigator.ActiveScreen!;
-        // The scene lays the input surface over the viewport (512×512 on the stand-in).
-        shown.GetNode<Control>("ModelFrame/Viewer/InputSurface").Size = new Vector2(512, 512);
+        _centre = shown.GetNode<Control>("ModelFrame/Viewer/InputSurface").GetGlobalRect().GetCenter();
         return shown;
     }
 
@@ -55,20 +58,21 @@ public sealed class ModelDetailScreenTests
     /// <summary>Press, move by <paramref name="by"/>, hold a moment, release.</summary>
     private void Drag(Vector2 by)
     {
-        _tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = Centre });
+        _tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = _centre });
         _tree.Step(1.0 / 60);
-        _tree.PushInput(new InputEventMouseMotion { Position = Centre + by, Relative = by });
+        _tree.PushInput(new InputEventMouseMotion { Position = _centre + by, Relative = by });
         _tree.Advance(0.3);
-        _tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = Centre + by });
+        _tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = _centre + by });
     }
 
     /// <summary>The drag that brings the tuner from where it is onto its target.</summary>
     private static Vector2 DragToTarget(VdeChaosController chaos) => (chaos.Tuner.Angles - chaos.Tuner.TargetAngles) / chaos.Tuner.Sensitivity;
 
+    /// <summary>Where the prop shows in the window: its place in the viewport, over which the input surface lies.</summary>
     private static Vector2 PropOnScreen(StoryModelViewer viewer, string propNode)
     {
         var prop = viewer.GetNode<Node3D>("ViewportContainer/Viewport/ContentRoot").FindChild(propNode, true, false) as Node3D;
-        return viewer.GetNode<Camera3D>("ViewportContainer/Viewport/Camera")
+        return viewer.GetNode<Control>("InputSurface").GlobalPosition + viewer.GetNode<Camera3D>("ViewportContainer/Viewport/Camera")
             .UnprojectPosition(prop!.GlobalTransform * StoryModelViewer.CalculateModelBounds(prop).GetCenter());
     }
 

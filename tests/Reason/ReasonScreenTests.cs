@@ -6,6 +6,7 @@ using MisaDex.Gameplay.Screens.ModelDetail;
 using MisaDex.Gameplay.Screens.Reason;
 using MisaDex.Gameplay.Story;
 using MisaDex.Infrastructure.Persistence;
+using MisaDex.Start;
 using MisaDex.Tests.Support;
 
 namespace MisaDex.Tests.Reason;
@@ -25,6 +26,8 @@ public sealed class ReasonScreenTests : IDisposable
     public ReasonScreenTests()
     {
         TestContent.MountBuiltIn();
+        // The screen's scene contents, as the start program hands them to the stand-in.
+        StandInScenes.Register();
         _tree.Root.GrabFocus();
         var host = new ScaledDesignScreenHost { Name = "FullScreenHost", Size = ScaledDesignScreenHost.DesignSize };
         _tree.Root.AddChild(host);
@@ -137,10 +140,10 @@ public sealed class ReasonScreenTests : IDisposable
         Assert.Equal(new StoryReasonSlot(StoryReasonCategory.Technology, 3), _runtime.Reasoning.Placements[S02]);
         Assert.Equal((1, 2, S03), (screen.GraphCardCount, screen.SidebarCardCount, screen.SidebarCenterEvidenceId));
 
-        // The next clue is dragged from the tray onto a board slot.
-        Drag(CenterCard(screen), SlotPoint(screen, new(StoryReasonCategory.Human, 3)));
+        // The next clue is dragged from the tray onto a board slot, here the far corner of the zoomed board.
+        Drag(CenterCard(screen), SlotPoint(screen, new(StoryReasonCategory.Nature, 4)));
         Assert.False(screen.IsPointerStoryDragging);
-        Assert.Equal(new StoryReasonSlot(StoryReasonCategory.Human, 3), _runtime.Reasoning.Placements[S03]);
+        Assert.Equal(new StoryReasonSlot(StoryReasonCategory.Nature, 4), _runtime.Reasoning.Placements[S03]);
 
         // Clicking two board cards in turn links them; the same pair again unlinks them.
         BoardCard(screen, S02).Click();

@@ -81,6 +81,11 @@ public sealed class SignalDetailScreenTests
         Assert.Equal(1200, scroll.ScrollVertical);
         Key(Godot.Key.Home);
         Assert.Equal(0, scroll.ScrollVertical);
+        // Up and Down reach the focused reading scroll: a line is 1.5 times the 36 px body font.
+        Key(Godot.Key.Down);
+        Assert.Equal(54, scroll.ScrollVertical);
+        Key(Godot.Key.Up);
+        Assert.Equal(0, scroll.ScrollVertical);
 
         // The reveal plays once per Configure: coming back shows the letter whole.
         screen.Exit();

@@ -10,12 +10,14 @@ namespace MisaDex.Start;
 ///   choose PATH INDEX     pick an item of an option button
 ///   menu PATH ID          pick the item with that id in a popup menu (e.g. the tray's menu)
 ///   key NAME [NAME...]    press and release keys (Godot key names: Enter, Escape, Left, Space, A ...)
-///   click X Y             a left click at a window position
+///   click X Y             a left click at a window position; two in a row at one place make a double-click
 ///   drag X1 Y1 X2 Y2      a left-button drag between two window positions
+///   wheel X Y up|down     turn the mouse wheel one notch at a window position
 ///   wait SECONDS          let that much time pass, frame by frame
 ///   tree [PATH]           print the node tree: name, type, window position and size, visibility and text
-///   quit                  leave
-/// Each command is followed by one frame. The program ends when the game quits.
+///   quit                  close the game, as closing its window does
+/// Each command is followed by one frame. The program ends when the game quits; at the quit command
+/// or the end of input the game quits as the engine does when its window is closed.
 /// </summary>
 public sealed class StandInHost(SceneTree tree, TextWriter output)
 {
@@ -39,6 +41,11 @@ public sealed class StandInHost(SceneTree tree, TextWriter output)
             tree.Step(FrameSeconds);
         }
         if (tree.ExitCode is { } code) output.WriteLine($"The game quit with code {code}.");
+        else
+        {
+            tree.Quit();
+            tree.Step(FrameSeconds);
+        }
     }
 
     private bool Execute(string[] words)
@@ -71,6 +78,17 @@ public sealed class StandInHost(SceneTree tree, TextWriter output)
                 break;
             case "drag":
                 Drag(Point(words, 1), Point(words, 3));
+                break;
+            case "wheel":
+                var over = Point(words, 1);
+                var notch = words[3].ToLowerInvariant() switch
+                {
+                    "up" => MouseButton.WheelUp,
+                    "down" => MouseButton.WheelDown,
+                    _ => throw new ArgumentException("the wheel turns up or down"),
+                };
+                tree.PushInput(new InputEventMouseButton { ButtonIndex = notch, Pressed = true, Position = over, GlobalPosition = over });
+                tree.PushInput(new InputEventMouseButton { ButtonIndex = notch, Pressed = false, Position = over, GlobalPosition = over });
                 break;
             case "wait":
                 Wait(double.Parse(words[1], CultureInfo.InvariantCulture));

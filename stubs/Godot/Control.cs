@@ -87,6 +87,7 @@ public partial class Control : CanvasItem
     public float OffsetRight { get => Position.X + Size.X; set => Size = new(value - Position.X, Size.Y); }
     public float OffsetBottom { get => Position.Y + Size.Y; set => Size = new(Size.X, value - Position.Y); }
     public FocusModeEnum FocusMode { get; set; }
+    /// <summary>Stop by default, as in the engine; there TextureRect and containers pass, Label and NinePatchRect ignore.</summary>
     public MouseFilterEnum MouseFilter { get; set; }
     public CursorShape MouseDefaultCursorShape { get; set; }
     public NodePath FocusNext { get; set; } = new();
@@ -170,13 +171,14 @@ public partial class Control : CanvasItem
     }
 }
 
-public partial class Container : Control { }
+public partial class Container : Control { public Container() => MouseFilter = MouseFilterEnum.Pass; }
 public partial class ColorRect : Control { public Color Color { get; set; } = Colors.White; }
 public partial class Panel : Control { }
 public partial class SubViewportContainer : Container { public bool Stretch { get; set; } }
 
 public partial class TextureRect : Control
 {
+    public TextureRect() => MouseFilter = MouseFilterEnum.Pass;
     public enum ExpandModeEnum { KeepSize, IgnoreSize, FitWidth, FitWidthProportional, FitHeight, FitHeightProportional }
     public enum StretchModeEnum { Scale, Tile, Keep, KeepCentered, KeepAspect, KeepAspectCentered, KeepAspectCovered }
     public Texture2D? Texture { get; set; }
@@ -186,11 +188,13 @@ public partial class TextureRect : Control
 
 public partial class NinePatchRect : Control
 {
+    public NinePatchRect() => MouseFilter = MouseFilterEnum.Ignore;
     public Texture2D? Texture { get; set; }
 }
 
 public partial class Label : Control
 {
+    public Label() => MouseFilter = MouseFilterEnum.Ignore;
     public string Text { get; set; } = "";
     public HorizontalAlignment HorizontalAlignment { get; set; }
     public VerticalAlignment VerticalAlignment { get; set; }

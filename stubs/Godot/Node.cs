@@ -354,6 +354,9 @@ public partial class Node : GodotObject
         PropagateReady();
     }
 
+    /// <summary>Takes the root out of the tree when the main loop ends (stand-in host use).</summary>
+    internal void ExitAsRoot() => PropagateExit();
+
     internal IEnumerable<Node> SelfAndDescendants()
     {
         yield return this;

@@ -12,22 +12,24 @@ public partial class SceneTree : MainLoop
     private readonly List<SceneTreeTimer> _timers = [];
     private readonly List<Node> _deleteQueue = [];
     private readonly List<Action> _deferredCalls = [];
+    private (MouseButton Button, ulong Msec, Vector2 Position) _lastPress;
 
     /// <summary>The tree that the stand-in engine runs now (the engine has one main loop).</summary>
     internal static SceneTree? Current { get; private set; }
 
     public Window Root { get; }
     public bool Paused { get; set; }
-    /// <summary>Set by Quit; the host ends its loop when it is set (stand-in host use).</summary>
+    /// <summary>Set by Quit; the tree is freed at the end of that frame and the host ends its loop (stand-in host use).</summary>
     public int? ExitCode { get; private set; }
 
     public event Action? ProcessFrame;
 
-    /// <summary>Creates the tree and its root window (stand-in host use).</summary>
+    /// <summary>Creates the tree and its root window, the main window, which has the focus (stand-in host use).</summary>
     public SceneTree()
     {
         Current = this;
         Root = new Window { Name = "root" };
+        Root.GrabFocus();
         Root.EnterAsRoot(this);
     }
 
@@ -51,11 +53,13 @@ public partial class SceneTree : MainLoop
     /// <summary>
     /// Advances the engine by one frame of <paramref name="delta"/> seconds: the clock, _Process on
     /// every node that processes, timers, tweens, awaits that resumed (when the host runs on a
-    /// GodotSynchronizationContext, as the engine's main thread does), deferred calls, then the deferred deletions
-    /// (stand-in host use).
+    /// GodotSynchronizationContext, as the engine's main thread does), deferred calls, then the deferred deletions.
+    /// After a frame in which Quit was called the main loop ends: the root leaves the tree (every
+    /// node's _ExitTree runs) and is freed, and later calls do nothing (stand-in host use).
     /// </summary>
     public void Step(double delta)
     {
+        if (!IsInstanceValid(Root)) return;
         Time.Advance(delta);
         ProcessFrame?.Invoke();
         foreach (var node in Root.SelfAndDescendants().ToArray())
@@ -81,6 +85,9 @@ public partial class SceneTree : MainLoop
         (SynchronizationContext.Current as GodotSynchronizationContext)?.ExecutePendingContinuations();
         FlushDeferredCalls();
         FlushDeletions();
+        if (ExitCode is null) return;
+        Root.ExitAsRoot();
+        Root.Free();
     }
 
     /// <summary>Steps frames of <paramref name="frameSeconds"/> until <paramref name="seconds"/> have passed (stand-in host use).</summary>
@@ -109,8 +116,25 @@ public partial class SceneTree : MainLoop
         }
     }
 
-    /// <summary>Delivers an input event as the window's input would (stand-in host use).</summary>
-    public void PushInput(InputEvent @event) => Root.PushInput(@event);
+    /// <summary>
+    /// Delivers an input event as the window's input would (stand-in host use). As the engine's
+    /// display server does, a press of the button last pressed, within 400 ms and 5 pixels of that
+    /// press, comes as a double click.
+    /// </summary>
+    public void PushInput(InputEvent @event)
+    {
+        if (@event is InputEventMouseButton { Pressed: true, ButtonIndex: < MouseButton.WheelUp or > MouseButton.WheelRight } press)
+        {
+            var now = Time.GetTicksMsec();
+            if (press.ButtonIndex == _lastPress.Button && now - _lastPress.Msec < 400 && press.Position.DistanceTo(_lastPress.Position) < 5)
+            {
+                press.DoubleClick = true;
+                _lastPress = default;
+            }
+            else _lastPress = (press.ButtonIndex, now, press.Position);
+        }
+        Root.PushInput(@event);
+    }
 }
 
 public partial class SceneTreeTimer : RefCounted

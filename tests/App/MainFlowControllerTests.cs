@@ -13,6 +13,7 @@ using MisaDex.Gameplay.Screens.Settings;
 using MisaDex.Gameplay.Screens.TextDetail;
 using MisaDex.Gameplay.Story;
 using MisaDex.Infrastructure.Persistence;
+using MisaDex.Start;
 
 namespace MisaDex.Tests.App;
 
@@ -107,8 +108,9 @@ public sealed class MainFlowControllerTests : IDisposable
             _app.Screen<MainScreen>();
             _app.Press("MainScreen/Buttons/" + button);
             var card = _app.Active!.GetNode("Cards").GetChildren().OfType<SignalPreviewCardButton>().Single(card => card.Visible);
-            card.GrabFocus();
-            _app.Key(Key.Enter);
+            // Two clicks in a row at one place are a double-click, which opens the card.
+            _app.Click(card.GetGlobalRect().GetCenter());
+            _app.Click(card.GetGlobalRect().GetCenter());
             Assert.Equal("story.ch01.signal02", _app.Screen<ImageDetailScreen>().Signal.Id);
 
             _app.Key(Key.Escape);
@@ -139,6 +141,27 @@ public sealed class MainFlowControllerTests : IDisposable
         Assert.Equal(Node.ProcessModeEnum.Inherit, _app.Screen<ImageDetailScreen>().ProcessMode);
         Assert.Equal(PurchaseIntentPanel.WouldBuy,
             new StoryProgressJsonStore(_app.ProgressPath).LoadOrCreate().PurchaseIntentResponses["current_asset_export_cny100_v1"]);
+    }
+
+    [Fact]
+    public void QuitFreesTheTreeSoTheProgressIsSavedAnOpenOfferDismissedAndTheSessionEnded()
+    {
+        _app.Launch();
+        ReachMainAndReadFirstSignal();
+        ReceiveImageSignal();
+        _app.Press("ImageDetailScreen/SurfaceShell/RingButton");
+        _app.Press("ImageDetailScreen/ExportButton");
+        _app.Key(Key.Escape);
+        _app.Wait(10);
+        var remaining = Story.RemainingEffectiveSeconds;
+
+        new StandInHost(_app.Tree, TextWriter.Null).Run(new StringReader("quit"));
+
+        Assert.False(GodotObject.IsInstanceValid(_app.Main));
+        var saved = new StoryProgressJsonStore(_app.ProgressPath).LoadOrCreate();
+        Assert.Equal(remaining, saved.RemainingEffectiveSeconds, 0.1);
+        Assert.Equal(PurchaseIntentSession.Dismissed, saved.PurchaseIntentResponses["current_asset_export_cny100_v1"]);
+        Assert.Contains("session_end", File.ReadLines(Directory.GetFiles(Path.Combine(_app.Dir.Path, "beta_logs", "test")).Single()).Last());
     }
 
     [Fact]

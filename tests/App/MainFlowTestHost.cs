@@ -51,6 +51,14 @@ internal sealed class MainFlowTestHost : IDisposable
         Tree.Step(0.016);
     }
 
+    /// <summary>A left click at a window position, then a frame, as the start program's click.</summary>
+    public void Click(Vector2 at)
+    {
+        Tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at });
+        Tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = at });
+        Tree.Step(0.016);
+    }
+
     public void Key(Key key)
     {
         Tree.PushInput(new InputEventKey { Keycode = key, Pressed = true });

@@ -22,7 +22,6 @@ public sealed class ModelDetailScreenTests
     public ModelDetailScreenTests()
     {
         TestContent.MountBuiltIn();
-        _tree.Root.GrabFocus();
     }
 
     // Shown as MainFlowController shows a signal: the registry's factory, the host, the intent route,

@@ -25,7 +25,6 @@ public sealed class ReasonScreenTests : IDisposable
     public ReasonScreenTests()
     {
         TestContent.MountBuiltIn();
-        _tree.Root.GrabFocus();
         var host = new ScaledDesignScreenHost { Name = "FullScreenHost", Size = ScaledDesignScreenHost.DesignSize };
         _tree.Root.AddChild(host);
         _navigator = new MainScreenNavigator(host, new MainScreenSceneRegistry().CreateFactory(), _intents.Add, new SilentSfx());
@@ -70,20 +69,18 @@ public sealed class ReasonScreenTests : IDisposable
 
     private void Key(Key key) => _tree.PushInput(new InputEventKey { Keycode = key, Pressed = true });
 
-    /// <summary>
-    /// Presses a card, moves the pointer in two steps and releases it. In the scene the card's inner
-    /// parts let the pointer through to the card; the stand-in has no scene, so the press reaches
-    /// the card as the GUI hands it on.
-    /// </summary>
-    private void Drag(ReasonEvidenceCardButton card, Vector2 to, bool doubleClick = false)
+    private void Button(Vector2 at, bool pressed) =>
+        _tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = pressed, Position = at });
+
+    /// <summary>Presses a card, moves the pointer in two steps and releases it.</summary>
+    private void Drag(ReasonEvidenceCardButton card, Vector2 to)
     {
         Vector2 from = card.GlobalPosition + card.Size / 2;
         _tree.PushInput(new InputEventMouseMotion { Position = from });
-        card.EmitSignal(Control.SignalName.GuiInput, new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, DoubleClick = doubleClick, Position = from });
-        if (doubleClick) return;
+        Button(from, true);
         _tree.PushInput(new InputEventMouseMotion { Position = from + new Vector2(5, 0) });
         _tree.PushInput(new InputEventMouseMotion { Position = to });
-        _tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = to });
+        Button(to, false);
     }
 
     private void BreakSaves() => Directory.CreateDirectory(SavePath + ".tmp");
@@ -179,10 +176,11 @@ public sealed class ReasonScreenTests : IDisposable
         var card = CenterCard(screen);
         Vector2 at = card.GlobalPosition + card.Size / 2;
         _tree.PushInput(new InputEventMouseMotion { Position = at });
-        card.EmitSignal(Control.SignalName.GuiInput, new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at });
+        Button(at, true);
         _tree.PushInput(new InputEventMouseMotion { Position = at + new Vector2(7, 0) });
         Assert.False(screen.IsPointerStoryDragging);
-        _tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = at });
+        Button(at, false);
+        _tree.Advance(0.5); // a press this soon after would be a double-click
         Drag(card, new Vector2(2400, 1300));
         Assert.Empty(_runtime.Reasoning.Placements);
         Assert.Equal(3, screen.SidebarCardCount);
@@ -303,8 +301,9 @@ public sealed class ReasonScreenTests : IDisposable
         _tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.WheelDown, Pressed = true, Position = ReasonScreen.SidebarInteractionBounds.GetCenter() });
         Assert.Equal("prop-shot:" + Prop01, screen.SidebarCenterEvidenceId);
 
-        // A double-click on the centre clue asks for its detail, shown as the detail presenter does.
-        Drag(CenterCard(screen), default, doubleClick: true);
+        // A double-click (two clicks at one place) on the centre clue asks for its detail, shown as the detail presenter does.
+        Vector2 centre = CenterCard(screen).GetGlobalRect().GetCenter();
+        foreach (bool pressed in new[] { true, false, true, false }) Button(centre, pressed);
         var intent = _intents.Single();
         Assert.Equal((MainScreenIntentKind.OpenSignalDetail, "prop-shot:" + Prop01), (intent.Kind, intent.Signal!.Id));
         var view = screen.CaptureViewState();

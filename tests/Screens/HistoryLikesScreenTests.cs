@@ -70,12 +70,10 @@ public sealed class HistoryLikesScreenTests
         Assert.Equal(HistoryRecordFilter.All, history.SelectedFilter);
         Assert.Equal(7, history.VisibleCardCount);
 
-        // A double-click on a card opens it; the first-contact entry opens the text signal.
+        // A double-click (two clicks at one place) on a card opens it; the first-contact entry opens the text signal.
         var card = Card(history, 3);
-        _tree.PushInput(new InputEventMouseButton
-        {
-            ButtonIndex = MouseButton.Left, Pressed = true, DoubleClick = true, Position = card.GetGlobalRect().GetCenter(),
-        });
+        foreach (var pressed in new[] { true, false, true, false })
+            _tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = pressed, Position = card.GetGlobalRect().GetCenter() });
         history.GetNode<Button>("FirstContactButton").Click();
         Assert.Equal([(MainScreenIntentKind.OpenSignalDetail, "image4"), (MainScreenIntentKind.OpenSignalDetail, "letter")],
             _intents.Select(intent => (intent.Kind, intent.Signal!.Id)));

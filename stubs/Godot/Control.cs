@@ -107,6 +107,7 @@ public partial class Control : CanvasItem
     public float OffsetRight { get => _offsetPosition.X + _offsetSize.X; set => SetOffsetSize(new(value - _offsetPosition.X, _offsetSize.Y)); }
     public float OffsetBottom { get => _offsetPosition.Y + _offsetSize.Y; set => SetOffsetSize(new(_offsetSize.X, value - _offsetPosition.Y)); }
     public FocusModeEnum FocusMode { get; set; }
+    /// <summary>Stop by default, as in the engine; there TextureRect and containers pass, Label and NinePatchRect ignore.</summary>
     public MouseFilterEnum MouseFilter { get; set; }
     public CursorShape MouseDefaultCursorShape { get; set; }
     public NodePath FocusNext { get; set; } = new();
@@ -204,13 +205,14 @@ public partial class Control : CanvasItem
     }
 }
 
-public partial class Container : Control { }
+public partial class Container : Control { public Container() => MouseFilter = MouseFilterEnum.Pass; }
 public partial class ColorRect : Control { public Color Color { get; set; } = Colors.White; }
 public partial class Panel : Control { }
 public partial class SubViewportContainer : Container { public bool Stretch { get; set; } }
 
 public partial class TextureRect : Control
 {
+    public TextureRect() => MouseFilter = MouseFilterEnum.Pass;
     public enum ExpandModeEnum { KeepSize, IgnoreSize, FitWidth, FitWidthProportional, FitHeight, FitHeightProportional }
     public enum StretchModeEnum { Scale, Tile, Keep, KeepCentered, KeepAspect, KeepAspectCentered, KeepAspectCovered }
     public Texture2D? Texture { get; set; }
@@ -220,11 +222,13 @@ public partial class TextureRect : Control
 
 public partial class NinePatchRect : Control
 {
+    public NinePatchRect() => MouseFilter = MouseFilterEnum.Ignore;
     public Texture2D? Texture { get; set; }
 }
 
 public partial class Label : Control
 {
+    public Label() => MouseFilter = MouseFilterEnum.Ignore;
     public string Text { get; set; } = "";
     public HorizontalAlignment HorizontalAlignment { get; set; }
     public VerticalAlignment VerticalAlignment { get; set; }

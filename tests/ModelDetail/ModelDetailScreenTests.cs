@@ -26,7 +26,6 @@ public sealed class ModelDetailScreenTests
         TestContent.MountBuiltIn();
         // The screen's scene contents, as the start program hands them to the stand-in.
         StandInScenes.Register();
-        _tree.Root.GrabFocus();
     }
 
     // Shown as MainFlowController shows a signal: the registry's factory, the host, the intent route,

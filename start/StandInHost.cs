@@ -73,8 +73,8 @@ public sealed class StandInHost(SceneTree tree, TextWriter output)
                 break;
             case "click":
                 var at = Point(words, 1);
-                tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at, GlobalPosition = at });
-                tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = at, GlobalPosition = at });
+                PushButton(MouseButton.Left, true, at);
+                PushButton(MouseButton.Left, false, at);
                 break;
             case "drag":
                 Drag(Point(words, 1), Point(words, 3));
@@ -87,8 +87,8 @@ public sealed class StandInHost(SceneTree tree, TextWriter output)
                     "down" => MouseButton.WheelDown,
                     _ => throw new ArgumentException("the wheel turns up or down"),
                 };
-                tree.PushInput(new InputEventMouseButton { ButtonIndex = notch, Pressed = true, Position = over, GlobalPosition = over });
-                tree.PushInput(new InputEventMouseButton { ButtonIndex = notch, Pressed = false, Position = over, GlobalPosition = over });
+                PushButton(notch, true, over);
+                PushButton(notch, false, over);
                 break;
             case "wait":
                 Wait(double.Parse(words[1], CultureInfo.InvariantCulture));
@@ -120,7 +120,7 @@ public sealed class StandInHost(SceneTree tree, TextWriter output)
 
     private void Drag(Vector2 from, Vector2 to)
     {
-        tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = from, GlobalPosition = from });
+        PushButton(MouseButton.Left, true, from);
         const int steps = 8;
         var previous = from;
         for (var i = 1; i <= steps; i++)
@@ -130,8 +130,11 @@ public sealed class StandInHost(SceneTree tree, TextWriter output)
             previous = next;
             tree.Step(FrameSeconds);
         }
-        tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = to, GlobalPosition = to });
+        PushButton(MouseButton.Left, false, to);
     }
+
+    private void PushButton(MouseButton button, bool pressed, Vector2 at) =>
+        tree.PushInput(new InputEventMouseButton { ButtonIndex = button, Pressed = pressed, Position = at, GlobalPosition = at });
 
     private static Vector2 Point(string[] words, int index) => new(
         float.Parse(words[index], CultureInfo.InvariantCulture), float.Parse(words[index + 1], CultureInfo.InvariantCulture));

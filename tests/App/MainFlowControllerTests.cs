@@ -154,6 +154,10 @@ public sealed class MainFlowControllerTests : IDisposable
         _app.Key(Key.Escape);
         _app.Wait(10);
         var remaining = Story.RemainingEffectiveSeconds;
+        // The export survey closed unanswered, and the chapter-end panel opens on the way back to Main.
+        Story.RegisterReceivedStory(Story.ConfiguredStories.Single(signal => signal.Id == PurchaseIntentSession.EndingSignalId));
+        _app.Press("ImageDetailScreen/SurfaceShell/BackButton");
+        Assert.NotNull(_app.Host.GetNodeOrNull<PurchaseIntentPanel>("PurchaseIntentPanel"));
 
         new StandInHost(_app.Tree, TextWriter.Null).Run(new StringReader("quit"));
 
@@ -161,7 +165,10 @@ public sealed class MainFlowControllerTests : IDisposable
         var saved = new StoryProgressJsonStore(_app.ProgressPath).LoadOrCreate();
         Assert.Equal(remaining, saved.RemainingEffectiveSeconds, 0.1);
         Assert.Equal(PurchaseIntentSession.Dismissed, saved.PurchaseIntentResponses["current_asset_export_cny100_v1"]);
-        Assert.Contains("session_end", File.ReadLines(Directory.GetFiles(Path.Combine(_app.Dir.Path, "beta_logs", "test")).Single()).Last());
+        Assert.Equal(PurchaseIntentSession.Dismissed, saved.PurchaseIntentResponses["next_chapter_cny420_v1"]);
+        var log = File.ReadLines(Directory.GetFiles(Path.Combine(_app.Dir.Path, "beta_logs", "test")).Single()).ToList();
+        Assert.Equal(2, log.Count(line => line.Contains("purchase_intent_answer") && line.Contains(PurchaseIntentSession.Dismissed)));
+        Assert.Contains("session_end", log.Last());
     }
 
     [Fact]

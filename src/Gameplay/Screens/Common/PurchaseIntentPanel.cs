@@ -47,7 +47,7 @@ public partial class PurchaseIntentPanel : Control
     {
         _session = session;
         _beta = beta;
-        _close = close;
+        _close = () => { session.Dismiss(); close(); };
         _exitApplication = exitApplication;
         _question.Text = ending
             ? "CHAPTER 1 COMPLETE\n\nWOULD YOU PAY ¥420 FOR THE NEXT CHAPTER?"

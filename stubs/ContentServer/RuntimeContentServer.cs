@@ -20,7 +20,7 @@ public sealed class RuntimeContentServer : IAsyncDisposable
     private readonly Dictionary<string, (string Fingerprint, RuntimeRelease Release)> _latest = [];
     private readonly Dictionary<string, RuntimeRelease> _releases = [];
 
-    /// <summary>The origin the server listens on, e.g. http://127.0.0.1:5123.</summary>
+    /// <summary>The origin the server listens on with the path it serves under, e.g. http://127.0.0.1:5123.</summary>
     public string BaseUrl { get; private set; } = "";
 
     private RuntimeContentServer(WebApplication app, IReadOnlyDictionary<string, string> channelFolders, int? firstSequence)
@@ -30,15 +30,19 @@ public sealed class RuntimeContentServer : IAsyncDisposable
         _firstSequence = firstSequence;
     }
 
-    /// <summary>Starts listening on url; port 0 takes a free port. A first sequence, when given, replaces the recorded one.</summary>
+    /// <summary>Starts listening on url, serving under its path; port 0 takes a free port. A first sequence, when given, replaces the recorded one.</summary>
     public static async Task<RuntimeContentServer> StartAsync(string token, IReadOnlyDictionary<string, string> channelFolders,
         string url = "http://127.0.0.1:0", int? firstSequence = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         var app = builder.Build();
-        app.Urls.Add(url);
+        var address = new Uri(url);
+        var pathBase = address.AbsolutePath.TrimEnd('/');
+        app.Urls.Add(address.GetLeftPart(UriPartial.Authority));
         var server = new RuntimeContentServer(app, channelFolders, firstSequence);
+        app.UsePathBase(pathBase);
+        app.UseRouting();
         app.Use(async (context, next) =>
         {
             if (context.Request.Headers["X-AlbeNia-Runtime-Token"] != token) context.Response.StatusCode = StatusCodes.Status401Unauthorized;
@@ -53,7 +57,7 @@ public sealed class RuntimeContentServer : IAsyncDisposable
         app.MapGet("/api/runtime/releases/{id}/files/{file}", (string id, string file) =>
             server.Find(id)?.Files.GetValueOrDefault(file) is { } bytes ? Results.Bytes(bytes, "application/octet-stream") : Results.NotFound());
         await app.StartAsync();
-        server.BaseUrl = app.Urls.First();
+        server.BaseUrl = app.Urls.First() + pathBase;
         return server;
     }
 

@@ -55,6 +55,7 @@ public partial class Node : GodotObject
     public SceneTree GetTree() => _tree ?? throw new InvalidOperationException($"{Name} is not inside the scene tree.");
     public bool IsInsideTree() => _tree != null;
     public bool IsNodeReady() => _readyDone;
+    public void RequestReady() => _readyDone = false;
     public Node? GetParent() => _parent;
     public T GetParent<T>() where T : class => (_parent as T)!;
     public Viewport GetViewport()

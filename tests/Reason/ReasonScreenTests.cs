@@ -142,6 +142,12 @@ public sealed class ReasonScreenTests : IDisposable
         Assert.False(screen.IsPointerStoryDragging);
         Assert.Equal(new StoryReasonSlot(StoryReasonCategory.Nature, 4), _runtime.Reasoning.Placements[S03]);
 
+        // A board card taken out of the tree and put back still takes clicks.
+        var moved = BoardCard(screen, S02);
+        var board = moved.GetParent();
+        board.RemoveChild(moved);
+        board.AddChild(moved);
+
         // Clicking two board cards in turn links them; the same pair again unlinks them.
         BoardCard(screen, S02).Click();
         Assert.Equal(S02, screen.SelectedEvidenceId);

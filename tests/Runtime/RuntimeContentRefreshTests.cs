@@ -39,6 +39,21 @@ public class RuntimeContentRefreshTests
     }
 
     [Fact]
+    public async Task ABaseUrlWithAPathPrefixReachesTheApiUnderIt()
+    {
+        using var folder = new TempDir();
+        using var cache = new TempDir();
+        File.WriteAllText(Path.Combine(folder.Path, "ui.screen.settings.background.png"), "pixels");
+        await using var server = await RuntimeContentServer.StartAsync(Token, new Dictionary<string, string> { ["test"] = folder.Path }, "http://127.0.0.1:0/content/");
+        using var updater = new RuntimeContentUpdater(server.BaseUrl, Token, cache.Path);
+
+        var installed = await updater.RefreshAsync("test");
+
+        Assert.Equal(RuntimeRefreshDisposition.HigherSequenceInstalled, updater.LastDisposition);
+        Assert.True(installed.Assets.ContainsKey("ui.screen.settings.background"));
+    }
+
+    [Fact]
     public async Task ALowerServerSequenceKeepsTheCachedRelease()
     {
         using var folder = new TempDir();

@@ -97,8 +97,20 @@ public sealed class HistoryLikesScreenTests
         Assert.False(likes.GetNode<Label>("EmptyState").Visible);
         Assert.Equal(["model", "image", "video"], VisibleIds(likes));
         Assert.True(Card(likes, 0).HasFocus());
+        // Left inactive, as under a detail screen, Likes lets Escape pass.
+        likes.Exit();
+        _tree.PushInput(new InputEventKey { Keycode = Key.Escape, Pressed = true });
+        Assert.Empty(_intents);
+        likes.Enter();
 
-        Card(likes, 2).GrabFocus();
+        // A card taken out of the tree and put back is still selected by a click.
+        var card = Card(likes, 2);
+        likes.GetNode("Cards").RemoveChild(card);
+        likes.GetNode("Cards").AddChild(card);
+        card.Click();
+        Assert.Equal("video", likes.SelectedRecordId);
+
+        card.GrabFocus();
         _tree.PushInput(new InputEventKey { Keycode = Key.Enter, Pressed = true });
         var intent = Assert.Single(_intents);
         Assert.Equal(MainScreenIntentKind.OpenSignalDetail, intent.Kind);

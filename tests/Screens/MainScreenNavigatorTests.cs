@@ -126,6 +126,12 @@ public sealed class MainScreenNavigatorTests : IDisposable
         Assert.Equal(StoryArrivalIndicator.BlueOff, indicator.CurrentAssetKey);
         _tree.Advance(0.2);
         Assert.Equal(StoryArrivalIndicator.Green, indicator.CurrentAssetKey);
+
+        // Taken out of its shell and put back, the lens shows its light again.
+        var shell = indicator.GetParent();
+        shell.RemoveChild(indicator);
+        shell.AddChild(indicator);
+        Assert.Equal(StoryArrivalIndicator.Green, indicator.CurrentAssetKey);
     }
 
     [Fact]

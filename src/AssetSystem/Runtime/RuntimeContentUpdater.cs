@@ -346,12 +346,12 @@ public sealed class RuntimeContentUpdater : System.IDisposable
     {
         // A leading slash is trimmed so the path resolves under the base path instead of replacing
         // it. An absolute URL passes through unchanged and must then match the base scheme, host
-        // and port, with a path starting "/api/runtime/".
+        // and port, with a path starting with the base path and "api/runtime/".
         var uri = new System.Uri(_baseUri, relativeOrAbsoluteUrl.TrimStart('/'));
         if (!string.Equals(uri.Scheme, _baseUri.Scheme, System.StringComparison.OrdinalIgnoreCase) ||
             !string.Equals(uri.Host, _baseUri.Host, System.StringComparison.OrdinalIgnoreCase) ||
             uri.Port != _baseUri.Port ||
-            !uri.AbsolutePath.StartsWith("/api/runtime/", System.StringComparison.Ordinal))
+            !uri.AbsolutePath.StartsWith(_baseUri.AbsolutePath + "api/runtime/", System.StringComparison.Ordinal))
         {
             throw new System.InvalidOperationException("Runtime download URL must remain on the configured Runtime API origin.");
         }

@@ -92,8 +92,10 @@ namespace MisaDex.AssetSystem.Runtime
             // descriptor before the pointer switches to it.
             if (Directory.Exists(finalRoot))
             {
-                // ReadAllBytes throws if the cached manifest is missing.
+                // ReadAllBytes throws if the cached manifest is missing. An incremental install
+                // leaves no package.zip, so the verified package fills it in.
                 VerifyBytes(File.ReadAllBytes(Path.Combine(finalRoot, "manifest.json")), descriptor.Manifest, "Cached Manifest");
+                if (!File.Exists(Path.Combine(finalRoot, "package.zip"))) File.Copy(packagePath, Path.Combine(finalRoot, "package.zip"));
                 VerifyFile(Path.Combine(finalRoot, "package.zip"), descriptor.Package, "Cached Package");
                 ValidateInstalledSnapshot(finalRoot, manifest);
                 SwitchCurrent(fullCacheRoot, descriptor);

@@ -412,6 +412,10 @@ public partial class ReceiverHardwareStatusLayer : Control
 
     private void UpdateAmbient()
     {
+        if (!_assetsReady)
+        {
+            return;
+        }
         // Frames advance every 0.05 s, so a 64-frame loop lasts 3.2 s and a 52-frame loop lasts
         // 2.6 s.
         var frame = (int)Math.Floor(_modeElapsed / FrameSeconds);

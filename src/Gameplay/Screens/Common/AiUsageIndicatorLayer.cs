@@ -81,8 +81,9 @@ public partial class AiUsageIndicatorLayer : Control
         _providerLogo?.Dispose();
         _providerLogo = null;
         // The entry is cleared so that entering the tree again reloads the disposed texture
-        // instead of matching the old entry.
+        // instead of matching the old entry; _Ready runs again then and subscribes anew.
         _providerLogoAsset = null;
+        RequestReady();
     }
 
     public override void _Process(double delta)

@@ -101,6 +101,13 @@ public partial class SignalPreviewCardButton : Button, IStoryThumbnailTarget
         Clear();
     }
 
+    public override void _EnterTree()
+    {
+        // A card added back to a tree gets the handler that _ExitTree removed.
+        if (_isInitialized && IsNodeReady())
+            Pressed += HandlePressed;
+    }
+
     public override void _ExitTree()
     {
         if (_isInitialized)

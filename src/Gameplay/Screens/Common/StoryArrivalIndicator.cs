@@ -171,5 +171,7 @@ public partial class StoryArrivalIndicator : Control
         SetProcess(false);
         ReleaseArtwork();
         _window = null;
+        // _Ready subscribes again and reloads the artwork when the indicator is added back.
+        RequestReady();
     }
 }

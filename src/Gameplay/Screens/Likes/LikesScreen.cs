@@ -141,9 +141,9 @@ namespace MisaDex.Gameplay.Screens.Likes
 
         public override void _UnhandledKeyInput(InputEvent @event)
         {
-            // Echo is ignored so holding Escape requests the return only once. The event is then
-            // marked handled so no other node receives it.
-            if (@event is InputEventKey { Pressed: true, Echo: false } key && key.Keycode == Key.Escape)
+            // Echo is ignored so holding Escape requests the return only once, and only while the
+            // screen is active. The event is then marked handled so no other node receives it.
+            if (_active && @event is InputEventKey { Pressed: true, Echo: false } key && key.Keycode == Key.Escape)
             {
                 RequestReturnToMain();
                 GetViewport().SetInputAsHandled();

@@ -196,6 +196,8 @@ public partial class ReasonEvidenceCardButton : Button, IStoryThumbnailTarget
 	{
 		if (!_isInitialized) return;
 		Pressed -= HandlePressed; FocusEntered -= HandleFocusEntered; GuiInput -= HandleGuiInput;
+		// Added back to a tree, the card subscribes again through _Ready.
+		_isInitialized = false; RequestReady();
 	}
 
 	private void ApplySelectionColor()

@@ -93,6 +93,8 @@ public partial class VideoArcSliderControl : Godot.Range
         MouseExited -= HandleMouseExited;
         FocusEntered -= HandleFocusChanged;
         FocusExited -= HandleFocusChanged;
+        // Added back to a tree, the control subscribes again through _Ready.
+        RequestReady();
     }
 
     public override void _Draw()

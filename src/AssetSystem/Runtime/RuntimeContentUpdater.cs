@@ -78,9 +78,9 @@ public sealed class RuntimeContentUpdater : System.IDisposable
             descriptor,
             _cacheRoot,
             out var current,
-            out var descriptorUpdatedWithoutDownload))
+            out var serverRollbackIgnored))
         {
-            LastDisposition = descriptorUpdatedWithoutDownload
+            LastDisposition = serverRollbackIgnored
                 ? RuntimeRefreshDisposition.ServerRollbackIgnored
                 : RuntimeRefreshDisposition.CurrentReused;
             return current;

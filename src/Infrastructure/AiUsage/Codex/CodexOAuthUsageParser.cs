@@ -27,10 +27,10 @@ internal static class CodexOAuthUsageParser
 
         // The account check runs only when the reply carries an id, in snake or camel case. A
         // reply without one is accepted.
-        if (TryGetString(root, "account_id", out var requestedAccountId) ||
-            TryGetString(root, "accountId", out requestedAccountId))
+        if (TryGetString(root, "account_id", out var replyAccountId) ||
+            TryGetString(root, "accountId", out replyAccountId))
         {
-            if (!string.Equals(requestedAccountId, expectedUpstreamAccountId, StringComparison.Ordinal))
+            if (!string.Equals(replyAccountId, expectedUpstreamAccountId, StringComparison.Ordinal))
             {
                 throw new InvalidOperationException("Codex OAuth returned usage for a different account.");
             }

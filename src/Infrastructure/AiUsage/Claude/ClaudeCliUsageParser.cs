@@ -135,7 +135,7 @@ internal static class ClaudeCliUsageParser
         if (string.IsNullOrWhiteSpace(text))
             throw new ClaudeCliCompatibilityException("Claude Code CLI returned no usage output.");
         // The size limit (262,144 characters) is checked before any regex work on the text.
-        if (text.Length > 256 * 1024)
+        if (text.Length > ClaudeCliUsageClient.MaximumOutputCharacters)
         {
             throw new ClaudeCliCompatibilityException(
                 "Claude Code CLI returned oversized terminal output.");

@@ -9,7 +9,7 @@ internal sealed class ClaudeCliUsageStrategy(
     private readonly IClaudeCliUsageReader _reader = reader ?? throw new ArgumentNullException(nameof(reader));
     private readonly Func<DateTimeOffset> _clock = clock ?? throw new ArgumentNullException(nameof(clock));
 
-    public string StrategyId => "claude-cli-usage";
+    public string StrategyId => ClaudeCliUsageParser.StrategyId;
     public AiUsageSourceKind SourceKind => AiUsageSourceKind.Pty;
 
     public Task<AiUsageStrategyAvailability> CheckAvailabilityAsync(AiUsageFetchRequest request, CancellationToken cancellationToken)

@@ -332,13 +332,12 @@ namespace MisaDex.AssetSystem.Runtime
             // Each profile lists its allowed (type, format, MIME type) triples and a per-asset
             // cap. That cap is 20 MiB (20,971,520 bytes) for PNG and 80 MiB (83,886,080 bytes) for
             // runtime V2. Any other profile is refused.
-            var allowedResources = manifest.RuntimeProfile switch
+            var (supportedResources, maxAssetBytes) = manifest.RuntimeProfile switch
             {
                 PngProfile => (new HashSet<(string Type, string Format, string MimeType)> { ("image", "png", "image/png") }, PngMaxAssetBytes),
                 RuntimeV2Profile => (new HashSet<(string, string, string)> { ("image", "png", "image/png"), ("video", "ogv", "video/ogg"), ("audio", "mp3", "audio/mpeg"), ("audio", "wav", "audio/wav"), ("image", "gifanim", "application/vnd.albenia.gif-animation+zip"), ("model", "glb", "model/gltf-binary") }, RuntimeV2MaxAssetBytes),
                 _ => throw new InvalidOperationException($"Unsupported Runtime Profile: {manifest.RuntimeProfile}")
             };
-            var (supportedResources, maxAssetBytes) = allowedResources;
             long totalBytes = 0;
             foreach (var asset in manifest.Assets.Values)
             {
@@ -482,7 +481,7 @@ namespace MisaDex.AssetSystem.Runtime
             // Schema 1 marks a full install with package.zip cached. Schema 2 with install_mode
             // "incremental_files" marks a file-by-file install. Parse accepts only these two
             // forms.
-            var json = JsonSerializer.Serialize(new { schema_version = packageCached ? 1 : 2, install_mode = packageCached ? (string?)null : "incremental_files", channel = descriptor.Channel, release_id = descriptor.ReleaseId, sequence = descriptor.Sequence, manifest = new { sha256 = descriptor.Manifest.Sha256, size_bytes = descriptor.Manifest.SizeBytes }, package = new { sha256 = descriptor.Package.Sha256, size_bytes = descriptor.Package.SizeBytes } });
+            var json = JsonSerializer.Serialize(new { schema_version = packageCached ? 1 : 2, install_mode = packageCached ? null : "incremental_files", channel = descriptor.Channel, release_id = descriptor.ReleaseId, sequence = descriptor.Sequence, manifest = new { sha256 = descriptor.Manifest.Sha256, size_bytes = descriptor.Manifest.SizeBytes }, package = new { sha256 = descriptor.Package.Sha256, size_bytes = descriptor.Package.SizeBytes } });
             // The pointer is written to a temp file beside current.json and moved over it, so a
             // failure mid-write leaves the old pointer intact. The text is UTF-8 without a BOM.
             try { File.WriteAllText(temporaryPath, json, new UTF8Encoding(false)); File.Move(temporaryPath, currentPath, true); }

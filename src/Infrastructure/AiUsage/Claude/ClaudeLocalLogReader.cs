@@ -176,7 +176,7 @@ internal sealed class ClaudeLocalLogReader(params string[] roots)
                 scope,
                 new DateTimeOffset(group.Key, TimeSpan.Zero),
                 groupComplete.Length == 0 ? null : Totals(groupComplete),
-                (AiUsageSpend?)null,
+                null,
                 AiUsageCoverage.Partial,
                 partial || groupComplete.Length != group.Count(),
                 null,

@@ -45,9 +45,9 @@ public sealed class AssetRegistry
         // Pack keeps only the nodes the root owns.
         foreach (var node in root.FindChildren("*", "", true, false)) node.Owner = root;
         var scene = new PackedScene();
-        var packed = scene.Pack(root);
+        var error = scene.Pack(root);
         root.Free();
-        return packed == Error.Ok ? scene : null;
+        return error == Error.Ok ? scene : null;
     }
 
     private static (RuntimeContentSnapshot Snapshot, AssetManifestEntry Entry) Find(RuntimeContentSnapshot? snapshot, string key)

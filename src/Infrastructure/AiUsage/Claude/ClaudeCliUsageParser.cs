@@ -451,9 +451,9 @@ internal static class ClaudeCliUsageParser
                     RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                 if (claudePlan.Success && TrySanitizePlan(
                     "Claude " + claudePlan.Groups["plan"].Value,
-                    out var normalized))
+                    out var sanitizedPlan))
                 {
-                    return normalized;
+                    return sanitizedPlan;
                 }
             }
         }

@@ -41,11 +41,11 @@ internal sealed class ClaudeLocalLogReader(params string[] roots)
         var partial = false;
         long bytes = 0, consumed = 0;
         var folders = 0;
-        foreach (var configured in _roots)
+        foreach (var root in _roots)
         {
-            if (!Directory.Exists(configured)) continue;
+            if (!Directory.Exists(root)) continue;
             var pending = new Stack<(string Directory, bool LogRoot, int Depth)>();
-            pending.Push((configured, Path.GetFileName(configured) == "projects", 0));
+            pending.Push((root, Path.GetFileName(root) == "projects", 0));
             while (pending.Count > 0)
             {
                 cancel.ThrowIfCancellationRequested();

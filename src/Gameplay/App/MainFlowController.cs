@@ -305,8 +305,8 @@ public partial class MainFlowController : Control
 
     private void HandleScreenActivated(MainScreenBase screen)
     {
-        if (screen is SignalScreenBase v1Screen)
-            v1Screen.ExportSurveyEnabled = !IsReasoningTestActive;
+        if (screen is SignalScreenBase signalScreen)
+            signalScreen.ExportSurveyEnabled = !IsReasoningTestActive;
         // A signal id is attached only for a signal screen that has a configured signal.
         _betaLog?.SetPage(IsReasoningTestActive ? "DebugReasoning" : screen.ScreenId.ToString(),
             !IsReasoningTestActive && screen is SignalScreenBase { HasConfiguredSignal: true } configured ? configured.Signal.Id : null);

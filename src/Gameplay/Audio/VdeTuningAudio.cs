@@ -117,12 +117,12 @@ public partial class VdeTuningAudio : Node
         _lastBars = bars;
         var quality = Mathf.Clamp(_feedback.SmoothedQuality, 0f, 1f);
         // The layers fade in over the first 0.28 s of active time.
-        var active = Smooth(_time / 0.28f);
+        var envelope = Smooth(_time / 0.28f);
         if (_completed)
         {
             EndingSeconds = Mathf.Min(EndingDurationSeconds, EndingSeconds + step);
             // During the ending the layers fade to silence over 1.8 s.
-            active *= Smooth(1f - EndingSeconds / 1.8f);
+            envelope *= Smooth(1f - EndingSeconds / 1.8f);
             if (_reverb is not null)
                 _reverb.Wet = 0.2f * Smooth((EndingDurationSeconds - EndingSeconds) / 0.35f);
             // The loops stop at 2.5 s, after they are already silent. The reverb tail and success
@@ -149,7 +149,7 @@ public partial class VdeTuningAudio : Node
             // quality. Voices 1 to 5 play only when their index equals the bar count, so 0 bars or
             // more than 5 leaves only the base layer.
             var target = (index == 0 ? 0.35f + 0.45f * (1f - quality)
-                : index == bars ? 1f : 0f) * active;
+                : index == bars ? 1f : 0f) * envelope;
             _gains[index] = Mathf.Lerp(_gains[index], target, blend);
             var player = _continuous[index];
             // Gains are floored at 0.0001 (-80 dB) so a zero gain never becomes negative infinity
@@ -212,8 +212,8 @@ public partial class VdeTuningAudio : Node
             _continuous[index].Play();
             _continuous[index].StreamPaused = true;
         }
-        for (var marker = 1; marker <= 5; marker++)
-            _harps[marker - 1] = Player($"Harp{marker}", VdeTuningSoundBank.Harp(marker), 0f);
+        for (var level = 1; level <= 5; level++)
+            _harps[level - 1] = Player($"Harp{level}", VdeTuningSoundBank.Harp(level), 0f);
         _success = Player("SuccessStrings", VdeTuningSoundBank.Success(), 0f);
     }
 

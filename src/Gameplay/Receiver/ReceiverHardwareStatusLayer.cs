@@ -662,13 +662,13 @@ public partial class ReceiverHardwareStatusLayer : Control
 
     private static Texture2D LoadImage(string assetKey)
     {
-        var manifest = AssetRegistry.Instance.GetRequiredAsset(assetKey);
+        var entry = AssetRegistry.Instance.GetRequiredAsset(assetKey);
         // The asset type is checked before loading. The exception ends _Ready's loading, which
         // leaves _assetsReady false.
-        if (!string.Equals(manifest.Type, "image", StringComparison.Ordinal))
+        if (!string.Equals(entry.Type, "image", StringComparison.Ordinal))
         {
             throw new InvalidOperationException(
-                $"Asset is not an image: {manifest.AssetKey} ({manifest.Type})");
+                $"Asset is not an image: {entry.AssetKey} ({entry.Type})");
         }
         return AssetRegistry.Instance.Load<Texture2D>(assetKey);
     }

@@ -155,8 +155,8 @@ public partial class ReceiverShell : Control
         => StartInputAction(cancellationToken => RunHardwareActionAsync(ReceiverHardwareControl.Fault, cancellationToken));
     private void HandleModePressed()
     {
-        bool curtainOpen = _musicController!.Toggle();
-        _modeKnob!.Texture = curtainOpen ? _modeRightTexture : _modeLeftTexture;
+        bool musicEnabled = _musicController!.Toggle();
+        _modeKnob!.Texture = musicEnabled ? _modeRightTexture : _modeLeftTexture;
     }
 
     private void HandleTrackPressed()

@@ -169,7 +169,7 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
         ReasoningManager.Checkpoint reasoningRecovery = Reasoning.Capture();
         StorySignalDefinition? pendingBeforeReward = _pendingStory;
         IReadOnlyList<string> newlyUnlocked = UnlockSatisfiedRewardsAndAdvanceStage();
-        bool preservedReadyCountdown = false;
+        bool countdownReset = false;
         // While a reasoning reward blocks progress, a pending timed story is withdrawn and the
         // countdown restarts for it. The flag records whether that reset changed the delay, which
         // alone makes a save necessary.
@@ -178,12 +178,12 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
             if (_pendingStory is not null && !_pendingStory.IsReasoningReward) _pendingStory = null;
             double delayBeforeReward = _snapshot.RemainingEffectiveSeconds;
             ResetDelayForNextStory();
-            preservedReadyCountdown = delayBeforeReward != _snapshot.RemainingEffectiveSeconds;
+            countdownReset = delayBeforeReward != _snapshot.RemainingEffectiveSeconds;
         }
         OfferUnlockedReward();
         // Writes only when startup changed something relative to the file, so an unchanged profile
         // is not rewritten on every launch.
-        if ((newlyUnlocked.Count > 0 || savedPendingStoryId != _pendingStory?.Id || preservedReadyCountdown || (pacingChanged && dataStarted) || (legacyOpeningMigration && HasStartedOpening)))
+        if ((newlyUnlocked.Count > 0 || savedPendingStoryId != _pendingStory?.Id || countdownReset || (pacingChanged && dataStarted) || (legacyOpeningMigration && HasStartedOpening)))
         {
             try { SaveNow(); }
             catch

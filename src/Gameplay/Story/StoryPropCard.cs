@@ -31,7 +31,7 @@ public static class StoryPropCard
             $"{source.Code} / P{index + 1:D2}",
             $"{source.Title} — PROP {index + 1:D2}",
             StorySignalKind.Model,
-            modelAssetKey: propAssetKey,
+            assetKey: propAssetKey,
             sourceStoryId: source.Id);
     }
 }

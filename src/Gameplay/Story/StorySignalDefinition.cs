@@ -6,7 +6,7 @@ namespace MisaDex.Gameplay.Story;
 /// </summary>
 public sealed class StorySignalDefinition
 {
-    /// <param name="modelAssetKey">The asset the signal shows: the image, video, text art or model.
+    /// <param name="assetKey">The asset the signal shows: the image, video, text art or model.
     /// A prop card's asset is the prop's model key.</param>
     /// <param name="receiveDelaySeconds">Effective seconds before the signal arrives; null means the
     /// default delay, which differs from an explicit zero.</param>
@@ -18,7 +18,7 @@ public sealed class StorySignalDefinition
         string code,
         string title,
         StorySignalKind kind,
-        string modelAssetKey = "",
+        string assetKey = "",
         string caption = "",
         IEnumerable<string>? modelPropAssetKeys = null,
         double? receiveDelaySeconds = null,
@@ -36,7 +36,7 @@ public sealed class StorySignalDefinition
         Code = code ?? "";
         Title = title ?? "";
         Kind = kind;
-        AssetKey = modelAssetKey ?? "";
+        AssetKey = assetKey ?? "";
         Caption = caption ?? "";
         ModelPropAssetKeys = modelPropAssetKeys?.ToArray() ?? [];
         ReceiveDelaySeconds = receiveDelaySeconds;

@@ -4,7 +4,7 @@ using Godot;
 namespace MisaDex.Gameplay.Receiver;
 
 /// <summary>
-/// Renders the imported F15 static hardware views over the intact receiver background.
+/// Renders the imported static hardware views over the intact receiver background.
 /// </summary>
 public partial class ReceiverHardwareStatusLayer : Control
 {
@@ -44,7 +44,7 @@ public partial class ReceiverHardwareStatusLayer : Control
     private int _projectorStartFrame;
     private bool _assetsReady;
 
-    /// <summary>Current F15 hardware mode.</summary>
+    /// <summary>Current hardware mode.</summary>
     public ReceiverHardwareMode Mode => _mode;
 
         /// <summary>
@@ -90,7 +90,7 @@ public partial class ReceiverHardwareStatusLayer : Control
         }
         catch (Exception exception)
         {
-            GD.PushError($"Unable to load F15 receiver hardware assets: {exception.Message}");
+            GD.PushError($"Unable to load receiver hardware assets: {exception.Message}");
         }
 
         // Runs even after a load failure. In Default mode UpdateAmbient touches no track.
@@ -125,7 +125,7 @@ public partial class ReceiverHardwareStatusLayer : Control
     }
 
     /// <summary>
-    /// Switches among the F15 wait, incoming-message, projection, and fault cast.
+    /// Switches among the wait, incoming-message, projection, and fault cast.
     /// </summary>
         public void SetMode(ReceiverHardwareMode mode)
     {

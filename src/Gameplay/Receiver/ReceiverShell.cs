@@ -87,7 +87,7 @@ public partial class ReceiverShell : Control
         {
             shell.Visible = false;
             status.Text = "RECEIVER SHELL LOAD ERROR";
-            GD.PushError($"Unable to show F15 receiver shell: {exception.Message}");
+            GD.PushError($"Unable to show receiver shell: {exception.Message}");
         }
         // This runs on both the success and the failure path, so the buttons always reflect the
         // current busy state.

@@ -108,7 +108,7 @@ public partial class StoryFlowController : Node
         _automaticReceiveTimer!.Stop();
         _incomingTimer!.Start(IncomingSeconds);
         IncomingStarted?.Invoke(signal);
-        GD.Print($"F05 incoming started: sequence={signal.Sequence}, id={signal.Id}, " +
+        GD.Print($"Incoming started: sequence={signal.Sequence}, id={signal.Id}, " +
                  $"trigger=Automatic, duration={IncomingSeconds:0.###}s");
     }
 
@@ -127,7 +127,7 @@ public partial class StoryFlowController : Node
         if (!_standbyActive || state.Incoming != null || state.IsComplete) return;
 
         _automaticReceiveTimer!.Start(AutomaticReceiveSeconds);
-        GD.Print($"F05 automatic receive armed: chapter={_chapter!.Id}, next={state.Next.Code}, " +
+        GD.Print($"Automatic receive armed: chapter={_chapter!.Id}, next={state.Next.Code}, " +
                  $"delay={AutomaticReceiveSeconds:0.###}s");
     }
 
@@ -144,7 +144,7 @@ public partial class StoryFlowController : Node
         // it were still set, EnterStandby would return early and nothing would be armed.
         _standbyActive = false;
         SignalReceived?.Invoke(signal);
-        GD.Print($"F05 signal received: chapter={_chapter!.Id}, sequence={signal.Sequence}, " +
+        GD.Print($"Signal received: chapter={_chapter!.Id}, sequence={signal.Sequence}, " +
                  $"id={signal.Id}, received={state.ReceivedCount}/{state.TotalCount}");
     }
 

@@ -73,8 +73,7 @@ public partial class VdeTuningAudio : Node
     public override void _Process(double delta)
     {
         if (ManualAdvancement) return;
-        var window = GetWindow();
-        Advance((float)delta, window.HasFocus());
+        Advance((float)delta, GetWindow().HasFocus());
     }
 
     private const float MaxAdvanceSeconds = 0.05f;

@@ -305,7 +305,8 @@ public partial class StoryRuntimeManager : Node, IReasoningSession
         // Receiving a reward does not restart the timer; only timed stories reset it to the next
         // story's delay. The freed pending slot may then be refilled with the next unreceived
         // reward.
-        if (!received.IsReasoningReward) ResetDelayForNextStory();        OfferUnlockedReward();
+        if (!received.IsReasoningReward) ResetDelayForNextStory();
+        OfferUnlockedReward();
         try { SaveNow(); }
         catch
         {

@@ -4,7 +4,7 @@ using Godot;
 namespace MisaDex.Gameplay.Receiver;
 
 /// <summary>
-/// Renders the imported F15 static hardware views over the intact receiver background.
+/// Renders the imported static hardware views over the intact receiver background.
 /// </summary>
 public partial class ReceiverHardwareStatusLayer : Control
 {
@@ -44,7 +44,7 @@ public partial class ReceiverHardwareStatusLayer : Control
     private int _projectorStartFrame;
     private bool _assetsReady;
 
-    /// <summary>Current F15 hardware mode.</summary>
+    /// <summary>Current hardware mode.</summary>
     public ReceiverHardwareMode Mode => _mode;
 
         /// <summary>
@@ -90,7 +90,7 @@ public partial class ReceiverHardwareStatusLayer : Control
         }
         catch (Exception exception)
         {
-            GD.PushError($"Unable to load F15 receiver hardware assets: {exception.Message}");
+            GD.PushError($"Unable to load receiver hardware assets: {exception.Message}");
         }
 
         // Runs even after a load failure. In Default mode UpdateAmbient touches no track.
@@ -125,7 +125,7 @@ public partial class ReceiverHardwareStatusLayer : Control
     }
 
     /// <summary>
-    /// Switches among the F15 wait, incoming-message, projection, and fault cast.
+    /// Switches among the wait, incoming-message, projection, and fault cast.
     /// </summary>
         public void SetMode(ReceiverHardwareMode mode)
     {
@@ -662,13 +662,13 @@ public partial class ReceiverHardwareStatusLayer : Control
 
     private static Texture2D LoadImage(string assetKey)
     {
-        var manifest = AssetRegistry.Instance.GetRequiredAsset(assetKey);
+        var entry = AssetRegistry.Instance.GetRequiredAsset(assetKey);
         // The asset type is checked before loading. The exception ends _Ready's loading, which
         // leaves _assetsReady false.
-        if (!string.Equals(manifest.Type, "image", StringComparison.Ordinal))
+        if (!string.Equals(entry.Type, "image", StringComparison.Ordinal))
         {
             throw new InvalidOperationException(
-                $"Asset is not an image: {manifest.AssetKey} ({manifest.Type})");
+                $"Asset is not an image: {entry.AssetKey} ({entry.Type})");
         }
         return AssetRegistry.Instance.Load<Texture2D>(assetKey);
     }

@@ -87,7 +87,7 @@ public partial class ReceiverShell : Control
         {
             shell.Visible = false;
             status.Text = "RECEIVER SHELL LOAD ERROR";
-            GD.PushError($"Unable to show F15 receiver shell: {exception.Message}");
+            GD.PushError($"Unable to show receiver shell: {exception.Message}");
         }
         // This runs on both the success and the failure path, so the buttons always reflect the
         // current busy state.
@@ -155,8 +155,8 @@ public partial class ReceiverShell : Control
         => StartInputAction(cancellationToken => RunHardwareActionAsync(ReceiverHardwareControl.Fault, cancellationToken));
     private void HandleModePressed()
     {
-        bool curtainOpen = _musicController!.Toggle();
-        _modeKnob!.Texture = curtainOpen ? _modeRightTexture : _modeLeftTexture;
+        bool musicEnabled = _musicController!.Toggle();
+        _modeKnob!.Texture = musicEnabled ? _modeRightTexture : _modeLeftTexture;
     }
 
     private void HandleTrackPressed()

@@ -21,7 +21,7 @@ public partial class HistoryScreen : MainScreenBase
     /// The card array size must equal MaximumVisibleCards and the 4 + 4 + 3 slot indices in
     /// RingSlots.
     /// </summary>
-    private readonly SignalPreviewCardButton[] _cards = new SignalPreviewCardButton[11];
+    private readonly SignalPreviewCardButton[] _cards = new SignalPreviewCardButton[MaximumVisibleCards];
     private readonly HistoryFilterButton[] _filterButtons = new HistoryFilterButton[3];
     private readonly Button[] _scanFilterButtons = new Button[3];
     private readonly int[] _ringOffsets = new int[3];

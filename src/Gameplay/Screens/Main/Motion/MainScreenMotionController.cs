@@ -131,7 +131,7 @@ public partial class MainScreenMotionController : Control
 
             if (_ringShader == null)
             {
-                GD.PushError("MainScreenMotionController: 找不到光环Shader，路径: res://gameplay/screens/main/motion/shaders/CollapsingRing.gdshader");
+                GD.PushError($"MainScreenMotionController: 找不到光环Shader，路径: {RingShaderPath}");
             }
         }
 

@@ -362,11 +362,11 @@ public partial class ImageDetailScreen : SignalScreenBase
 				break;
 			case ImageExportAction.SelectPathDemo:
 				_exportDemo.ShowPathSelectionDemo();
-				GD.Print("04_image_export path selection is a UI-only demo.");
+				GD.Print("Image export path selection is a UI-only demo.");
 				break;
 			case ImageExportAction.ExportImageDemo:
 				_exportDemo.ShowExportPreview();
-				GD.Print("04_image_export file output remains intentionally deferred.");
+				GD.Print("Image export file output remains intentionally deferred.");
 				break;
 			default:
 				throw new ArgumentOutOfRangeException(nameof(action));

@@ -35,13 +35,13 @@ public abstract partial class ArcAssetTextureButtonBase : AssetTextureButtonBase
     private void PrepareRingTextures(ref Texture2D normal, ref Texture2D active)
     {
         using var ring = AssetRegistry.Instance.Load<Texture2D>(RingAssetKey).GetImage();
-        using var localNormal = normal.GetImage();
-        using var localActive = active.GetImage();
-        if (localNormal.GetSize() != localActive.GetSize())
+        using var defaultArt = normal.GetImage();
+        using var activeArt = active.GetImage();
+        if (defaultArt.GetSize() != activeArt.GetSize())
             throw new InvalidOperationException(
                 "Arc default and active artwork must share a canvas: " + AssetKey);
 
-        var inset = ring.GetSize() - localActive.GetSize();
+        var inset = ring.GetSize() - activeArt.GetSize();
         // The inset must be non-negative and even on both axes so that halving it centres the art
         // exactly. For example, a 132x132 ring with 120x120 art gives an inset of 12, placed at
         // (6,6).
@@ -50,9 +50,9 @@ public abstract partial class ArcAssetTextureButtonBase : AssetTextureButtonBase
                 "Arc active artwork must fit centrally inside its Ring artwork: " + RingAssetKey);
 
         using var normalImage = Image.CreateEmpty(ring.GetWidth(), ring.GetHeight(), false, Image.Format.Rgba8);
-        normalImage.BlitRect(localNormal, new Rect2I(Vector2I.Zero, localNormal.GetSize()), inset / 2);
+        normalImage.BlitRect(defaultArt, new Rect2I(Vector2I.Zero, defaultArt.GetSize()), inset / 2);
         using var activeImage = Image.CreateEmpty(ring.GetWidth(), ring.GetHeight(), false, Image.Format.Rgba8);
-        activeImage.BlitRect(localActive, new Rect2I(Vector2I.Zero, localActive.GetSize()), inset / 2);
+        activeImage.BlitRect(activeArt, new Rect2I(Vector2I.Zero, activeArt.GetSize()), inset / 2);
 
         // The click mask follows the actual Ring canvas rather than cropped art.
         TextureClickMask = new Bitmap();

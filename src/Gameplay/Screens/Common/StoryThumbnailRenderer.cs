@@ -30,7 +30,7 @@ public partial class StoryThumbnailRenderer : Node
 	{
 		ArgumentNullException.ThrowIfNull(signal);
 		ArgumentNullException.ThrowIfNull(target);
-		if (target is not GodotObject gameObject || !GodotObject.IsInstanceValid(gameObject)) return;
+		if (target is not GodotObject godotObject || !GodotObject.IsInstanceValid(godotObject)) return;
 		if (_cache.TryGetValue(signal.Id, out var cached))
 		{
 			ApplyIfCurrent(signal.Id, target, cached);
@@ -175,7 +175,7 @@ public partial class StoryThumbnailRenderer : Node
 	{
 		// A widget may have been reused for another story since it asked, so a stale picture is
 		// dropped.
-		if (target is GodotObject gameObject && GodotObject.IsInstanceValid(gameObject)
+		if (target is GodotObject godotObject && GodotObject.IsInstanceValid(godotObject)
 			&& string.Equals(target.StoryThumbnailId, storyId, StringComparison.Ordinal))
 			target.ApplyStoryThumbnail(texture);
 	}

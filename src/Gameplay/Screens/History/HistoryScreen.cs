@@ -557,34 +557,34 @@ public partial class HistoryScreen : MainScreenBase
     private void UpdateFocusOrder()
     {
         if (!_isReady) return;
-        var iteration = new List<Control>();
+        var focusOrder = new List<Control>();
         // The focus cycle runs first contact, then filter and scan buttons in ring view, then
         // visible cards. Each step wraps at both ends.
-        if (_firstContactButton.Visible) iteration.Add(_firstContactButton);
+        if (_firstContactButton.Visible) focusOrder.Add(_firstContactButton);
         if (VisualState == HistoryScreenVisualState.Ring)
         {
-            iteration.AddRange(_filterButtons);
-            if (_scanFilters.Visible) iteration.AddRange(_scanFilterButtons);
+            focusOrder.AddRange(_filterButtons);
+            if (_scanFilters.Visible) focusOrder.AddRange(_scanFilterButtons);
         }
 
-        iteration.AddRange(_cards.Where(card => card.Visible));
-        for (int index = 0; index < iteration.Count; index++)
+        focusOrder.AddRange(_cards.Where(card => card.Visible));
+        for (int index = 0; index < focusOrder.Count; index++)
         {
-            var current = iteration[index];
-            var next = iteration[(index + 1) % iteration.Count];
-            var previous = iteration[(index - 1 + iteration.Count) % iteration.Count];
+            var current = focusOrder[index];
+            var next = focusOrder[(index + 1) % focusOrder.Count];
+            var previous = focusOrder[(index - 1 + focusOrder.Count) % focusOrder.Count];
             current.FocusNext = current.GetPathTo(next);
             current.FocusPrevious = current.GetPathTo(previous);
         }
 
         var backButton = _surfaceShell.GetNode<Button>("BackButton");
-        if (iteration.Count > 0)
+        if (focusOrder.Count > 0)
         {
             // The last entry's wrap to the first is replaced by a step to the shell's back button,
             // which leads back into the list.
-            iteration[^1].FocusNext = iteration[^1].GetPathTo(backButton);
-            backButton.FocusPrevious = backButton.GetPathTo(iteration[^1]);
-            _surfaceShell.ExtendFocusChain(backButton, iteration[0]);
+            focusOrder[^1].FocusNext = focusOrder[^1].GetPathTo(backButton);
+            backButton.FocusPrevious = backButton.GetPathTo(focusOrder[^1]);
+            _surfaceShell.ExtendFocusChain(backButton, focusOrder[0]);
         }
         else _surfaceShell.ExtendFocusChain(backButton, backButton);
     }

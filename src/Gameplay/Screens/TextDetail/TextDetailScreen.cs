@@ -206,17 +206,17 @@ public partial class TextDetailScreen : SignalScreenBase
 
     private void LoadPaper()
     {
-        NinePatchRect texture = this.FindRequiredDescendant<NinePatchRect>("PaperTexture");
+        NinePatchRect paperTexture = this.FindRequiredDescendant<NinePatchRect>("PaperTexture");
         Panel fallback = this.FindRequiredDescendant<Panel>("PaperFallback");
         try
         {
-            texture.Texture = AssetRegistry.Instance.Load<Texture2D>(PaperAssetKey);
+            paperTexture.Texture = AssetRegistry.Instance.Load<Texture2D>(PaperAssetKey);
             fallback.Visible = false;
         }
         catch (Exception e)
         {
             // The plain panel keeps the letter readable when the paper texture fails to load.
-            texture.Visible = false;
+            paperTexture.Visible = false;
             fallback.Visible = true;
             RecordInteraction("resource_failed", "letter_paper_load_failed", PaperAssetKey);
             GD.PushWarning($"Unable to load {PaperAssetKey}; using a readable letter panel: {e.Message}");

@@ -18,11 +18,11 @@ public partial class PanelTransitionMotion : Node
 		var previousState = _lastState;
 		// Snaps earlier animations to their end state before new ones start.
 		Cancel();
-		_lastState = state; var previous = _lastBackground; _lastBackground = background.Texture;
+		_lastState = state; var previousBackground = _lastBackground; _lastBackground = background.Texture;
 		// The first call only records state and background, so the opening screen is not animated.
 		if (previousState == null) return;
-		if (previous != null && previous != background.Texture)
-			FadeCopy(background, previous, background.GetParent(), .22);
+		if (previousBackground != null && previousBackground != background.Texture)
+			FadeCopy(background, previousBackground, background.GetParent(), .22);
 		for (int index = 0; index < buttons.Count; index++) {
 			var button = buttons[index];
 			if (ringVisible) EnterControl(button, .7f, index * .05);

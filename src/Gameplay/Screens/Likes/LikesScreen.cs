@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using MisaDex.AssetSystem.Runtime;
 using MisaDex.Gameplay.Screens.Common;
 using MisaDex.Gameplay.Story;
 using Godot;
@@ -10,9 +11,9 @@ namespace MisaDex.Gameplay.Screens.Likes
     public partial class LikesScreen : MainScreenBase
     {
         public const string BackgroundAssetKey = "ui.screen.favorites.background";
-        private readonly System.Collections.Generic.List<MisaDex.Gameplay.Story.StorySignalDefinition> _signals = new();
-        private readonly MisaDex.Gameplay.Screens.Common.SignalPreviewCardButton[] _cards = new MisaDex.Gameplay.Screens.Common.SignalPreviewCardButton[MaximumVisibleCards];
-        private MisaDex.Gameplay.Screens.Common.ReceiverSurfaceShell _surfaceShell = default!;
+        private readonly List<StorySignalDefinition> _signals = new();
+        private readonly SignalPreviewCardButton[] _cards = new SignalPreviewCardButton[MaximumVisibleCards];
+        private ReceiverSurfaceShell _surfaceShell = default!;
         private Label _recordCount = default!;
         private Label _emptyState = default!;
 
@@ -22,7 +23,7 @@ namespace MisaDex.Gameplay.Screens.Likes
         private bool _isReady;
         private bool _active;
         private readonly int[] _ringOffsets = new int[3];
-        private MisaDex.Gameplay.Screens.Common.StoryThumbnailRenderer _thumbnailRenderer = default!;
+        private StoryThumbnailRenderer _thumbnailRenderer = default!;
         public sealed record ViewState(string?[] FirstStoryIds, int[] Offsets, string? SelectedId);
         /// <summary>
         /// A ring whose first slot holds no signal is stored as a null id.
@@ -80,7 +81,7 @@ namespace MisaDex.Gameplay.Screens.Likes
         public string? SelectedRecordId => _selectedRecordId;
         public int VisibleCardCount => _cards.Count(card => card?.Visible == true);
 
-        public void Configure(System.Collections.Generic.IReadOnlyList<MisaDex.Gameplay.Story.StorySignalDefinition> favoriteSignals)
+        public void Configure(IReadOnlyList<StorySignalDefinition> favoriteSignals)
         {
             ArgumentNullException.ThrowIfNull(favoriteSignals);
             _signals.Clear();
@@ -100,19 +101,19 @@ namespace MisaDex.Gameplay.Screens.Likes
 
         public override void _Ready()
         {
-            _thumbnailRenderer = new MisaDex.Gameplay.Screens.Common.StoryThumbnailRenderer();
+            _thumbnailRenderer = new StoryThumbnailRenderer();
             AddChild(_thumbnailRenderer);
             LoadBackground();
             _recordCount = this.FindRequiredDescendant<Label>("RecordCount");
             _emptyState = this.FindRequiredDescendant<Label>("EmptyState");
-            _surfaceShell = this.FindRequiredDescendant<MisaDex.Gameplay.Screens.Common.ReceiverSurfaceShell>("SurfaceShell");
+            _surfaceShell = this.FindRequiredDescendant<ReceiverSurfaceShell>("SurfaceShell");
             _surfaceShell.BackRequested += RequestReturnToMain;
             var cardsContainer = this.FindRequiredDescendant<Control>("Cards");
             for (var index = 0; index < MaximumVisibleCards; index++)
             {
                 // The first MaximumVisibleCards children of Cards must be SignalPreviewCardButtons
                 // in slot order.
-                var card = cardsContainer.GetChild<MisaDex.Gameplay.Screens.Common.SignalPreviewCardButton>(index);
+                var card = cardsContainer.GetChild<SignalPreviewCardButton>(index);
                 card.EnsureInitialized();
                 card.CardSelected += HandleCardSelected;
                 card.CardActivated += HandleCardActivated;
@@ -239,7 +240,7 @@ namespace MisaDex.Gameplay.Screens.Likes
             {
                 var card = _cards[RingSlots[ring][index]];
                 if (index >= visible) { card.Clear(); continue; }
-                card.Position = MisaDex.Gameplay.Screens.Common.SignalCardRingLayout.Position(ring, MisaDex.Gameplay.Screens.Common.SignalCardRingLayout.Angle(ring, index, visible));
+                card.Position = SignalCardRingLayout.Position(ring, SignalCardRingLayout.Angle(ring, index, visible));
                 // The offset rotates which signal fills each slot. With offset 3, slot index 2 and
                 // 4 signals, this picks signal 1.
                 var signal = signals[(_ringOffsets[ring] + index) % signals.Length];
@@ -254,7 +255,7 @@ namespace MisaDex.Gameplay.Screens.Likes
         /// </summary>
         private StorySignalDefinition[] GetRingSignals(int ring) => _signals.Where(signal => signal.Kind == RingKinds[ring]).ToArray();
 
-        private void HandleCardSelected(MisaDex.Gameplay.Screens.Common.SignalPreviewCardButton selectedCard)
+        private void HandleCardSelected(SignalPreviewCardButton selectedCard)
         {
             _selectedRecordId = selectedCard.RecordId;
             foreach (var card in _cards)
@@ -263,7 +264,7 @@ namespace MisaDex.Gameplay.Screens.Likes
             }
         }
 
-        private void HandleCardActivated(MisaDex.Gameplay.Screens.Common.SignalPreviewCardButton card)
+        private void HandleCardActivated(SignalPreviewCardButton card)
         {
             // If this inactive tree had an action in flight, Godot can dispatch its Pressed callbacks from the
             // same input frame that Enter hides the screen. Only the active main-screen tree may emit intent.
@@ -273,12 +274,12 @@ namespace MisaDex.Gameplay.Screens.Likes
             }
             // Selecting first means Enter refocuses this card after returning from detail.
             HandleCardSelected(card);
-            RequestIntent(MisaDex.Gameplay.Screens.Common.MainScreenIntentKind.OpenSignalDetail, card.Signal);
+            RequestIntent(MainScreenIntentKind.OpenSignalDetail, card.Signal);
         }
 
         private void UpdateFocusOrder()
         {
-            var visibleCards = _cards.Where(card => card.Visible).Cast<Control>().ToArray();
+            var visibleCards = _cards.Where(card => card.Visible).ToArray();
             for (var index = 0; index < visibleCards.Length; index++)
             {
                 var card = visibleCards[index];
@@ -305,13 +306,13 @@ namespace MisaDex.Gameplay.Screens.Likes
         {
             var background = this.FindRequiredDescendant<TextureRect>("Background");
             // Missing decorative artwork must not block the screen; the background is hidden instead.
-            try { background.Texture = MisaDex.AssetSystem.Runtime.AssetRegistry.Instance.Load<Texture2D>(BackgroundAssetKey); }
+            try { background.Texture = AssetRegistry.Instance.Load<Texture2D>(BackgroundAssetKey); }
             catch (Exception exception) { background.Visible = false; GD.PushError($"Unable to load {BackgroundAssetKey}: {exception.Message}"); }
         }
 
         private void RequestReturnToMain()
         {
-            RequestIntent(MisaDex.Gameplay.Screens.Common.MainScreenIntentKind.ReturnToMain);
+            RequestIntent(MainScreenIntentKind.ReturnToMain);
         }
     }
 }

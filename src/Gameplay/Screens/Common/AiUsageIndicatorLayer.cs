@@ -119,14 +119,14 @@ public partial class AiUsageIndicatorLayer : Control
             AiUsageIndicatorSlot[] slots = GetSlots();
             for (int i = 0; i < slots.Length; i++)
             {
-                bool logo = UsesProviderLogo(i, slots[i]);
+                bool usesLogo = UsesProviderLogo(i, slots[i]);
                 _labels[i]!.Text = GetVisibleLabelText(i, slots[i]);
                 // When the status slot should show a logo but no texture loaded, the value shows a
                 // provider name instead. Any id other than "claude" shows CODEX.
-                _values![i]!.Text = logo && _providerLogo is null
+                _values![i]!.Text = usesLogo && _providerLogo is null
                     ? slots[i].ProviderId == "claude" ? "CLAUDE" : "CODEX"
                     : GetVisibleValueText(i, slots[i]);
-                _values[i]!.Visible = !logo || _providerLogo is null;
+                _values[i]!.Visible = !usesLogo || _providerLogo is null;
                 if (CompactLayout)
                 {
                     _metrics![i]!.Text = string.Empty;

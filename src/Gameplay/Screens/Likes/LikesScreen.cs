@@ -235,12 +235,12 @@ namespace MisaDex.Gameplay.Screens.Likes
             var signals = GetRingSignals(ring);
             // Cards beyond the ring's signal count are cleared. Angles are spread over the visible
             // count only. With 2 signals on ring 2, slots 2 and 5 are shown and slot 8 is cleared.
-            var visible = Math.Min(signals.Length, RingSlots[ring].Length);
+            var visibleCount = Math.Min(signals.Length, RingSlots[ring].Length);
             for (var index = 0; index < RingSlots[ring].Length; index++)
             {
                 var card = _cards[RingSlots[ring][index]];
-                if (index >= visible) { card.Clear(); continue; }
-                card.Position = SignalCardRingLayout.Position(ring, SignalCardRingLayout.Angle(ring, index, visible));
+                if (index >= visibleCount) { card.Clear(); continue; }
+                card.Position = SignalCardRingLayout.Position(ring, SignalCardRingLayout.Angle(ring, index, visibleCount));
                 // The offset rotates which signal fills each slot. With offset 3, slot index 2 and
                 // 4 signals, this picks signal 1.
                 var signal = signals[(_ringOffsets[ring] + index) % signals.Length];

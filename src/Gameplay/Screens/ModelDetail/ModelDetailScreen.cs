@@ -444,9 +444,9 @@ public partial class ModelDetailScreen : SignalScreenBase
     private void UpdateSnapshotAvailability()
     {
         if (_snapshotButton is null) return;
-        bool snapshots = _active && HasConfiguredSignal &&
+        bool snapshotsAllowed = _active && HasConfiguredSignal &&
             (!_persistDecryption || _decryptionSaved);
-        _snapshotButton.Disabled = !snapshots || !(_chaos?.ViewingAvailable ?? true) ||
+        _snapshotButton.Disabled = !snapshotsAllowed || !(_chaos?.ViewingAvailable ?? true) ||
             _viewer?.FocusedPropAssetKey is null || _ringMenu?.State != ModelRingState.Closed ||
             _snapshotButton.TextureNormal is null;
         // Disabled snapshots are dimmed to 35% alpha.

@@ -309,7 +309,7 @@ public partial class VdeChaosController : Node {
 		// The fold depth is capped at 45% of the camera distance. For example, a diagonal of 4, a
 		// strength of 1 and a distance of 3 give min(1.8, 1.35) = 1.35. The grid cell is the
 		// largest side divided by GridDivisions.
-		var cell = Math.Max(bounds.Size.X, Math.Max(bounds.Size.Y, bounds.Size.Z)); var target = _center + AnamorphosisTuner.Direction(_overviewAngles) * _distance; _foldDepth = Math.Min(bounds.Size.Length() * .45f * FourDDepthStrength, _distance * .45f); _patternSettings = new VdePatternSettings(target, content.GlobalTransform * bounds.Position, cell / GridDivisions, _amplitude, _distance, NoiseFrequency / cell, (uint)Seed, _center, _foldDepth, cell * NebulaThickness);
+		var largestSide = Math.Max(bounds.Size.X, Math.Max(bounds.Size.Y, bounds.Size.Z)); var target = _center + AnamorphosisTuner.Direction(_overviewAngles) * _distance; _foldDepth = Math.Min(bounds.Size.Length() * .45f * FourDDepthStrength, _distance * .45f); _patternSettings = new VdePatternSettings(target, content.GlobalTransform * bounds.Position, largestSide / GridDivisions, _amplitude, _distance, NoiseFrequency / largestSide, (uint)Seed, _center, _foldDepth, largestSide * NebulaThickness);
 		var chaosShader = GD.Load<Shader>(Effect.ShaderPath) ?? throw new InvalidOperationException("VDE effect shader is unavailable.");
 		foreach (MeshInstance3D mesh in content.FindChildren("*", "MeshInstance3D", true, false)) {
 			// A single non-point mesh fails the whole bind, and Bind's catch then restores
@@ -343,8 +343,8 @@ public partial class VdeChaosController : Node {
 					material.SetShaderParameter("target_camera", target);
 					material.SetShaderParameter("amplitude", _amplitude);
 					material.SetShaderParameter("grid_origin", content.GlobalTransform * bounds.Position);
-					material.SetShaderParameter("cell_size", cell / GridDivisions);
-					material.SetShaderParameter("noise_scale", NoiseFrequency / cell);
+					material.SetShaderParameter("cell_size", largestSide / GridDivisions);
+					material.SetShaderParameter("noise_scale", NoiseFrequency / largestSide);
 					material.SetShaderParameter("reference_distance", _distance);
 					material.SetShaderParameter("fold_depth", _foldDepth);
 					material.SetShaderParameter("nebula_thickness", _patternSettings.NebulaThickness);
@@ -387,16 +387,16 @@ public partial class VdeChaosController : Node {
 			PublishPhase();
 			return;
 		}
-		var count = PointCloudVdeOperator.FoldWeight(_tuner.Score);
+		var foldWeight = PointCloudVdeOperator.FoldWeight(_tuner.Score);
 		var rotation = PointCloudVdeOperator.FoldRotation(PointCloudVdeOperator.FoldAngles(_tuner.Angles, _tuner.TargetAngles, _tuner.Score));
 		// Expand only the extra room needed by the momentary 4D fold so a collapsing
 		// payload cannot clip. This stays behind the chaos cloud rather than
 		// replacing the user's viewpoint with a hard-coded wider camera. The
 		// ordinary experiments keep the restored story framing unchanged.
-		var dynamicDistance = _distance * (1f + Effect.FramingExpansion * count);
+		var dynamicDistance = _distance * (1f + Effect.FramingExpansion * foldWeight);
 		_camera.LookAtFromPosition(_center + AnamorphosisTuner.Direction(_tuner.Angles) * dynamicDistance, _center, Vector3.Up);
 		// Chaos eases from 1 to 0 along a smoothstep of collapse progress.
-		foreach (var binding in _bindings) { binding.Chaos.SetShaderParameter("chaos", 1f - Mathf.SmoothStep(0f, 1f, _tuner.CollapseProgress)); binding.Chaos.SetShaderParameter("resonance", _tuner.Score); if (IsExperiment) binding.Chaos.SetShaderParameter("control", PointCloudChaosOperator.Controls(_tuner.Angles, _tuner.TargetAngles, _tuner.Score)); else { binding.Chaos.SetShaderParameter("rotation_4d", rotation); binding.Chaos.SetShaderParameter("fold_weight", count); } }
+		foreach (var binding in _bindings) { binding.Chaos.SetShaderParameter("chaos", 1f - Mathf.SmoothStep(0f, 1f, _tuner.CollapseProgress)); binding.Chaos.SetShaderParameter("resonance", _tuner.Score); if (IsExperiment) binding.Chaos.SetShaderParameter("control", PointCloudChaosOperator.Controls(_tuner.Angles, _tuner.TargetAngles, _tuner.Score)); else { binding.Chaos.SetShaderParameter("rotation_4d", rotation); binding.Chaos.SetShaderParameter("fold_weight", foldWeight); } }
 		PublishPhase();
 	}
 	private void OnSolved() {

@@ -285,7 +285,7 @@ public partial class VdeChaosController : Node {
 		_bindings.Clear(); _pointCount = 0;
 		// Perspective projection and a 38° FOV are forced before loading, so the camera snapshot
 		// below records that framing.
-		_camera.Projection = Camera3D.ProjectionType.Perspective; _camera.Fov = 38f; _viewer.LoadScene(_definition);
+		_camera.Projection = Camera3D.ProjectionType.Perspective; _camera.Fov = StoryModelViewer.OverviewFov; _viewer.LoadScene(_definition);
 		if (_viewer.InteractionState is not (ModelInteractionState.Overview or ModelInteractionState.Focused)) throw new InvalidOperationException("Cannot bind VDE to an unavailable model scene.");
 		_originalCameraTransform = _camera.GlobalTransform; _originalProjection = _camera.Projection; _originalFov = _camera.Fov; _originalNear = _camera.Near; _originalFar = _camera.Far; _hasCameraSnapshot = true;
 		// Rejoin the same published viewer contract used by normal model
@@ -420,7 +420,7 @@ public partial class VdeChaosController : Node {
 			_viewReturnTween.TweenMethod(Callable.From<float>(progress => {
 				var eased = Mathf.SmoothStep(0f, 1f, progress);
 				var angles = new Vector2(Mathf.LerpAngle(fromAngles.X, _overviewAngles.X, eased), Mathf.Lerp(fromAngles.Y, _overviewAngles.Y, eased));
-				_camera.Fov = Mathf.Lerp(fromFov, 38f, eased);
+				_camera.Fov = Mathf.Lerp(fromFov, StoryModelViewer.OverviewFov, eased);
 				_camera.LookAtFromPosition(_center + AnamorphosisTuner.Direction(angles) * Mathf.Lerp(_tuningDistance, _distance, eased), _center, Vector3.Up);
 			}), 0f, 1f, .6);
 			// Killing a tween does not emit Finished. The guard still skips a tuner that was
@@ -445,7 +445,7 @@ public partial class VdeChaosController : Node {
 		// Return to the ordinary fixed framing and expose the original model only
 		// after the camera has come home. _viewingAvailable suppresses the
 		// chaos-state presentation code during this handoff.
-		_camera.Fov = 38f;
+		_camera.Fov = StoryModelViewer.OverviewFov;
 		_camera.LookAtFromPosition(_center + AnamorphosisTuner.Direction(_overviewAngles) * _distance, _center, Vector3.Up);
 		// This is set before the viewer is activated, so ViewingAvailable and the presentation
 		// guards already see the handoff.

@@ -366,8 +366,7 @@ public partial class VdeChaosController : Node {
 		// line below.
 		ResetState();
 		if (!_ready || !ReferenceEquals(_tuner, resetTuner)) return;
-		var experimentName = Effect.PatternName;
-		GD.Print($"VDE real model: {_definition.Id}, points={_pointCount}, surfaces={_bindings.Count}, seed={Seed}, pattern={experimentName}.");
+		GD.Print($"VDE real model: {_definition.Id}, points={_pointCount}, surfaces={_bindings.Count}, seed={Seed}, pattern={Effect.PatternName}.");
 	}
 	internal void UpdatePresentation() {
 		if (_continuous is not null) { _continuous.UpdatePresentation(); PublishPhase(); return; }

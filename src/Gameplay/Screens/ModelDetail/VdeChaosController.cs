@@ -401,7 +401,7 @@ public partial class VdeChaosController : Node {
 	private void OnSolved() {
 		var solvedTuner = _tuner;
 		StopGesture();
-		// The twist's deliberate rest pose are not necessarily a numeric PointCloudTransform zero: the twg
+		// The twist's deliberate rest pose is not necessarily a numeric zero: the twist
 		// shader centers its X/Z display rotation differently for odd cells and
 		// applies a center/depth relief. Present one final raw-target frame while
 		// still active, then remove the material overrides atomically.

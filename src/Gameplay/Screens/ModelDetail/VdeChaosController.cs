@@ -285,7 +285,7 @@ public partial class VdeChaosController : Node {
 		_bindings.Clear(); _pointCount = 0;
 		// Perspective projection and a 38° FOV are forced before loading, so the camera snapshot
 		// below records that framing.
-		_camera.Projection = Camera3D.ProjectionType.Perspective; _camera.Fov = 38f; _viewer.LoadScene(_definition);
+		_camera.Projection = Camera3D.ProjectionType.Perspective; _camera.Fov = StoryModelViewer.OverviewFov; _viewer.LoadScene(_definition);
 		if (_viewer.InteractionState is not (ModelInteractionState.Overview or ModelInteractionState.Focused)) throw new InvalidOperationException("Cannot bind VDE to an unavailable model scene.");
 		_originalCameraTransform = _camera.GlobalTransform; _originalProjection = _camera.Projection; _originalFov = _camera.Fov; _originalNear = _camera.Near; _originalFar = _camera.Far; _hasCameraSnapshot = true;
 		// Rejoin the same published viewer contract used by normal model
@@ -309,7 +309,7 @@ public partial class VdeChaosController : Node {
 		// The fold depth is capped at 45% of the camera distance. For example, a diagonal of 4, a
 		// strength of 1 and a distance of 3 give min(1.8, 1.35) = 1.35. The grid cell is the
 		// largest side divided by GridDivisions.
-		var cell = Math.Max(bounds.Size.X, Math.Max(bounds.Size.Y, bounds.Size.Z)); var target = _center + AnamorphosisTuner.Direction(_overviewAngles) * _distance; _foldDepth = Math.Min(bounds.Size.Length() * .45f * FourDDepthStrength, _distance * .45f); _patternSettings = new VdePatternSettings(target, content.GlobalTransform * bounds.Position, cell / GridDivisions, _amplitude, _distance, NoiseFrequency / cell, (uint)Seed, _center, _foldDepth, cell * NebulaThickness);
+		var largestSide = Math.Max(bounds.Size.X, Math.Max(bounds.Size.Y, bounds.Size.Z)); var target = _center + AnamorphosisTuner.Direction(_overviewAngles) * _distance; _foldDepth = Math.Min(bounds.Size.Length() * .45f * FourDDepthStrength, _distance * .45f); _patternSettings = new VdePatternSettings(target, content.GlobalTransform * bounds.Position, largestSide / GridDivisions, _amplitude, _distance, NoiseFrequency / largestSide, (uint)Seed, _center, _foldDepth, largestSide * NebulaThickness);
 		var chaosShader = GD.Load<Shader>(Effect.ShaderPath) ?? throw new InvalidOperationException("VDE effect shader is unavailable.");
 		foreach (MeshInstance3D mesh in content.FindChildren("*", "MeshInstance3D", true, false)) {
 			// A single non-point mesh fails the whole bind, and Bind's catch then restores
@@ -343,8 +343,8 @@ public partial class VdeChaosController : Node {
 					material.SetShaderParameter("target_camera", target);
 					material.SetShaderParameter("amplitude", _amplitude);
 					material.SetShaderParameter("grid_origin", content.GlobalTransform * bounds.Position);
-					material.SetShaderParameter("cell_size", cell / GridDivisions);
-					material.SetShaderParameter("noise_scale", NoiseFrequency / cell);
+					material.SetShaderParameter("cell_size", largestSide / GridDivisions);
+					material.SetShaderParameter("noise_scale", NoiseFrequency / largestSide);
 					material.SetShaderParameter("reference_distance", _distance);
 					material.SetShaderParameter("fold_depth", _foldDepth);
 					material.SetShaderParameter("nebula_thickness", _patternSettings.NebulaThickness);
@@ -366,8 +366,7 @@ public partial class VdeChaosController : Node {
 		// line below.
 		ResetState();
 		if (!_ready || !ReferenceEquals(_tuner, resetTuner)) return;
-		var experimentName = Effect.PatternName;
-		GD.Print($"VDE real model: {_definition.Id}, points={_pointCount}, surfaces={_bindings.Count}, seed={Seed}, pattern={experimentName}.");
+		GD.Print($"VDE real model: {_definition.Id}, points={_pointCount}, surfaces={_bindings.Count}, seed={Seed}, pattern={Effect.PatternName}.");
 	}
 	internal void UpdatePresentation() {
 		if (_continuous is not null) { _continuous.UpdatePresentation(); PublishPhase(); return; }
@@ -387,22 +386,22 @@ public partial class VdeChaosController : Node {
 			PublishPhase();
 			return;
 		}
-		var count = PointCloudVdeOperator.FoldWeight(_tuner.Score);
+		var foldWeight = PointCloudVdeOperator.FoldWeight(_tuner.Score);
 		var rotation = PointCloudVdeOperator.FoldRotation(PointCloudVdeOperator.FoldAngles(_tuner.Angles, _tuner.TargetAngles, _tuner.Score));
 		// Expand only the extra room needed by the momentary 4D fold so a collapsing
 		// payload cannot clip. This stays behind the chaos cloud rather than
 		// replacing the user's viewpoint with a hard-coded wider camera. The
 		// ordinary experiments keep the restored story framing unchanged.
-		var dynamicDistance = _distance * (1f + Effect.FramingExpansion * count);
+		var dynamicDistance = _distance * (1f + Effect.FramingExpansion * foldWeight);
 		_camera.LookAtFromPosition(_center + AnamorphosisTuner.Direction(_tuner.Angles) * dynamicDistance, _center, Vector3.Up);
 		// Chaos eases from 1 to 0 along a smoothstep of collapse progress.
-		foreach (var binding in _bindings) { binding.Chaos.SetShaderParameter("chaos", 1f - Mathf.SmoothStep(0f, 1f, _tuner.CollapseProgress)); binding.Chaos.SetShaderParameter("resonance", _tuner.Score); if (IsExperiment) binding.Chaos.SetShaderParameter("control", PointCloudChaosOperator.Controls(_tuner.Angles, _tuner.TargetAngles, _tuner.Score)); else { binding.Chaos.SetShaderParameter("rotation_4d", rotation); binding.Chaos.SetShaderParameter("fold_weight", count); } }
+		foreach (var binding in _bindings) { binding.Chaos.SetShaderParameter("chaos", 1f - Mathf.SmoothStep(0f, 1f, _tuner.CollapseProgress)); binding.Chaos.SetShaderParameter("resonance", _tuner.Score); if (IsExperiment) binding.Chaos.SetShaderParameter("control", PointCloudChaosOperator.Controls(_tuner.Angles, _tuner.TargetAngles, _tuner.Score)); else { binding.Chaos.SetShaderParameter("rotation_4d", rotation); binding.Chaos.SetShaderParameter("fold_weight", foldWeight); } }
 		PublishPhase();
 	}
 	private void OnSolved() {
 		var solvedTuner = _tuner;
 		StopGesture();
-		// The twist's deliberate rest pose are not necessarily a numeric PointCloudTransform zero: the twg
+		// The twist's deliberate rest pose is not necessarily a numeric zero: the twist
 		// shader centers its X/Z display rotation differently for odd cells and
 		// applies a center/depth relief. Present one final raw-target frame while
 		// still active, then remove the material overrides atomically.
@@ -420,7 +419,7 @@ public partial class VdeChaosController : Node {
 			_viewReturnTween.TweenMethod(Callable.From<float>(progress => {
 				var eased = Mathf.SmoothStep(0f, 1f, progress);
 				var angles = new Vector2(Mathf.LerpAngle(fromAngles.X, _overviewAngles.X, eased), Mathf.Lerp(fromAngles.Y, _overviewAngles.Y, eased));
-				_camera.Fov = Mathf.Lerp(fromFov, 38f, eased);
+				_camera.Fov = Mathf.Lerp(fromFov, StoryModelViewer.OverviewFov, eased);
 				_camera.LookAtFromPosition(_center + AnamorphosisTuner.Direction(angles) * Mathf.Lerp(_tuningDistance, _distance, eased), _center, Vector3.Up);
 			}), 0f, 1f, .6);
 			// Killing a tween does not emit Finished. The guard still skips a tuner that was
@@ -445,7 +444,7 @@ public partial class VdeChaosController : Node {
 		// Return to the ordinary fixed framing and expose the original model only
 		// after the camera has come home. _viewingAvailable suppresses the
 		// chaos-state presentation code during this handoff.
-		_camera.Fov = 38f;
+		_camera.Fov = StoryModelViewer.OverviewFov;
 		_camera.LookAtFromPosition(_center + AnamorphosisTuner.Direction(_overviewAngles) * _distance, _center, Vector3.Up);
 		// This is set before the viewer is activated, so ViewingAvailable and the presentation
 		// guards already see the handoff.

@@ -254,7 +254,7 @@ public partial class ReasonScreen : MainScreenBase
     /// <summary>
     /// Before the viewport exists this reports 36, the lowest zoom RefreshZoomControls allows.
     /// </summary>
-    public int ZoomPercent => _graphViewport?.ZoomPercent ?? 36;
+    public int ZoomPercent => _graphViewport?.ZoomPercent ?? ReasonGraphViewport.MinZoomPercent;
     public int GraphCardCount => _graphCards.Count;
     public int SidebarCardCount => _sidebarCards.Count(card => card.Visible);
     public int UnplacedStoryCount => _reasoningSession?.GetUnplacedStories().Count ?? 0;
@@ -909,7 +909,7 @@ public partial class ReasonScreen : MainScreenBase
             // Columns and categories are clamped to 1..4 here, in line with the d1..d4 dimension
             // frame keys.
             case Key.Left: slot = slot with { Column = Math.Max(1, slot.Column - 1) }; break;
-            case Key.Right: slot = slot with { Column = Math.Min(4, slot.Column + 1) }; break;
+            case Key.Right: slot = slot with { Column = Math.Min(StoryReasonSlot.ColumnsPerCategory, slot.Column + 1) }; break;
             case Key.Up: slot = slot with { Category = (StoryReasonCategory)Math.Max(1, (int)slot.Category - 1) }; break;
             case Key.Down: slot = slot with { Category = (StoryReasonCategory)Math.Min(4, (int)slot.Category + 1) }; break;
             case Key.Enter or Key.KpEnter:
@@ -941,7 +941,7 @@ public partial class ReasonScreen : MainScreenBase
     private StoryReasonSlot FindFirstAvailableSlot()
     {
         foreach (StoryReasonCategory category in Enum.GetValues<StoryReasonCategory>())
-            for (int column = 1; column <= 4; column++)
+            for (int column = 1; column <= StoryReasonSlot.ColumnsPerCategory; column++)
             {
                 StoryReasonSlot slot = new(category, column);
                 if (!_reasoningSession!.Placements.Values.Contains(slot)) return slot;
@@ -1047,8 +1047,8 @@ public partial class ReasonScreen : MainScreenBase
     {
         // Zoom is limited to 36..52 percent here; each button is disabled at its end of that
         // range.
-        if (_zoomOutButton is not null) _zoomOutButton.Disabled = _graphViewport.ZoomPercent <= 36;
-        if (_zoomInButton is not null) _zoomInButton.Disabled = _graphViewport.ZoomPercent >= 52;
+        if (_zoomOutButton is not null) _zoomOutButton.Disabled = _graphViewport.ZoomPercent <= ReasonGraphViewport.MinZoomPercent;
+        if (_zoomInButton is not null) _zoomInButton.Disabled = _graphViewport.ZoomPercent >= ReasonGraphViewport.MaxZoomPercent;
     }
 
     private void HandleStoryReceived(StorySignalDefinition story) { RefreshFromStoryState(); }

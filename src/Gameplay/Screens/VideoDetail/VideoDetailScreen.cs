@@ -196,7 +196,7 @@ public partial class VideoDetailScreen : SignalScreenBase
             this.FindRequiredDescendant<Label>("Duration").Text = "DURATION " + FormatTime(_playback.Duration);
             status.Visible = false;
             SetProcess(true);
-            GD.Print($"F08 video clean ready: signal={signal.Code}, asset={entry.AssetKey}, version={entry.VersionId}, length={_playback.Duration:0.###}");
+            GD.Print($"Video clean ready: signal={signal.Code}, asset={entry.AssetKey}, version={entry.VersionId}, length={_playback.Duration:0.###}");
         }
         catch (Exception error)
         {
@@ -404,11 +404,11 @@ public partial class VideoDetailScreen : SignalScreenBase
                 break;
             case VideoExportAction.SelectPathDemo:
                 _exportDemo.ShowPathSelectionDemo();
-                GD.Print("07_video_export path selection is a UI-only demo.");
+                GD.Print("Video export path selection is a UI-only demo.");
                 break;
             case VideoExportAction.ExportVideoDemo:
                 _exportDemo.ShowExportPreview();
-                GD.Print("07_video_export file output remains intentionally deferred.");
+                GD.Print("Video export file output remains intentionally deferred.");
                 break;
             default:
                 throw new ArgumentOutOfRangeException(nameof(action));
